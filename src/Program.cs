@@ -27,6 +27,7 @@ namespace GalmeZo
 
         public static int Main(string[] args)
         {
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
             try
             {
                 // The native SNI library has to be loaded before the first use of SqlClient, so

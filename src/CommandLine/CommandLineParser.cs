@@ -9,6 +9,7 @@ using GalmeZo.CommandLine.Options;
 
 namespace GalmeZo.CommandLine
 {
+    using Environment = System.Environment;
     /// <summary>
     /// Parser for the commandline arguments.
     /// </summary>
@@ -24,6 +25,8 @@ namespace GalmeZo.CommandLine
         private ICollection<CommandLineOption> _options;
 
         internal const string OBFUSCATED_STRING = "*****";
+        public const string CommandPrefix = CommandLineBase.PREFIX;
+        public const string OptionPrefix = CommandLineBase.PREFIX;
 
         private static CommandLineOption[] OptionsToObfuscate { get; } = new CommandLineOption[]
         {

@@ -427,6 +427,11 @@ namespace GalmeZo.DataFile.Common {
         /// The record should be ignored or deleted.
         /// </summary>
         IgnoreDelete = 5,
+        
+        /// <summary>
+        /// The primary key of the record should be updated.
+        /// </summary>
+        UpdatePrimaryKey = 6,
     }
     
     /// <summary>

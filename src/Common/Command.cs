@@ -7,6 +7,7 @@ using GalmeZo.CommandLine;
 
 namespace GalmeZo.Common
 {
+    using Environment = System.Environment;
     public class Command
     {
         public Action<Command, IOutput> Action

@@ -2,6 +2,7 @@ using System;
 
 namespace GalmeZo.Common
 {
+    using Environment = System.Environment;
     /// <summary>
     /// Shared folder names, file names and limits used throughout packaging and deployment.
     /// </summary>

@@ -3,16 +3,12 @@ using System.Collections.Generic;
 using NuGet.Versioning;
 using GalmeZo.Dependency;
 using GalmeZo.Dependency.Common;
-using GalmeZo.Ext.IO;
-using GalmeZo.Format;
 using GalmeZo.Indiv;
 using GalmeZo.Indiv.Common;
-using GalmeZo.IO;
 using GalmeZo.Output;
 using GalmeZo.Output.JSON;
 using GalmeZo.Packaging;
 using GalmeZo.Packaging.Package;
-using GalmeZo.Text;
 
 namespace GalmeZo.Common
 {

@@ -3,7 +3,6 @@ using System.Data.SqlClient;
 using System.IO;
 using System.IO.Compression;
 using System.Text;
-using GalmeZo.Format;
 using GalmeZo.Output;
 using GalmeZo.Output.JSON;
 

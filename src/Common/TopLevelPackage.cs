@@ -8,11 +8,9 @@ using NuGet.Frameworks;
 using NuGet.Packaging;
 using NuGet.Packaging.Core;
 
-using GalmeZo.IO;
 using GalmeZo.Output.JSON;
 
 using GalmeZo.Packaging.Package;
-using GalmeZo.Target;
 
 namespace GalmeZo.Common
 {

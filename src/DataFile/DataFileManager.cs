@@ -94,7 +94,7 @@ namespace GalmeZo.DataFile
             string workingDir = GetWorkingDirectory(Path.GetDirectoryName(strTemplate));
 
             // create container
-            var container = new Model.Container(enableSnapshot: false);
+            var container = new Model.Container(false);
 
             // create data file from template
             Model.Data data = (Model.Data)container.CreateDataFromTemplate(template, strParameter, type, workingDir);
@@ -127,13 +127,13 @@ namespace GalmeZo.DataFile
                 throw new Exception("No connection string specified.");
 
             // load data file
-            var container = new Model.Container(enableSnapshot: false);
+            var container = new Model.Container(false);
             // LoadDataFromFile's result is used without a null check, so a file that produces no
             // data fails on the next line.
             Model.Data? data = (Model.Data?)container.LoadDataFromFile(strDataFile);
 
             // create new data from data
-            var newContainer = new Model.Container(enableSnapshot: false);
+            var newContainer = new Model.Container(false);
             // The new data reuses the loaded file's definition but starts empty, so its records
             // come only from the database; the original file name keeps the save on the same file.
             var newData = (Model.Data)newContainer.CreateDataFromContainerData(data);
@@ -164,7 +164,7 @@ namespace GalmeZo.DataFile
                 throw new Exception("No connection string specified.");
 
             // load data file
-            var container = new Model.Container(enableSnapshot: false);
+            var container = new Model.Container(false);
             Model.Data? data = (Model.Data?)container.LoadDataFromFile(strDataFile);
             if (String.IsNullOrEmpty(data.Template))
                 throw new Exception("Data file '" + strDataFile + "' doesn't specify a template.");
@@ -178,7 +178,7 @@ namespace GalmeZo.DataFile
             }
 
             // create new data from data
-            var newContainer = new Model.Container(enableSnapshot: false);
+            var newContainer = new Model.Container(false);
             // Rebuilding from the template with the stored parameters and type picks up template
             // changes, such as new tables or columns, before the database is read.
             var newData = (Model.Data)newContainer.CreateDataFromTemplate(template, data.Parameters, data.Type, this.Command.WorkingDirectory);
@@ -324,7 +324,7 @@ namespace GalmeZo.DataFile
             }
 
             // create a container
-            var container = new Model.Container(enableSnapshot: false);
+            var container = new Model.Container(false);
 
             // load either selected package or all packages
             if (!String.IsNullOrEmpty(strPackageId))
@@ -373,7 +373,7 @@ namespace GalmeZo.DataFile
             }
 
             // create a container
-            var container = new Model.Container(enableSnapshot: false);
+            var container = new Model.Container(false);
 
             // load all data file types of all packages
             foreach (string dataFileType in dataFileTypes)
@@ -401,7 +401,7 @@ namespace GalmeZo.DataFile
             }
 
             // load data file
-            var container = new Model.Container(enableSnapshot: false);
+            var container = new Model.Container(false);
             container.LoadDataFromFile(strDataFile);
 
             // update the database
@@ -481,7 +481,7 @@ namespace GalmeZo.DataFile
             }
 
             // load data file
-            var container = new Model.Container(enableSnapshot: false);
+            var container = new Model.Container(false);
             container.LoadDataFromFile(strDataFile);
 
             // update sql file path to [Next]
@@ -530,7 +530,7 @@ namespace GalmeZo.DataFile
             }
 
             // load data file
-            var container = new Model.Container(enableSnapshot: false);
+            var container = new Model.Container(false);
             container.LoadDataFromFile(strDataFile);
 
             // update sql file path to [Next]
@@ -580,7 +580,7 @@ namespace GalmeZo.DataFile
             }
 
             // load data file
-            var container = new Model.Container(enableSnapshot: false);
+            var container = new Model.Container(false);
             container.LoadDataFromFile(strDataFile);
 
             // update sql file path to [Next]
@@ -627,7 +627,7 @@ namespace GalmeZo.DataFile
             }
 
             // load data file
-            var container = new Model.Container(enableSnapshot: false);
+            var container = new Model.Container(false);
             container.LoadDataFromFile(strDataFile);
 
             // compare to database
@@ -660,7 +660,7 @@ namespace GalmeZo.DataFile
             }
 
             // load data file
-            var container = new Model.Container(enableSnapshot: false);
+            var container = new Model.Container(false);
             container.LoadDataFromFile(strDataFile);
 
             // compare to data file
@@ -697,7 +697,7 @@ namespace GalmeZo.DataFile
             // Read the comaprison file
             var list = GetSetsFromDataFile(strDataFile);
 
-            var container = new Model.Container(enableSnapshot: false);
+            var container = new Model.Container(false);
 
             // With no explicit file list, the Base data of all installed packages is merged;
             // otherwise paths separated by semicolons are loaded and paths that do not exist are
@@ -776,7 +776,7 @@ namespace GalmeZo.DataFile
             }
 
             // load indiv data file
-            var container = new Model.Container(enableSnapshot: false);
+            var container = new Model.Container(false);
             container.LoadDataFromFile(strIndivDataFile);
 
             if (!String.IsNullOrEmpty(strStandardDataFile) && File.Exists(strStandardDataFile))
@@ -859,7 +859,7 @@ namespace GalmeZo.DataFile
 
             // read complete container from standard package (this should take into account the individualization)
             var sets = GetSetsFromDataFile(strDataFile);
-            var container = new Model.Container(enableSnapshot: false);
+            var container = new Model.Container(false);
             foreach (PackageEntry package in dependencies)
             {
                 this.LoadDataFiles(package, "Base", container, null, sets);
@@ -898,7 +898,7 @@ namespace GalmeZo.DataFile
 
                         // Ignore and IgnoreDelete count as no difference; any other action prints
                         // the three counts, which can all be zero when only other actions occur.
-                        if (set.Records.All(r => r.Action == DatabaseAction.Nothing || r.Action == DatabaseAction.Ignore || r.Action == DatabaseAction.IgnoreDelete))
+                        if (set.Records.All(r => r.Action == DatabaseAction.None || r.Action == DatabaseAction.Ignore || r.Action == DatabaseAction.IgnoreDelete))
                         {
                             sb.AppendLine("No Differences");
                         }
@@ -945,7 +945,7 @@ namespace GalmeZo.DataFile
             }
 
             // load data file
-            var container = new Model.Container(enableSnapshot: false);
+            var container = new Model.Container(false);
             container.LoadDataFromFile(strDataFile);
 
             // Read table ids

@@ -72,10 +72,10 @@ namespace GalmeZo.Database
             IList<PackageDifference> differences;
             try
             {
-                this.Command.Progress[Common.ProgressType.Action].Increase();
+                this.Command.Progress[ProgressType.Action].Increase();
 
                 // Get dependencies
-                this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Analyzing package dependencies...");
+                this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Analyzing package dependencies...");
                 DependencyManager dependencyManager = new DependencyManager(this.Command, this.Output);
                 dependenciesTopological = dependencyManager.GetInstalledDependenciesWithoutIgnoredPackages();
                 if (!dependenciesTopological.Any())
@@ -83,19 +83,19 @@ namespace GalmeZo.Database
                     throw new Exception("No packages found.");
                 }
 
-                this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], $"Dependencies of {dependenciesTopological.Count} packages analyzed.");
-                this.Output.Print(OutputLevel.Trace, this.Command.Progress[Common.ProgressType.Action], "Evaluated packages sort order: " + String.Join(", ", dependenciesTopological) + ".");
+                this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], $"Dependencies of {dependenciesTopological.Count} packages analyzed.");
+                this.Output.Print(OutputLevel.Trace, this.Command.Progress[ProgressType.Action], "Evaluated packages sort order: " + String.Join(", ", dependenciesTopological) + ".");
                 // Dependencies arrive in topological order; reversing gives the order used for
                 // migration, begin/end scripts and version checks, while model and SQL object
                 // repositories still receive the topological list.
                 dependencies = dependenciesTopological.Reverse().ToList();
-                this.Command.Progress[Common.ProgressType.Action].Increase();
+                this.Command.Progress[ProgressType.Action].Increase();
 
                 // Get database versions
-                this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], $"Checking database state for connection string '{this.Command.ObfuscatedConnectionString}'...");
+                this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], $"Checking database state for connection string '{this.Command.ObfuscatedConnectionString}'...");
                 DatabaseVersionManager dependencyMigrationManager = new DatabaseVersionManager(this.Command, this.Output);
                 dbPackageVersions = dependencyMigrationManager.GetPackageVersions();
-                this.Output.Print(OutputLevel.Trace, this.Command.Progress[Common.ProgressType.Action], "Current installed packages in the database: " + String.Join(", ", dbPackageVersions.Select(p => p.Item1 + " (" + p.Item2 + ")")) + ".");
+                this.Output.Print(OutputLevel.Trace, this.Command.Progress[ProgressType.Action], "Current installed packages in the database: " + String.Join(", ", dbPackageVersions.Select(p => p.Item1 + " (" + p.Item2 + ")")) + ".");
 
                 // Differing packages
                 DBDependencyManager dbDependencyManager = new DBDependencyManager(this.Command, this.Output);
@@ -103,7 +103,7 @@ namespace GalmeZo.Database
             }
             catch
             {
-                this.Command.Progress[Common.ProgressType.Action].SetToTotal();
+                this.Command.Progress[ProgressType.Action].SetToTotal();
                 throw;
             }
 
@@ -114,7 +114,7 @@ namespace GalmeZo.Database
             // refused downgrade leaves the database untouched.
             if (downGraded.Any())
             {
-                this.Command.Progress[Common.ProgressType.Action].SetToTotal();
+                this.Command.Progress[ProgressType.Action].SetToTotal();
                 throw new Exception("Downgrade migration isn't allowed. Downgraded packages: " + String.Join(", ", downGraded.Select(d => $"{d.Id} (Existing: {d.OldVersion}, New: {d.NewVersion})")));
             }
 
@@ -127,8 +127,8 @@ namespace GalmeZo.Database
             {
                 if (!this.Command.CleanInstallation)
                 {
-                    this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "No differences found. Database is up to date.");
-                    this.Command.Progress[Common.ProgressType.Action].SetToTotal();
+                    this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "No differences found. Database is up to date.");
+                    this.Command.Progress[ProgressType.Action].SetToTotal();
                     // This executor has no connection or transaction of its own and collects all
                     // errors instead of stopping, because only the legacy version update runs on
                     // it.
@@ -142,59 +142,59 @@ namespace GalmeZo.Database
                 }
                 else
                 {
-                    this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], $"No differences found. Database is up to date, but clean installation is forced.");
+                    this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], $"No differences found. Database is up to date, but clean installation is forced.");
                 }
             }
             else
             {
-                this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], $"{differences.Count(d => d.Action != MigrationAction.None)} differences found.");
+                this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], $"{differences.Count(d => d.Action != MigrationAction.None)} differences found.");
             }
 
-            this.Command.Progress[Common.ProgressType.Action].Increase();
+            this.Command.Progress[ProgressType.Action].Increase();
 
             // Read models
             if (!this.Command.IgnoreMissingTables || !this.Command.IgnoreIndexes || !this.Command.IgnoreRelations)
             {
-                this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Reading model files...");
+                this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Reading model files...");
                 // The repository is built from the topological list, unlike the script steps that
                 // use the reversed list.
                 this.ModelRepository = new DataModelRepository(this.Command, dependenciesTopological);
-                this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], $"{this.ModelRepository.GetEntities().Count} model files loaded.");
+                this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], $"{this.ModelRepository.GetEntities().Count} model files loaded.");
             }
             else
             {
-                this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Reading model disabled.");
+                this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Reading model disabled.");
             }
 
-            this.Command.Progress[Common.ProgressType.Action].Increase();
+            this.Command.Progress[ProgressType.Action].Increase();
 
             // Read sql objects
             if (!this.Command.IgnoreSQLObjects)
             {
-                this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Reading sql object files...");
+                this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Reading sql object files...");
                 this.SQLObjectRepository = new SQLObjectRepository(this.Command, dependenciesTopological);
-                this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], $"{this.SQLObjectRepository.GetSQLObjects().Count} sql object files loaded.");
+                this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], $"{this.SQLObjectRepository.GetSQLObjects().Count} sql object files loaded.");
             }
             else if (this.Command.ForceIndivPackages)
             {
                 var dependencyEntriesIndiv = dependencies.Where(d => d.Indiv).ToList();
                 if (dependencyEntriesIndiv.Any())
                 {
-                    this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Reading sql object files of indiv packages...");
+                    this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Reading sql object files of indiv packages...");
                     this.SQLObjectRepository = new SQLObjectRepository(this.Command, dependencyEntriesIndiv);
-                    this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], $"{this.SQLObjectRepository.GetSQLObjects().Count} sql object files of indiv packages loaded.");
+                    this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], $"{this.SQLObjectRepository.GetSQLObjects().Count} sql object files of indiv packages loaded.");
                 }
                 else
                 {
-                    this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "No indiv packages found for reading sql object files.");
+                    this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "No indiv packages found for reading sql object files.");
                 }
             }
             else
             {
-                this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Reading sql object files disabled.");
+                this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Reading sql object files disabled.");
             }
 
-            this.Command.Progress[Common.ProgressType.Action].Increase();
+            this.Command.Progress[ProgressType.Action].Increase();
 
             // Kill connections to database
             DatabaseManager databaseManager = new DatabaseManager(this.Command, this.Output);
@@ -202,18 +202,18 @@ namespace GalmeZo.Database
             // then meet locks held by those sessions.
             try
             {
-                this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Killing foreign connections to the database...");
+                this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Killing foreign connections to the database...");
                 databaseManager.KillingOtherConnections();
             }
             catch (Exception ex)
             {
-                this.Output.Print(OutputLevel.Warning, this.Command.Progress[Common.ProgressType.Action], "Killing of foreign connections failed. Reason: " + ex.Message);
+                this.Output.Print(OutputLevel.Warning, this.Command.Progress[ProgressType.Action], "Killing of foreign connections failed. Reason: " + ex.Message);
             }
 
             // success starts true so that in WhatIf mode, where the begin scripts are skipped,
             // migration still runs.
             bool success = true;
-            this.Command.Progress[Common.ProgressType.Action].Increase();
+            this.Command.Progress[ProgressType.Action].Increase();
 
             if (!this.Command.WhatIf)
             {
@@ -227,14 +227,14 @@ namespace GalmeZo.Database
                         StopExecutingAfterFirstError = true,
                         MaxErrors = null
                     };
-                    this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Executing sql begin files of all installed components...");
+                    this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Executing sql begin files of all installed components...");
                     executor.ExecuteSQLBeginScripts(dependencies);
-                    this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "SQL begin files of all installed components executed.");
+                    this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "SQL begin files of all installed components executed.");
                     success = !executor.HasExecutionError;
                 }
                 catch (Exception ex)
                 {
-                    this.Output.Print(OutputLevel.Error, this.Command.Progress[Common.ProgressType.Action], "Executing sql begin files failed: " + ex.Message);
+                    this.Output.Print(OutputLevel.Error, this.Command.Progress[ProgressType.Action], "Executing sql begin files failed: " + ex.Message);
                     success = false;
                 }
 
@@ -242,7 +242,7 @@ namespace GalmeZo.Database
                 {
                     // On failure the progress jumps to one before the total; the Increase further
                     // down supplies the last step.
-                    this.Command.Progress[Common.ProgressType.Action].Increase(this.Command.Progress[Common.ProgressType.Action].Total - this.Command.Progress[Common.ProgressType.Action].Current - 1);
+                    this.Command.Progress[ProgressType.Action].Increase(this.Command.Progress[ProgressType.Action].Total - this.Command.Progress[ProgressType.Action].Current - 1);
                 }
             }
 
@@ -252,7 +252,7 @@ namespace GalmeZo.Database
                 success = this.RunMigration(dependencies, differences);
             }
 
-            this.Command.Progress[Common.ProgressType.Action].Increase();
+            this.Command.Progress[ProgressType.Action].Increase();
 
             // Execute sql end files
             if (!this.Command.WhatIf)
@@ -264,16 +264,16 @@ namespace GalmeZo.Database
                         StopExecutingAfterFirstError = true,
                         MaxErrors = null
                     };
-                    this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Executing sql end files of all installed components...");
+                    this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Executing sql end files of all installed components...");
                     executor.ExecuteSQLEndScripts(dependencies);
-                    this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "SQL end files of all installed components executed.");
+                    this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "SQL end files of all installed components executed.");
                     // &= keeps an earlier failure from the begin scripts or the migration; a
                     // successful end run cannot clear it.
                     success &= !executor.HasExecutionError;
                 }
                 catch (Exception ex)
                 {
-                    this.Output.Print(OutputLevel.Error, this.Command.Progress[Common.ProgressType.Action], "Executing sql end files failed: " + ex.Message);
+                    this.Output.Print(OutputLevel.Error, this.Command.Progress[ProgressType.Action], "Executing sql end files failed: " + ex.Message);
                     success = false;
                 }
             }
@@ -281,7 +281,7 @@ namespace GalmeZo.Database
             // Output
             if (success)
             {
-                this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], this.Command.WhatIf ? "Migration should run successfully." : "Migration successfully finished.");
+                this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], this.Command.WhatIf ? "Migration should run successfully." : "Migration successfully finished.");
             }
             else
             {
@@ -308,14 +308,14 @@ namespace GalmeZo.Database
                 {
                     try
                     {
-                        this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Updating version for legacy infrastructure...");
+                        this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Updating version for legacy infrastructure...");
                         string sLegacyVersion = licence.Release + (bMigrationSuccess ? String.Empty : " (*)");
                         scriptExecutor.UpdateLegacyInfrastructureVersion(sLegacyVersion);
-                        this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Version for legacy infrastructure updated (" + sLegacyVersion + ").");
+                        this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Version for legacy infrastructure updated (" + sLegacyVersion + ").");
                     }
                     catch (Exception ex)
                     {
-                        this.Output.Print(OutputLevel.Error, this.Command.Progress[Common.ProgressType.Action], ex.Message);
+                        this.Output.Print(OutputLevel.Error, this.Command.Progress[ProgressType.Action], ex.Message);
                         // A failed version write turns a successful migration into a failed one,
                         // which the caller then rolls back.
                         bMigrationSuccess = false;
@@ -323,7 +323,7 @@ namespace GalmeZo.Database
                 }
                 else
                 {
-                    this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Version for legacy infrastructure cancelled (no valid licence found).");
+                    this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Version for legacy infrastructure cancelled (no valid licence found).");
                 }
             }
 
@@ -344,7 +344,7 @@ namespace GalmeZo.Database
                 connection.Open();
 
                 // Set handler for SQL print output
-                connection.InfoMessage += (sender, args) => { this.Output.Print(OutputLevel.Trace, this.Command.Progress[Common.ProgressType.Step], args.Message); };
+                connection.InfoMessage += (sender, args) => { this.Output.Print(OutputLevel.Trace, this.Command.Progress[ProgressType.Step], args.Message); };
 
                 // Check transaction type
                 SqlTransaction transaction = null;
@@ -364,16 +364,16 @@ namespace GalmeZo.Database
 
                 try
                 {
-                    this.Command.Progress[Common.ProgressType.Action].Increase();
+                    this.Command.Progress[ProgressType.Action].Increase();
 
                     if (!this.Command.WhatIf)
                     {
                         // Execute sql transaction begin scripts
                         try
                         {
-                            this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Executing transaction begin files of all installed components...");
+                            this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Executing transaction begin files of all installed components...");
                             executor.ExecuteSQLTransactionBeginScripts(dependencies);
-                            this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Transaction begin files of all installed components executed.");
+                            this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Transaction begin files of all installed components executed.");
                             success &= !executor.HasExecutionError;
                             // A failed transaction begin script aborts the whole migration through
                             // the outer catch, which rolls back.
@@ -384,15 +384,15 @@ namespace GalmeZo.Database
                         }
                         catch (Exception ex)
                         {
-                            this.Output.Print(OutputLevel.Error, this.Command.Progress[Common.ProgressType.Action], "Executing transaction begin files failed: " + ex.Message);
+                            this.Output.Print(OutputLevel.Error, this.Command.Progress[ProgressType.Action], "Executing transaction begin files failed: " + ex.Message);
                             // Progress is pushed to one before the total; the outer catch does the
                             // same before the last Increase in MigrateDB completes it.
-                            this.Command.Progress[Common.ProgressType.Action].Increase(this.Command.Progress[Common.ProgressType.Action].Total - this.Command.Progress[Common.ProgressType.Action].Current - 1);
+                            this.Command.Progress[ProgressType.Action].Increase(this.Command.Progress[ProgressType.Action].Total - this.Command.Progress[ProgressType.Action].Current - 1);
                             throw;
                         }
                     }
 
-                    this.Command.Progress[Common.ProgressType.Action].Increase();
+                    this.Command.Progress[ProgressType.Action].Increase();
 
                     // Only packages to be installed get missing tables and base data; updated
                     // packages only get migration scripts.
@@ -404,53 +404,53 @@ namespace GalmeZo.Database
                     {
                         if (newPackages.Any())
                         {
-                            this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Installing missing tables of new packages (" + String.Join(", ", newPackages.Select(p => p.Id)) + ")...");
+                            this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Installing missing tables of new packages (" + String.Join(", ", newPackages.Select(p => p.Id)) + ")...");
                             executor.ExecuteMissingModels(dependencies, newPackages);
-                            this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Missing tables of new packages installed.");
+                            this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Missing tables of new packages installed.");
                             success &= !executor.HasExecutionError;
                         }
                         else
                         {
-                            this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "No new packages to install missing tables.");
+                            this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "No new packages to install missing tables.");
                         }
                     }
                     else
                     {
-                        this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Installing missing tables of new packages disabled.");
+                        this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Installing missing tables of new packages disabled.");
                     }
 
                     // Check update
                     if (differences.Any(d => d.Action == MigrationAction.Update))
                     {
                         // Execute data transfer.
-                        this.Command.Progress[Common.ProgressType.Action].Increase();
-                        this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Checking for sql begin files of all changed components...");
+                        this.Command.Progress[ProgressType.Action].Increase();
+                        this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Checking for sql begin files of all changed components...");
                         executor.ExecuteMigrationBeginScripts(differences);
-                        this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Sql begin files of all changed components checked.");
+                        this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Sql begin files of all changed components checked.");
                         success &= !executor.HasExecutionError;
 
-                        this.Command.Progress[Common.ProgressType.Action].Increase();
-                        this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Checking for migration files...");
+                        this.Command.Progress[ProgressType.Action].Increase();
+                        this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Checking for migration files...");
                         executor.ExecuteMigrationScripts(differences);
-                        this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Migration files checked.");
+                        this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Migration files checked.");
                         success &= !executor.HasExecutionError;
 
-                        this.Command.Progress[Common.ProgressType.Action].Increase();
-                        this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Checking for sql end files of all changed components...");
+                        this.Command.Progress[ProgressType.Action].Increase();
+                        this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Checking for sql end files of all changed components...");
                         executor.ExecuteMigrationEndScripts(differences);
-                        this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Sql end files of all changed components checked.");
+                        this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Sql end files of all changed components checked.");
                         success &= !executor.HasExecutionError;
                     }
                     else
                     {
                         // Skipping the three migration script steps still advances progress by
                         // three so the total stays reached.
-                        this.Command.Progress[Common.ProgressType.Action].Increase(3);
-                        this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "No packages to upgrade.");
+                        this.Command.Progress[ProgressType.Action].Increase(3);
+                        this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "No packages to upgrade.");
                     }
 
                     // Install missing indexes
-                    this.Command.Progress[Common.ProgressType.Action].Increase();
+                    this.Command.Progress[ProgressType.Action].Increase();
                     // With one shared transaction, later steps are skipped once a step failed,
                     // since everything will be rolled back anyway; in statement mode each step
                     // still runs so as much as possible gets applied.
@@ -458,44 +458,44 @@ namespace GalmeZo.Database
                     {
                         if (!this.Command.IgnoreIndexes)
                         {
-                            this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Checking for different or missing indexes...");
+                            this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Checking for different or missing indexes...");
                             executor.ExecuteModels(dependencies, ModelAction.Index);
-                            this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Different or missing indexes checked.");
+                            this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Different or missing indexes checked.");
                             success &= !executor.HasExecutionError;
                         }
                         else
                         {
-                            this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Installing different or missing indexes disabled.");
+                            this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Installing different or missing indexes disabled.");
                         }
                     }
 
                     // Install missing relations
-                    this.Command.Progress[Common.ProgressType.Action].Increase();
+                    this.Command.Progress[ProgressType.Action].Increase();
                     if (this.Command.TrasactionType == TransactionType.Statement || success)
                     {
                         if (!this.Command.IgnoreRelations)
                         {
-                            this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Checking for different or missing relations...");
+                            this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Checking for different or missing relations...");
                             executor.ExecuteModels(dependencies, ModelAction.Relation);
-                            this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Different or missing relations checked.");
+                            this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Different or missing relations checked.");
                             success &= !executor.HasExecutionError;
                         }
                         else
                         {
-                            this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Installing different or missing relations disabled.");
+                            this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Installing different or missing relations disabled.");
                         }
                     }
 
                     // Install missing sql objects
-                    this.Command.Progress[Common.ProgressType.Action].Increase();
+                    this.Command.Progress[ProgressType.Action].Increase();
                     if (this.Command.TrasactionType == TransactionType.Statement || success)
                     {
                         if (!this.Command.IgnoreSQLObjects)
                         {
-                            this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Checking for different or missing sql objects...");
+                            this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Checking for different or missing sql objects...");
                             // The third argument passes IgnoreIndexes on to SQL object creation.
                             executor.ExecuteSQLObjects(dependencies, true, this.Command.IgnoreIndexes);
-                            this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Different or missing sql objects checked.");
+                            this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Different or missing sql objects checked.");
                             success &= !executor.HasExecutionError;
                         }
                         // Even if sql objects aren't supposed to be installed, install sql objects of indiv packages if option -forceindiv is provided
@@ -503,24 +503,24 @@ namespace GalmeZo.Database
                         {
                             if (indivPackages.Any())
                             {
-                                this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Checking for sql objects of indiv packages...");
+                                this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Checking for sql objects of indiv packages...");
                                 executor.ExecuteSQLObjects(indivPackages, true, this.Command.IgnoreIndexes);
-                                this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Sql objects of indiv packages checked.");
+                                this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Sql objects of indiv packages checked.");
                                 success &= !executor.HasExecutionError;
                             }
                             else
                             {
-                                this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "No indiv packages found for forced installation of sql objects.");
+                                this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "No indiv packages found for forced installation of sql objects.");
                             }
                         }
                         else
                         {
-                            this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Installing sql objects disabled.");
+                            this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Installing sql objects disabled.");
                         }
                     }
 
                     // Install missing base data
-                    this.Command.Progress[Common.ProgressType.Action].Increase();
+                    this.Command.Progress[ProgressType.Action].Increase();
                     if (this.Command.TrasactionType == TransactionType.Statement || success)
                     {
                         if (!this.Command.IgnoreBaseData)
@@ -532,28 +532,28 @@ namespace GalmeZo.Database
                                 // packages depended on is inserted before data of packages
                                 // depending on them.
                                 ICollection<PackageEntry> dependenciesTopological = dependencies.Reverse().ToList();
-                                this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Installing base data of new packages (" + String.Join(", ", newPackages.Select(p => p.Id)) + ")...");
+                                this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Installing base data of new packages (" + String.Join(", ", newPackages.Select(p => p.Id)) + ")...");
                                 // The return value only decides the success message; failure is
                                 // read from HasExecutionError.
                                 if (executor.ExecuteMissingBaseData(dependenciesTopological, newPackages))
                                 {
-                                    this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Base data of new packages installed.");
+                                    this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Base data of new packages installed.");
                                 }
                                 success &= !executor.HasExecutionError;
                             }
                             else
                             {
-                                this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "No new packages with base data.");
+                                this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "No new packages with base data.");
                             }
                         }
                         else
                         {
-                            this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Installing base data of new packages disabled.");
+                            this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Installing base data of new packages disabled.");
                         }
                     }
 
                     // Insert missing standard data
-                    this.Command.Progress[Common.ProgressType.Action].Increase();
+                    this.Command.Progress[ProgressType.Action].Increase();
                     if (this.Command.TrasactionType == TransactionType.Statement || success)
                     {
                         if (!this.Command.IgnoreStandardData)
@@ -561,25 +561,25 @@ namespace GalmeZo.Database
                             // Standard data, unlike base data, is applied for all installed
                             // packages, not only new ones.
                             ICollection<PackageEntry> dependenciesTopological = dependencies.Reverse().ToList();
-                            this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Applying standard data...");
+                            this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Applying standard data...");
                             if (executor.ExecuteStandardData(dependenciesTopological))
                             {
-                                this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Standard data applied.");
+                                this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Standard data applied.");
                             }
                             success &= !executor.HasExecutionError;
                         }
                         else
                         {
-                            this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Applying standard data disabled.");
+                            this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Applying standard data disabled.");
                         }
                     }
 
-                    this.Command.Progress[Common.ProgressType.Action].Increase();
+                    this.Command.Progress[ProgressType.Action].Increase();
 
                     // Update database versions so that comparison would be ok next time
                     if (success)
                     {
-                        this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Updating package versions in the database...");
+                        this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Updating package versions in the database...");
                         DatabaseVersionManager databaseVersionManager = new DatabaseVersionManager(this.Command, this.Output);
                         try
                         {
@@ -588,29 +588,29 @@ namespace GalmeZo.Database
                             success &= exitstate;
                             if (exitstate)
                             {
-                                this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Package versions in the database updated.");
+                                this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Package versions in the database updated.");
                             }
                             else
                             {
-                                this.Output.Print(OutputLevel.Error, this.Command.Progress[Common.ProgressType.Action], "Failed to update package versions in the database.");
+                                this.Output.Print(OutputLevel.Error, this.Command.Progress[ProgressType.Action], "Failed to update package versions in the database.");
                             }
                         }
                         catch (Exception ex)
                         {
-                            this.Output.Print(OutputLevel.Error, this.Command.Progress[Common.ProgressType.Action], "Updating package versions in the database failed. Reason: " + ex.Message);
+                            this.Output.Print(OutputLevel.Error, this.Command.Progress[ProgressType.Action], "Updating package versions in the database failed. Reason: " + ex.Message);
                             success = false;
                         }
                     }
                     else
                     {
-                        this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Skipping updating package versions in the database because of errors.");
+                        this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Skipping updating package versions in the database because of errors.");
                     }
 
                     // Runs even after errors; the version is then written with the " (*)" marker,
                     // and a failed write clears success.
                     success &= this.UpdateLegacyInfrastructureVersion(executor, success);
 
-                    this.Command.Progress[Common.ProgressType.Action].Increase();
+                    this.Command.Progress[ProgressType.Action].Increase();
 
                     // Execute sql transaction end scripts
                     if (!this.Command.WhatIf)
@@ -621,28 +621,28 @@ namespace GalmeZo.Database
                         {
                             try
                             {
-                                this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Executing transaction end files of all installed components...");
+                                this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Executing transaction end files of all installed components...");
                                 executor.ExecuteSQLTransactionEndScripts(dependencies);
                                 if (!executor.HasExecutionError)
                                 {
-                                    this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Transaction end files of all installed components executed.");
+                                    this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Transaction end files of all installed components executed.");
                                 }
                                 else
                                 {
-                                    this.Output.Print(OutputLevel.Error, this.Command.Progress[Common.ProgressType.Action], "One of the transaction end files of all installed components failed.");
+                                    this.Output.Print(OutputLevel.Error, this.Command.Progress[ProgressType.Action], "One of the transaction end files of all installed components failed.");
                                 }
 
                                 success &= !executor.HasExecutionError;
                             }
                             catch (Exception ex)
                             {
-                                this.Output.Print(OutputLevel.Error, this.Command.Progress[Common.ProgressType.Action], "Executing transaction end files failed: " + ex.Message);
+                                this.Output.Print(OutputLevel.Error, this.Command.Progress[ProgressType.Action], "Executing transaction end files failed: " + ex.Message);
                                 success = false;
                             }
                         }
                         else
                         {
-                            this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Skipping transaction end files because of previous errors.");
+                            this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Skipping transaction end files because of previous errors.");
                         }
                     }
 
@@ -659,7 +659,7 @@ namespace GalmeZo.Database
                                 executor.Transaction.Commit();
                             }
 
-                            this.Output.Print(OutputLevel.Info, this.Command.Progress[Common.ProgressType.Action], "Transaction commited. Migration succeded.");
+                            this.Output.Print(OutputLevel.Info, this.Command.Progress[ProgressType.Action], "Transaction commited. Migration succeded.");
                         }
                         else
                         {
@@ -668,7 +668,7 @@ namespace GalmeZo.Database
                                 executor.Transaction.Rollback();
                             }
 
-                            this.Output.Print(OutputLevel.Error, this.Command.Progress[Common.ProgressType.Action], "Transaction rollbacked. Migration failed.");
+                            this.Output.Print(OutputLevel.Error, this.Command.Progress[ProgressType.Action], "Transaction rollbacked. Migration failed.");
                         }
                     }
                     else
@@ -677,15 +677,15 @@ namespace GalmeZo.Database
                         // printed here; statements already executed stay applied.
                         if (executor.Transaction?.Connection != null)
                         {
-                            this.Output.Print(OutputLevel.Error, this.Command.Progress[Common.ProgressType.Action], "Rollback transaction. Migration failed.");
+                            this.Output.Print(OutputLevel.Error, this.Command.Progress[ProgressType.Action], "Rollback transaction. Migration failed.");
                             executor.Transaction.Rollback();
                         }
                     }
                 }
                 catch (Exception ex)
                 {
-                    this.Output.Print(OutputLevel.Error, this.Command.Progress[Common.ProgressType.Action], "Migration aborted. Reason: " + ex.Message);
-                    this.Command.Progress[Common.ProgressType.Action].Increase(this.Command.Progress[Common.ProgressType.Action].Total - this.Command.Progress[Common.ProgressType.Action].Current - 1);
+                    this.Output.Print(OutputLevel.Error, this.Command.Progress[ProgressType.Action], "Migration aborted. Reason: " + ex.Message);
+                    this.Command.Progress[ProgressType.Action].Increase(this.Command.Progress[ProgressType.Action].Total - this.Command.Progress[ProgressType.Action].Current - 1);
 
                     // Rollback
                     try

@@ -19,6 +19,7 @@ using GalmeZo.SQLObjects;
 using GalmeZo.Database.Common;
 using GalmeZo.Database.PackageCleanup;
 using GalmeZo.Database.Azure;
+using Constants = GalmeZo.Database.Common.Constants;
 
 namespace GalmeZo.Database
 {

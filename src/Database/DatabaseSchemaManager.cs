@@ -9,6 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Resources;
+using Constants = GalmeZo.Database.Common.Constants;
 
 namespace GalmeZo.Database
 {

@@ -203,7 +203,7 @@ namespace GalmeZo.Database
             return $"UPDATE [dbo].[adnVersion] SET [UpdDat] = SYSDATETIME(), [UpdUsr] = SUBSTRING(SUSER_SNAME(), 1, 10), [DelDat] = SYSDATETIME() WHERE [PackageId] = '{EscapeSqlLiteral(strPackageId)}'";
         }
 
-        public IList<Tuple<string, string>> GetPackageVersions(string strDBSchema)
+        public IList<Tuple<string, string>> GetPackageVersions(string strDBSchema = null)
         {
             IList<Tuple<string, string>> lstResult = new List<Tuple<string, string>>();
 

@@ -98,7 +98,7 @@ namespace GalmeZo.Database
         }
 
         public ScriptExecutor(Command command, IOutput output, SqlConnection connection, SqlTransaction transaction, IModelRepository modelRepository,
-            SQLObjectRepository sqlObjectRepository) : this(command, output, connection, transaction)
+            SQLObjectRepository sqlObjectRepository = null) : this(command, output, connection, transaction)
         {
             ModelRepository = modelRepository;
             SQLObjectRepository = sqlObjectRepository;
@@ -235,7 +235,7 @@ namespace GalmeZo.Database
             }
         }
 
-        public void ExecuteModels(ICollection<PackageEntry> dependencies, ModelAction action, bool bOnlyCreate)
+        public void ExecuteModels(ICollection<PackageEntry> dependencies, ModelAction action, bool bOnlyCreate = false)
         {
             ExecuteModels(dependencies, action, bOnlyCreate, "dbo");
         }

@@ -6,6 +6,7 @@ using GalmeZo.Dependency.Common;
 using GalmeZo.Indiv.Common;
 using GalmeZo.License;
 using GalmeZo.Packaging.Package;
+using PackageDependencyInfo = GalmeZo.Common.PackageDependencyInfo;
 using GalmeZo.Repository;
 using GalmeZo.Repository.Common;
 using NuGet.Packaging;

@@ -21,6 +21,7 @@ using GalmeZo.Output.Logging;
 using GalmeZo.Packaging.Package;
 using GalmeZo.Repository;
 using GalmeZo.Repository.Common;
+using Command = GalmeZo.Common.Command;
 
 namespace GalmeZo.Environment
 {

@@ -3,13 +3,11 @@ using System.IO;
 using System.Text;
 using System.Runtime.Serialization.Json;
 using GalmeZo.Common;
-using GalmeZo.Database.Model;
 using GalmeZo.Output.JSON;
 using GalmeZo.Migration;
 using NuGet.Packaging;
-using GalmeZo.Common.Model;
 
-namespace GalmeZo.Manifest
+namespace GalmeZo.Manifests
 {
     /// <summary>
     /// Class <see cref="ManifestManager"/> is staff-function implementing methods dealing with manifests.

@@ -8,6 +8,7 @@ using System.Runtime.InteropServices;
 
 namespace GalmeZo.NativeDLLs
 {
+    using Environment = System.Environment;
     internal class NativeDllLoader
     {
         internal const string MICROSOFT_DATA_SQLCLIENT_SNI_X64_DLL = "Microsoft.Data.SqlClient.SNI.x64.dll";

@@ -110,7 +110,7 @@ namespace GalmeZo.Output
 
             Output?.Print(data);
 
-            WriteLog(data.GetMessage());
+            WriteLog(LogHelper.GetMessage(data));
         }
 
         public void Print(string strMessage)
@@ -127,7 +127,7 @@ namespace GalmeZo.Output
 
             Output?.Print(data);
 
-            WriteLog(data.GetMessage());
+            WriteLog(LogHelper.GetMessage(data));
         }
 
         public void Print(IEnumerable<IPackage> packages)
@@ -168,7 +168,7 @@ namespace GalmeZo.Output
 
             Output?.Print(manifest);
 
-            WriteLog(manifest.GetManifestSummary());
+            WriteLog(ManifestHelper.GetManifestSummary(manifest));
         }
 
         public void Print(ILicence license)

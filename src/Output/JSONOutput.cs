@@ -177,7 +177,7 @@ namespace GalmeZo.Output
                 {
                     // Sets whose records are all unchanged or ignored add no entries. An empty set
                     // also satisfies All and is skipped.
-                    if (set.Records.All(r => r.Action == DatabaseAction.NoChange ||
+                    if (set.Records.All(r => r.Action == DatabaseAction.None ||
                         r.Action == DatabaseAction.Ignore ||
                         r.Action == DatabaseAction.IgnoreDelete))
                         continue;

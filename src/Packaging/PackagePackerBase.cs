@@ -467,7 +467,7 @@ namespace GalmeZo.Packaging
 
             string manifestFile = ManifestHelper.GetManifestFile(this.Command.WorkingDirectory, manifest.Metadata.Id);
 
-            List<string> databaseDirectories =
+            IList<string> databaseDirectories =
                 ManifestHelper.GetDatabaseDirectories(this.Command.WorkingDirectory, manifestFile);
             foreach (var directory in databaseDirectories)
             {

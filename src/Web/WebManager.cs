@@ -17,7 +17,6 @@ using GalmeZo.Common;
 using GalmeZo.Database;
 using GalmeZo.Web.Common;
 using GalmeZo.Web.Config;
-using System.Web.Configuration;
 
 namespace GalmeZo.Web
 {

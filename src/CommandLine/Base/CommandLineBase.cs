@@ -7,6 +7,7 @@ namespace GalmeZo.CommandLine.Base
         /// with it as the next switch.
         /// </summary>
         public const string PREFIX = "-"; //currently hardcoded as option and opertation prefix.
+        public static string Prefix => PREFIX;
 
         public string ShortCommand { get; set; }
         public string LongCommand { get; set; }

@@ -1,6 +1,6 @@
 using GalmeZo.CommandLine.Base;
 using GalmeZo.Common;
-using GalmeZo.Manifest;
+using GalmeZo.Manifests;
 
 namespace GalmeZo.CommandLine.Operations
 {

@@ -2,7 +2,7 @@ namespace GalmeZo.CommandLine.Operations
 {
     using GalmeZo.Common;
     using GalmeZo.CommandLine.Base;
-    using GalmeZo.Manifest;
+    using GalmeZo.Manifests;
 
     /// <summary>
     /// Represents the GetManifest operation.

@@ -48,13 +48,13 @@ namespace GalmeZo.DataFile.Database
             }
         }
 
-        public RecordDataReader(Table table, List<Record> records, DateTime currentDateTime, string crtUpdUser, bool toTempTable)
+        public RecordDataReader(Table table, List<Record> records, DateTime currentDateTime, string crtUpdUser, bool includeKeepChanges = false)
         {
             _table = table;
             _records = records;
             _currentDateTime = currentDateTime;
             _crtUpdUser = crtUpdUser;
-            _toTempTable = toTempTable;
+            _toTempTable = includeKeepChanges;
             // Temp-table mode keeps identity and update-info columns and sorts by ordinal; direct
             // mode leaves them out and keeps the table's order.
             Columns = (_toTempTable ? (from c in table.Columns

@@ -826,12 +826,12 @@ namespace GalmeZo.DataFile.Database
                 // length.
                 if (NeedsLength(sqlType.Value) && outerColumn.MaxLength > 0)
                 {
-                    tryCast.DataType.Parameters.Add(new Microsoft.SqlServer.TransactSql.ScriptDom.IntegerLiteral { Value = outerColumn.MaxLength.ToString() });
+                    ((Microsoft.SqlServer.TransactSql.ScriptDom.SqlDataTypeReference)tryCast.DataType).Parameters.Add(new Microsoft.SqlServer.TransactSql.ScriptDom.IntegerLiteral { Value = outerColumn.MaxLength.ToString() });
                 }
                 if (NeedsPrecisionScale(sqlType.Value) && outerColumn.Precision > 0)
                 {
-                    tryCast.DataType.Parameters.Add(new Microsoft.SqlServer.TransactSql.ScriptDom.IntegerLiteral { Value = outerColumn.Precision.ToString() });
-                    tryCast.DataType.Parameters.Add(new Microsoft.SqlServer.TransactSql.ScriptDom.IntegerLiteral { Value = outerColumn.Scale.ToString() });
+                    ((Microsoft.SqlServer.TransactSql.ScriptDom.SqlDataTypeReference)tryCast.DataType).Parameters.Add(new Microsoft.SqlServer.TransactSql.ScriptDom.IntegerLiteral { Value = outerColumn.Precision.ToString() });
+                    ((Microsoft.SqlServer.TransactSql.ScriptDom.SqlDataTypeReference)tryCast.DataType).Parameters.Add(new Microsoft.SqlServer.TransactSql.ScriptDom.IntegerLiteral { Value = outerColumn.Scale.ToString() });
                 }
 
                 selectElement.Expression = tryCast;
@@ -958,7 +958,7 @@ namespace GalmeZo.DataFile.Database
                         SqlDataTypeOption = Microsoft.SqlServer.TransactSql.ScriptDom.SqlDataTypeOption.VarChar
                     }
                 };
-                castCall.DataType.Parameters.Add(new Microsoft.SqlServer.TransactSql.ScriptDom.IntegerLiteral { Value = "36" });
+                ((Microsoft.SqlServer.TransactSql.ScriptDom.SqlDataTypeReference)castCall.DataType).Parameters.Add(new Microsoft.SqlServer.TransactSql.ScriptDom.IntegerLiteral { Value = "36" });
                 return castCall;
             }
         }

@@ -5,6 +5,7 @@ using GalmeZo.Common;
 using GalmeZo.DataFile.Model;
 using GalmeZo.DataModel.Common;
 using GalmeZo.DataModel.Model;
+using Index = GalmeZo.DataModel.Model.Index;
 
 namespace GalmeZo.DataFile.MetaData
 {

@@ -371,7 +371,7 @@ namespace GalmeZo.DataFile.Model
 			// If we have already an insert or a delete action pending, don't change it. In case of a delete we hope nobody changes
 			// a value in a Delete record (it should actually be disallowed from the UI). In case of an insert, the row needs to be
 			// inserted first, regardless of whether we have modifications afterwards.
-			if (Action != DatabaseAction.Nothing)
+			if (Action != DatabaseAction.None)
 			{
 				// An action that is already set (insert, update or delete) is never overwritten,
 				// so editing a row that is to be inserted keeps Insert.
@@ -511,17 +511,17 @@ namespace GalmeZo.DataFile.Model
 			UpdateRule updateRule = GetUpdateRule(column);
 			// Cascade order: column rule of the record, then the record rule, then the set column
 			// rule, then the set rule. None means not defined at that level.
-			if (updateRule != UpdateRule.None)
+			if (updateRule != UpdateRule.Unspecified)
 				return updateRule;
 
 			// Check if the record has a specific update rule.
 			updateRule = UpdateRule;
-			if (updateRule != UpdateRule.None)
+			if (updateRule != UpdateRule.Unspecified)
 				return updateRule;
 
 			// Check if the set defines a specific update rule for the column.
 			updateRule = Set.GetUpdateRule(column);
-			if (updateRule != UpdateRule.None)
+			if (updateRule != UpdateRule.Unspecified)
 				return updateRule;
 
 			// A _CRT_UPD column that has to be updated does not cascade to the set's update rule.

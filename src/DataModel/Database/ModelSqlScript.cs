@@ -4,6 +4,7 @@ using System.Linq;
 using GalmeZo.Common;
 using GalmeZo.DataModel.Common;
 using GalmeZo.DataModel.Model;
+using Index = GalmeZo.DataModel.Model.Index;
 
 namespace GalmeZo.DataModel.Database
 {

@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Linq;
 using GalmeZo.DataModel.Model;
 using System;
-using GalmeZo.DataModel.Expressions;
 
 using GalmeZo.DataModel.Common;
 

@@ -7,6 +7,7 @@ using GalmeZo.Common;
 using GalmeZo.DataModel.Common;
 using GalmeZo.DataModel.Database;
 using GalmeZo.DataModel.Model;
+using Index = GalmeZo.DataModel.Model.Index;
 using GalmeZo.Dependency.Common;
 using GalmeZo.Output.JSON;
 

@@ -6,7 +6,6 @@ using System.Linq;
 using GalmeZo.Common;
 using GalmeZo.Indiv.Common;
 using GalmeZo.Packaging.Package;
-using GalmeZo.Services;
 
 namespace GalmeZo.Dependency.Common
 {

@@ -8,14 +8,9 @@ using NuGet.Versioning;
 
 using GalmeZo.Common;
 using GalmeZo.Dependency.Common;
-using GalmeZo.Dependency.Common.Dependencies;
-using GalmeZo.Dependency.Common.Repositories;
 using GalmeZo.FormatTypes.Common;
-using GalmeZo.Packaging.File;
 using GalmeZo.Packaging.Package;
-using GalmeZo.Packaging.Repositories;
-using GalmeZo.Packaging.Storage;
-using GalmeZo.Storage;
+using PackageDependencyInfo = GalmeZo.Common.PackageDependencyInfo;
 
 namespace GalmeZo.Output.JSON
 {

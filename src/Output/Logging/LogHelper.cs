@@ -16,13 +16,13 @@ using NuGet.Frameworks;
 
 namespace GalmeZo.Output.Logging
 {
-    public class LogHelper
+    public static class LogHelper
     {
         /// <summary>
         /// Any level other than Trace, Warning or Error, including future values, is logged as
         /// INFO.
         /// </summary>
-        public static string ConvertOutputLevel(OutputLevel level)
+        public static string ConvertOutputLevel(this OutputLevel level)
         {
             switch (level)
             {
@@ -68,7 +68,7 @@ namespace GalmeZo.Output.Logging
             return message.ToString();
         }
 
-        public static string GetMessage(IEnumerable<IPackage> packages)
+        public static string GetMessage(this IEnumerable<IPackage> packages)
         {
             if (packages == null) return string.Empty;
 
@@ -82,7 +82,7 @@ namespace GalmeZo.Output.Logging
             return message.ToString();
         }
 
-        public static string GetMessage(ICollection<PackageDependencyInfo> dependencies)
+        public static string GetMessage(this ICollection<PackageDependencyInfo> dependencies)
         {
             if (dependencies == null) return string.Empty;
 
@@ -136,7 +136,7 @@ namespace GalmeZo.Output.Logging
             return message.ToString();
         }
 
-        public static string GetMessage(ICollection<IndivPackage> indivPackages)
+        public static string GetMessage(this ICollection<IndivPackage> indivPackages)
         {
             if (indivPackages == null) return string.Empty;
 
@@ -150,7 +150,7 @@ namespace GalmeZo.Output.Logging
             return message.ToString();
         }
 
-        public static string GetMessage(SQLObject sqlObject)
+        public static string GetMessage(this SQLObject sqlObject)
         {
             if (sqlObject == null) return string.Empty;
 
@@ -163,7 +163,7 @@ namespace GalmeZo.Output.Logging
             return message.ToString();
         }
 
-        public static string GetMessage(ICollection<Template> templates)
+        public static string GetMessage(this ICollection<Template> templates)
         {
             if (templates == null) return string.Empty;
 
@@ -177,7 +177,7 @@ namespace GalmeZo.Output.Logging
             return message.ToString();
         }
 
-        public static string GetMessage(ICollection<FormatConverter> formatConverters)
+        public static string GetMessage(this ICollection<FormatConverter> formatConverters)
         {
             // A null collection gives a fixed sentence, while an empty one gives an empty string.
             if (formatConverters == null) return "No format converters.";
@@ -192,7 +192,7 @@ namespace GalmeZo.Output.Logging
             return message.ToString();
         }
 
-        public static string GetMessage(ICollection<JSONServerState> states)
+        public static string GetMessage(this ICollection<JSONServerState> states)
         {
             // Null gives a fixed sentence and an empty collection gives an empty string.
             if (states == null) return "No server states.";
@@ -234,7 +234,7 @@ namespace GalmeZo.Output.Logging
             return message.ToString();
         }
 
-        public static string GetMessage(ICollection<JSONServerInformation> informations)
+        public static string GetMessage(this ICollection<JSONServerInformation> informations)
         {
             if (informations == null || !informations.Any()) return "No informations.";
 
@@ -262,7 +262,7 @@ namespace GalmeZo.Output.Logging
             return message.ToString();
         }
 
-        public static string GetMessage(ICollection<JSONNameValue> infos)
+        public static string GetMessage(this ICollection<JSONNameValue> infos)
         {
             if (infos == null || !infos.Any()) return "No informations.";
 
@@ -275,7 +275,7 @@ namespace GalmeZo.Output.Logging
             return message.ToString();
         }
 
-        public static string GetMessage(ICollection<FormatType> formatTypes)
+        public static string GetMessage(this ICollection<FormatType> formatTypes)
         {
             if (formatTypes == null) return "No format types";
 
@@ -289,7 +289,7 @@ namespace GalmeZo.Output.Logging
             return message.ToString();
         }
 
-        public static string GetMessage(ICollection<JSONDatabaseDifference> differences)
+        public static string GetMessage(this ICollection<JSONDatabaseDifference> differences)
         {
             // A null or empty collection gives a fixed sentence with no trailing newline, unlike
             // the normal output.
@@ -349,12 +349,12 @@ namespace GalmeZo.Output.Logging
             return message.ToString();
         }
 
-        public static string GetMessage(ICollection<JSONIndivStandardDifference> differences)
+        public static string GetMessage(this ICollection<JSONIndivStandardDifference> differences)
         {
             return IndivPackageManager.GetDifferenceSummary(differences);
         }
 
-        public static string GetMessage(JSONDBDependencies dependencies)
+        public static string GetMessage(this JSONDBDependencies dependencies)
         {
             if (dependencies == null) return "No informations for database dependencies.";
 

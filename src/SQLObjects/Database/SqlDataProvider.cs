@@ -4,11 +4,11 @@ using System.Data;
 using System.Linq;
 using System.Text;
 using GalmeZo.Common;
-using GalmeZo.Common.Model;
 using GalmeZo.Database;
 using GalmeZo.Database.Common;
 using GalmeZo.SQLObjects.Model;
 using Microsoft.Data.SqlClient;
+using Constants = GalmeZo.Database.Common.Constants;
 
 namespace GalmeZo.SQLObjects.Database
 {
@@ -407,7 +407,7 @@ namespace GalmeZo.SQLObjects.Database
                 // empty string.
                 command.Parameters.AddWithValue("@pArchiveDB", (object)Command.ArchiveDatabase ?? string.Empty);
                 command.Parameters.AddWithValue("@pObject", strName);
-                command.Parameters.AddWithValue("@pSourceDB", (object)Command.ConnectionString.GetDatabaseName() ?? string.Empty);
+                command.Parameters.AddWithValue("@pSourceDB", (object)ConnectionStringProvider.GetDatabaseName(Command.ConnectionString) ?? string.Empty);
                 command.Parameters.AddWithValue("@pCrtUsr", strUserName);
                 command.ExecuteNonQuery();
             }

@@ -1,5 +1,6 @@
 using GalmeZo.DataModel.Common;
 using GalmeZo.DataModel.Model;
+using Index = GalmeZo.DataModel.Model.Index;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -280,8 +281,8 @@ namespace GalmeZo.DataModel.Xml.Serialization
             return new SQLRelation
             {
                 Name = GetStringAttribute(element0, nameof(SQLRelation.Name)),
-                DeleteRule = bool.TryParse(strDeleteRule, out bool bDelNoActionOld) ? bDelNoActionOld ? RelationRule.NoAction : RelationRule.None : GetEnumAttribute<RelationRule>(element0, nameof(SQLRelation.DeleteRule), RelationRule.None),
-                UpdateRule = bool.TryParse(strUpdateRule, out bool bUpdateNoActionOld) ? bUpdateNoActionOld ? RelationRule.NoAction : RelationRule.None : GetEnumAttribute<RelationRule>(element0, nameof(SQLRelation.UpdateRule), RelationRule.None),
+                DeleteRule = bool.TryParse(strDeleteRule, out bool bDelNoActionOld) ? bDelNoActionOld ? RelationRule.None : RelationRule.None : GetEnumAttribute<RelationRule>(element0, nameof(SQLRelation.DeleteRule), RelationRule.None),
+                UpdateRule = bool.TryParse(strUpdateRule, out bool bUpdateNoActionOld) ? bUpdateNoActionOld ? RelationRule.None : RelationRule.None : GetEnumAttribute<RelationRule>(element0, nameof(SQLRelation.UpdateRule), RelationRule.None),
                 Exists = true,
                 Relation = relation
             };

@@ -1,6 +1,7 @@
 using GalmeZo.Common;
 using GalmeZo.DataModel.Common;
 using GalmeZo.DataModel.Model;
+using Index = GalmeZo.DataModel.Model.Index;
 using NuGet.Packaging;
 using System;
 using System.Collections.Generic;
@@ -127,7 +128,7 @@ namespace GalmeZo.DataModel.Xml.Serialization
         private static XElement GetGenerateElement(string strXMLElement, GenerationType generationType)
         {
             // NoGeneration is the default, so no element is written for it.
-            if (generationType == GenerationType.NoGeneration)
+            if (generationType == GenerationType.Default)
             {
                 return null;
             }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using GalmeZo.DataModel.Common;
 using GalmeZo.DataModel.Model;
+using Index = GalmeZo.DataModel.Model.Index;
 
 namespace GalmeZo.DataModel.Xml.Serialization
 {
