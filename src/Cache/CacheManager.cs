@@ -12,12 +12,12 @@ namespace GalmeZo.Cache
         private string _cachePath;
 
         /// <summary>
-        /// An explicitly set path wins. Otherwise the path comes from the package source on every
-        /// read.
+        /// An explicitly set path wins. Otherwise the path comes from the repository settings (-pcp,
+        /// GalmeZo.config or the default folder) on every read.
         /// </summary>
         internal string CachePath
         {
-            get => !string.IsNullOrEmpty(_cachePath) ? _cachePath : ServerRepositoryFactory.GetPackageSource(Command).CachePath;
+            get => !string.IsNullOrEmpty(_cachePath) ? _cachePath : ServerRepositoryFactory.GetCachePath(Command);
             set => _cachePath = value;
         }
 

@@ -41,6 +41,13 @@ namespace GalmeZo.Common
 			}
 		}
 		/// <summary>
+		/// Deletes the directory without reporting progress; see the three-argument form.
+		/// </summary>
+		public static List<string> DeleteDirectory(string strDirectory)
+		{
+			return DeleteDirectory(strDirectory, null, null);
+		}
+		/// <summary>
 		/// Returns the paths that could not be removed; an empty list means success or nothing to
 		/// delete. Up to five tries, three seconds apart.
 		/// </summary>
@@ -94,6 +101,13 @@ namespace GalmeZo.Common
 			}
 
 			return failedDeletions;
+		}
+		/// <summary>
+		/// Empties the directory without reporting progress; see the three-argument form.
+		/// </summary>
+		public static List<string> CleanUpDirectory(string strDirectory)
+		{
+			return CleanUpDirectory(strDirectory, null, null);
 		}
 		/// <summary>
 		/// Empties the directory and keeps it. Retries while anything is left and returns the

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using System.Security.Principal;
 using System.IO;
 using NuGet.Configuration;
 using NuGet.Frameworks;
@@ -238,13 +237,14 @@ namespace GalmeZo.Common
         {
             String strPackageId = System.IO.Path.GetFileNameWithoutExtension(strFileName);
 
-            WindowsIdentity currentIdentity = WindowsIdentity.GetCurrent();
+            // DOMAIN\user, the form WindowsIdentity gives on Windows.
+            string strCurrentUser = System.Environment.UserDomainName + "\\" + System.Environment.UserName;
 
             ManifestMetadata manifestMetaData = new ManifestMetadata();
             manifestMetaData.Id = strPackageId;
             manifestMetaData.Version = new LegacyNuGetVersion("0.0.0.1");
             manifestMetaData.Title = strPackageId;
-            manifestMetaData.Authors = new[] { currentIdentity.Name };
+            manifestMetaData.Authors = new[] { strCurrentUser };
             manifestMetaData.Description = strPackageId;
 
             Manifest manifest = new Manifest(manifestMetaData);

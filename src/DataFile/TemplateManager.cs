@@ -36,7 +36,7 @@ namespace GalmeZo.DataFile
                     Dictionary<string, string> dataFileFolders = GetDataFileFolders();
                     foreach (var dataFileFolder in dataFileFolders)
                     {
-                        string templatesPath = Path.Combine(dataFileFolder.Key, @"Data\Templates");
+                        string templatesPath = Path.Combine(dataFileFolder.Key, "Data", "Templates");
                         if (Directory.Exists(templatesPath))
                         {
                             TemplateSerializer serializer = new TemplateSerializer();

@@ -81,7 +81,7 @@ namespace GalmeZo.Dependency
     public void AnalyseDependenciesAndConflicts(string? strInput)
     {
       var licence = LicenceManager.GetResolvedLicence(strInput);
-      var result = GetDependencies(licence, ignoreNotAvailablePackages: true, ignorePackages: true, withoutIndivPackages: false);
+      var result = GetDependencies(licence, bIgnoreNotAvailablePackages: true, bIgnorePackages: true, bWithoutIndivPackages: false);
       var analyzer = new ConflictAnalyzer();
       var conflicts = analyzer.Analyze(result);
 

@@ -577,15 +577,15 @@ namespace GalmeZo.Deploy
 
 					var filesToDelete = (Directory.Exists(Command.IndivDirectory) ? Directory.GetFiles(Command.IndivDirectory, "*", SearchOption.AllDirectories)
 					.Where(f => !new FileInfo(f).Name.Equals("Indiv.config", StringComparison.OrdinalIgnoreCase)).ToArray() : Array.Empty<string>())
-					.Where(i => !entries.Any(f => f.FullName.Replace("/", @"\").Equals(i.Substring(Command.IndivDirectory.Length + 1), StringComparison.OrdinalIgnoreCase))).ToArray();
+					.Where(i => !entries.Any(f => f.FullName.Replace('/', Path.DirectorySeparatorChar).Equals(i.Substring(Command.IndivDirectory.Length + 1), StringComparison.OrdinalIgnoreCase))).ToArray();
 
 					var directoriesToDelete = (Directory.Exists(Command.IndivDirectory) ? Directory.GetDirectories(Command.IndivDirectory, "*", SearchOption.AllDirectories) : Array.Empty<string>())
-						.Where(i => !entries.Any(f => f.FullName.Replace("/", @"\").StartsWith(i.Substring(Command.IndivDirectory.Length + 1), StringComparison.OrdinalIgnoreCase))).ToArray();
+						.Where(i => !entries.Any(f => f.FullName.Replace('/', Path.DirectorySeparatorChar).StartsWith(i.Substring(Command.IndivDirectory.Length + 1), StringComparison.OrdinalIgnoreCase))).ToArray();
 
 					// Directory entries end in a separator and are not counted, because
 					// ExtractIndivZip only advances the step progress for file entries; deletions
 					// are counted only when they will actually be attempted.
-					Command.Progress[ProgressType.Step].Initialize(entries.Count(e => !e.FullName.Replace("/", @"\").EndsWith(@"\")) + (Command.ForceSourceIndivDirectory ? filesToDelete.Length + directoriesToDelete.Length : 0));
+					Command.Progress[ProgressType.Step].Initialize(entries.Count(e => !e.FullName.Replace('/', Path.DirectorySeparatorChar).EndsWith(Path.DirectorySeparatorChar)) + (Command.ForceSourceIndivDirectory ? filesToDelete.Length + directoriesToDelete.Length : 0));
 
 					ExtractIndivZip(entries);
 
@@ -617,13 +617,13 @@ namespace GalmeZo.Deploy
 		{
 			foreach (var entry in entries)
 			{
-				var fileRelativePath = entry.FullName.Replace("/", @"\");
+				var fileRelativePath = entry.FullName.Replace('/', Path.DirectorySeparatorChar);
 
 				// Directory entries are only handled here outside WhatIf; in WhatIf mode they fall
 				// into the file branch, where they are counted and logged but never written.
-				if (fileRelativePath.EndsWith(@"\") && !Command.WhatIf)
+				if (fileRelativePath.EndsWith(Path.DirectorySeparatorChar) && !Command.WhatIf)
 				{
-					var dirTarget = new DirectoryInfo(Path.Combine(Command.IndivDirectory, fileRelativePath.TrimEnd('\\')));
+					var dirTarget = new DirectoryInfo(Path.Combine(Command.IndivDirectory, fileRelativePath.TrimEnd(Path.DirectorySeparatorChar)));
 
 					// Entries such as "..\x" can resolve outside the indiv directory after
 					// combining, so every target is checked after full path normalisation before
@@ -739,8 +739,8 @@ namespace GalmeZo.Deploy
 			// Both paths are normalised and given exactly one trailing separator so that a sibling
 			// such as "IndivOld" does not pass as inside "Indiv", and the base directory itself
 			// counts as inside. An empty indiv directory falls back to the current directory.
-			var basePath = Path.GetFullPath(string.IsNullOrEmpty(Command.IndivDirectory) ? "." : Command.IndivDirectory).TrimEnd('\\') + "\\";
-			var fullPath = Path.GetFullPath(strPath).TrimEnd('\\') + "\\";
+			var basePath = Path.GetFullPath(string.IsNullOrEmpty(Command.IndivDirectory) ? "." : Command.IndivDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+			var fullPath = Path.GetFullPath(strPath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 			return fullPath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase);
 		}
 

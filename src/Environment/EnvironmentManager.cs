@@ -1568,7 +1568,7 @@ namespace GalmeZo.Environment
         /// <summary>
         /// Uses the tool path when it is set, otherwise App_Data\bin under the web path.
         /// </summary>
-        private static string GetGalmeZoExePath(JSONServer server)
+        internal static string GetGalmeZoExePath(JSONServer server)
         {
             string strGalmeZoDirectory = string.IsNullOrWhiteSpace(server.ToolPath) ? 
                 Path.Combine(server.Path, "App_Data", "bin") : 
@@ -1581,7 +1581,7 @@ namespace GalmeZo.Environment
         /// Returns a script that grants access to the share only for shared servers with a user
         /// name whose executable lies on a UNC path. Otherwise it returns an empty string.
         /// </summary>
-        private static string EnsureRemoteAccessToExecutable(JSONServer server, string strGalmeZoExePath, PowerShellExecutor executor)
+        internal static string EnsureRemoteAccessToExecutable(JSONServer server, string strGalmeZoExePath, PowerShellExecutor executor)
         {
             var strCommand = string.Empty;
             var exeFile = new FileInfo(strGalmeZoExePath);
@@ -1597,7 +1597,7 @@ namespace GalmeZo.Environment
             return strCommand;
         }
 
-        private static string QuoteArgument(string strValue)
+        internal static string QuoteArgument(string strValue)
         {
             return "'" + EscapeSingleQuoted(strValue) + "'";
         }
@@ -1626,7 +1626,7 @@ namespace GalmeZo.Environment
         /// embedded in a double-quoted PowerShell string (the Write-Error messages) is neither
         /// expanded nor terminated early. Example: a$b"c becomes a`$b`"c.
         /// </summary>
-        private static string EscapeInDoubleQuotes(string strValue)
+        internal static string EscapeInDoubleQuotes(string strValue)
         {
             var builder = new StringBuilder();
             foreach (char c in strValue ?? string.Empty)

@@ -106,7 +106,7 @@ namespace GalmeZo.Migration
                     {
                         strFolderName = strFolderName.Substring(0, strFolderName.Length - 1);
                     }
-                    fileList.Add(new ManifestFile { Source = strFolderName });
+                    fileList.Add(new ManifestFile { Source = strFolderName.Replace('\\', Path.DirectorySeparatorChar) });
                 }
             }
             foreach (XElement xel in xDocument.Descendants(XName.Get("PublishFile", "http://schemas.microsoft.com/developer/msbuild/2003")))
@@ -117,7 +117,7 @@ namespace GalmeZo.Migration
                 bool bIgnore = strFilename.EndsWith(".sln") | strFilename.EndsWith(".testrunconfig") | strFilename.EndsWith(".vsmdi");
                 if (!bIgnore)
                 {
-                    fileList.Add(new ManifestFile { Source = strFilename });
+                    fileList.Add(new ManifestFile { Source = strFilename.Replace('\\', Path.DirectorySeparatorChar) });
                 }
             }
 

@@ -13,6 +13,7 @@ using GalmeZo.Dependency.Analysis;
 using GalmeZo.Dependency.Common;
 using GalmeZo.License;
 using GalmeZo.Packaging.ProjectFiles;
+using GalmeZo.Repository;
 using GalmeZo.Repository.Common;
 using NuGet.Configuration;
 using NuGet.Packaging;
@@ -218,6 +219,12 @@ namespace GalmeZo.Packaging
                 string strNuPkgFile = this.CreateNuPkgFile(metadata, allManifestFiles);
                 this.Output.Print(OutputLevel.Info,
                     "Nupkg file " + Path.GetFullPath(strNuPkgFile) + " for package '" + strPackageId + "' created.");
+
+                // With a push source (-ps), the new package is published there, e.g. to a folder feed.
+                if (!String.IsNullOrWhiteSpace(this.Command.PushRepository))
+                {
+                    this.PushNuPkgFile(strNuPkgFile);
+                }
             }
             finally
             {
@@ -290,6 +297,17 @@ namespace GalmeZo.Packaging
         #endregion
 
         #region private methods
+
+        private void PushNuPkgFile(string strNuPkgFile)
+        {
+            string strPushSource = ServerRepositoryFactory.GetSourcePath(this.Command.PushRepository);
+            var repository = new PackageRepository(strPushSource,
+                this.Command.NoAuthentication ? null : this.Command.Username,
+                this.Command.NoAuthentication ? null : this.Command.Password,
+                ServerRepositoryFactory.GetCachePath(this.Command));
+            repository.Publish(Path.GetFullPath(strNuPkgFile), null, this.WorkingDirectory);
+            this.Output.Print(OutputLevel.Info, "Nupkg file " + Path.GetFileName(strNuPkgFile) + " pushed to '" + strPushSource + "'.");
+        }
 
         private ManifestMetadata GetSpecifiedMetadata(Manifest manifest)
         {
@@ -802,7 +820,7 @@ namespace GalmeZo.Packaging
             buffer.AppendLine("Using metadata for package '" + metadata.Id + "':");
             buffer.AppendLine($"Version: {metadata.Version}");
             buffer.AppendLine("Title: " + metadata.Title);
-            buffer.AppendLine($"Authors: {metadata.Authors}");
+            buffer.AppendLine($"Authors: {String.Join(", ", metadata.Authors ?? Enumerable.Empty<string>())}");
             buffer.AppendLine("Description: " + metadata.Description);
             if (!String.IsNullOrEmpty(metadata.ReleaseNotes))
             {
@@ -1073,21 +1091,21 @@ namespace GalmeZo.Packaging
         {
             string strTargetDirectory = mFile.Target;
             // A target given in the manifest always wins. Otherwise the target is taken from the
-            // first folder of the source, checked with a literal backslash.
+            // first folder of the source.
             if (String.IsNullOrEmpty(mFile.Target))
             {
-                if (mFile.Source.StartsWith("Tools\\", StringComparison.InvariantCultureIgnoreCase))
+                if (mFile.Source.StartsWith("Tools" + Path.DirectorySeparatorChar, StringComparison.InvariantCultureIgnoreCase))
                 {
                     strTargetDirectory = "Tools";
                 }
-                else if (mFile.Source.StartsWith("Build\\", StringComparison.InvariantCultureIgnoreCase))
+                else if (mFile.Source.StartsWith("Build" + Path.DirectorySeparatorChar, StringComparison.InvariantCultureIgnoreCase))
                 {
                     var strDirectory = Path.GetDirectoryName(mFile.Source);
                     // Build files keep their directory under DevContent, e.g. "Build\x.targets"
                     // goes to "DevContent\Build".
                     strTargetDirectory = Path.Combine("DevContent", strDirectory ?? string.Empty);
                 }
-                else if (mFile.Source.StartsWith("Web\\", StringComparison.InvariantCultureIgnoreCase))
+                else if (mFile.Source.StartsWith("Web" + Path.DirectorySeparatorChar, StringComparison.InvariantCultureIgnoreCase))
                 {
                     strTargetDirectory = Path.Combine("WebContent", this.GetWebContentFolders(mFile));
                 }
@@ -1113,9 +1131,9 @@ namespace GalmeZo.Packaging
                 return String.Empty;
             }
 
-            // A leading "Web\" is removed: "Web\Scripts\app.js" gives "Scripts", and a file
+            // A leading "Web" folder is removed: "Web\Scripts\app.js" gives "Scripts", and a file
             // directly under "Web" gives an empty string.
-            return strDirectoryName.StartsWith("Web\\", StringComparison.CurrentCultureIgnoreCase)
+            return strDirectoryName.StartsWith("Web" + Path.DirectorySeparatorChar, StringComparison.CurrentCultureIgnoreCase)
                 ? strDirectoryName.Substring(4, strDirectoryName.Length - 4)
                 : strDirectoryName;
         }

@@ -48,7 +48,8 @@ namespace GalmeZo.SelfUpdate
         {
             var currentVersion = AssemblyResolver.GetVersion();
 
-            var newPackage = Repository.GetPackageById("GalmeZo.Exe", null)
+            // -e <version> asks for that version; empty or "*" means the latest.
+            var newPackage = Repository.GetPackageById("GalmeZo.Exe", string.IsNullOrWhiteSpace(Command.SelfVersion) || Command.SelfVersion == "*" ? null : new LegacyNuGetVersion(Command.SelfVersion))
                 .Where(p => (SemanticVersion) p.Version > (SemanticVersion) currentVersion)
                 .OrderByDescending(p => p.Version)
                 .FirstOrDefault();

@@ -680,7 +680,7 @@ namespace GalmeZo.Web
             // The alias is the last path segment, or the one before it when the last is the
             // content folder. Example: C:\Apps\Foo\Web gives "/Foo", and C:\Apps\Foo also gives
             // "/Foo". A path that is only "Web" throws, because no parent name exists.
-            string[] parts = strRootDirectory.Split(new string[] { @"\" }, StringSplitOptions.RemoveEmptyEntries);
+            string[] parts = strRootDirectory.Split(new string[] { @"\", Path.DirectorySeparatorChar.ToString() }, StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length == 0)
             {
                 throw new ArgumentException("Invalid root directory: " + strRootDirectory + ".");
@@ -852,11 +852,11 @@ namespace GalmeZo.Web
                     excludedVirtualPathes.Add(directory);
                 }
             }
-            // A trailing backslash is added so the prefix strip leaves paths relative to the root
+            // A trailing separator is added so the prefix strip leaves paths relative to the root
             // with no leading separator. Example: root C:\w and folder C:\w\Foo give "Foo".
-            if (!strPhysicalPath.EndsWith(@"\"))
+            if (!strPhysicalPath.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
-                strPhysicalPath += @"\";
+                strPhysicalPath += Path.DirectorySeparatorChar;
             }
             excludedVirtualPathes = excludedVirtualPathes.Select(d => d.Replace(strPhysicalPath, string.Empty)).ToList();
             return excludedVirtualPathes;

@@ -115,9 +115,9 @@ namespace GalmeZo.DataFile.Model
                     return _strCurrentUser;
                 }
 
-                // Falls back to the Windows account running the process whenever no user has been
-                // set or the user is empty.
-                return WindowsIdentity.GetCurrent().Name;
+                // Falls back to the account running the process, as DOMAIN\user, whenever no user
+                // has been set or the user is empty.
+                return System.Environment.UserDomainName + "\\" + System.Environment.UserName;
             }
             set
             {
@@ -308,10 +308,10 @@ namespace GalmeZo.DataFile.Model
             strFilename = result.Parameters.Aggregate(strFilename, (current, parameter) => current.Replace(parameter.Name, CleanInvalidPathCharacters(parameter.Value)));
             // Forward slashes in the pattern become subdirectories. Slashes coming from values
             // were already replaced by CleanInvalidPathCharacters.
-            strFilename = strFilename.Replace(@"/", @"\");
+            strFilename = strFilename.Replace('/', Path.DirectorySeparatorChar);
 
-            // The result is WorkingDirectory\Data\Type\pattern. Example: "Reports/@lang.xml" with
-            // @lang=de becomes ...\Data\<Type>\Reports\de.xml.
+            // The result is WorkingDirectory/Data/Type/pattern. Example: "Reports/@lang.xml" with
+            // @lang=de becomes .../Data/<Type>/Reports/de.xml.
             result.FileName = Path.Combine(strWorkingDirectory, "Data", result.Type, strFilename);
 
             return result;

@@ -99,7 +99,7 @@ namespace GalmeZo.Database.Package {
             {
                 throw new Exception("File '" + strFile + "' doesn't have a valid version.");
             }
-            for (int i = 0; i < dbPackage.Dependencies.Length; i++)
+            for (int i = 0; i < (dbPackage.Dependencies?.Length ?? 0); i++)
             {
                 if (string.IsNullOrWhiteSpace(dbPackage.Dependencies[i].Id))
                 {

@@ -442,7 +442,7 @@ namespace GalmeZo.Deploy.Common
     private static string TransformPath(string strPath)
     {
       // Also unescapes percent-encoding, so an entry named "a%20b" maps to the disk path "a b".
-      return Uri.UnescapeDataString(strPath.Replace('/', '\\'));
+      return Uri.UnescapeDataString(strPath.Replace('/', Path.DirectorySeparatorChar));
     }
   }
 }

@@ -27,6 +27,11 @@ namespace GalmeZo.Environment.Common
         private const int PORT = 5985;
         private const string APP_NAME = "wsman";
         private const string SHELL_URI = "http://schemas.microsoft.com/powershell/Microsoft.PowerShell";
+        /// <summary>
+        /// The scripts quote the arguments of native commands the Windows PowerShell way, so every
+        /// script passes them on as Windows PowerShell does.
+        /// </summary>
+        private const string LEGACY_ARGUMENT_PASSING = "$PSNativeCommandArgumentPassing = 'Legacy'; ";
 
         #endregion
 
@@ -139,7 +144,7 @@ namespace GalmeZo.Environment.Common
             using (PowerShell shell = PowerShell.Create())
             {
                 shell.Runspace = runspace;
-                shell.AddScript(strScript);
+                shell.AddScript(LEGACY_ARGUMENT_PASSING + strScript);
                 PSDataCollection<PSObject> buffer = new PSDataCollection<PSObject>();
                 buffer.DataAdded += OnOutput;
                 shell.Streams.Error.DataAdded += OnOutput;
@@ -169,7 +174,7 @@ namespace GalmeZo.Environment.Common
             using (PowerShell shell = PowerShell.Create())
             {
                 shell.Runspace = runspace;
-                shell.AddScript(strScript);
+                shell.AddScript(LEGACY_ARGUMENT_PASSING + strScript);
                 System.Collections.ObjectModel.Collection<PSObject> aryResults = shell.Invoke();
                 if (shell.Streams.Error != null && shell.Streams.Error.Count > 0)
                 {

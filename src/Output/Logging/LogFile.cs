@@ -15,9 +15,9 @@ namespace GalmeZo.Output.Logging
         /// <summary>
         /// Each match starts at a timestamp and level at the start of a line; the message runs
         /// across newlines until the next line that starts with a timestamp and level, so
-        /// multi-line messages stay in one entry.
+        /// multi-line messages stay in one entry. Files write WARN, re-imported entries WARNING.
         /// </summary>
-        private static readonly Regex LOG_ENTRY_REGEX = new Regex(@"^(?<timestamp>\d{2}\.\d{2}\.\d{4} \d{2}:\d{2}:\d{2})[ ]+(?<level>TRACE|INFO|WARN|ERROR)[ ](?<progress>[[](?<progresstype>ACTION|STEP[ ])?[ ]*(?<progresscount>(?<progresscurrent>[0-9]+)\/(?<progresstotal>[0-9]+))[]])?[ ]?(?<message>(?:.|\n(?!\d{2}\.\d{2}\.\d{4} \d{2}:\d{2}:\d{2}[ ]+(TRACE|INFO|WARN|ERROR)))*)", RegexOptions.Multiline | RegexOptions.Compiled);
+        private static readonly Regex LOG_ENTRY_REGEX = new Regex(@"^(?<timestamp>\d{2}\.\d{2}\.\d{4} \d{2}:\d{2}:\d{2})[ ]+(?<level>TRACE|INFO|WARN(?:ING)?|ERROR)[ ](?<progress>[[](?<progresstype>ACTION|STEP[ ])?[ ]*(?<progresscount>(?<progresscurrent>[0-9]+)\/(?<progresstotal>[0-9]+))[]])?[ ]?(?<message>(?:.|\n(?!\d{2}\.\d{2}\.\d{4} \d{2}:\d{2}:\d{2}[ ]+(TRACE|INFO|WARN(?:ING)?|ERROR)))*)", RegexOptions.Multiline | RegexOptions.Compiled);
 
         public String Path { get; }
         public IList<LogEntry> Entries { get; }
@@ -235,6 +235,7 @@ namespace GalmeZo.Output.Logging
                 case "INFO":
                     return OutputLevel.Info;
                 case "WARN":
+                case "WARNING":
                     return OutputLevel.Warning;
                 case "ERROR":
                     return OutputLevel.Error;

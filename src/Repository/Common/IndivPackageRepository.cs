@@ -107,8 +107,8 @@ namespace GalmeZo.Repository.Common
 
                     // The lookup ignores case, so "Indiv\Foo" and "Indiv\Database\foo" both land
                     // in the key added first.
-                    aj<List<string>> item = dicMapping.Where(c => c.Key.Equals(strDir2, StringComparison.OrdinalIgnoreCase))
-                        .Select(p => new aj<List<string>>(p.Value)).FirstOrDefault();
+                    var item = dicMapping.Where(c => c.Key.Equals(strDir2, StringComparison.OrdinalIgnoreCase))
+                        .Select(p => new { Pathes = p.Value }).FirstOrDefault();
 
                     if (item == null)
                     {
@@ -119,8 +119,8 @@ namespace GalmeZo.Repository.Common
                     }
                     else
                     {
-                        // Assumes aj exposes the same list instance as the dictionary value, so
-                        // the path is added to the existing mapping.
+                        // The anonymous type holds the same list instance as the dictionary
+                        // value, so the path is added to the existing mapping.
                         item.Pathes.Add(path);
                     }
                 }

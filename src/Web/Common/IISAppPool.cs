@@ -42,7 +42,7 @@ namespace GalmeZo.Web.Common {
 		/// </summary>
 		private const int ADDITIONAL_LIMIT_SECONDS = 30;
 		private const int THREAD_DELAY = 1000;
-		private const string APPCMD = @"%systemroot%\system32\inetsrv\appcmd.exe";
+		private static readonly string APPCMD = Path.Combine("%systemroot%", "system32", "inetsrv", "appcmd.exe");
 
 		private XAPI.Command Command { get; }
 

@@ -1,0 +1,1 @@
+ALTER TABLE [dbo].[tSetting] ALTER COLUMN [Value] nvarchar(200) NULL

@@ -1,0 +1,1 @@
+CREATE TABLE [dbo].[tCustomer]([Id] int NOT NULL PRIMARY KEY)

@@ -1,0 +1,1 @@
+UPDATE [dbo].[tCustomer] SET [Name] = 'unknown' WHERE [Name] = ''

@@ -1,0 +1,2 @@
+CREATE VIEW [dbo].[vCustomer] AS SELECT [Id], [Name] FROM [dbo].[tCustomer]
+GO

@@ -1,0 +1,106 @@
+using System;
+using System.IO;
+using System.Linq;
+using Microsoft.SqlServer.TransactSql.ScriptDom;
+using Xunit;
+
+namespace GalmeZo.Tests.DataModel
+{
+    /// <summary>
+    /// The offline data model, SQL object and format type jobs, run through Program.Main.
+    /// </summary>
+    [Collection("Program")]
+    public class DataModelJobTests
+    {
+        private static int Run(out string strOutput, params string[] args)
+        {
+            TextWriter original = Console.Out;
+            using (var writer = new StringWriter())
+            {
+                Console.SetOut(writer);
+                try
+                {
+                    int result = Program.Main(args);
+                    strOutput = writer.ToString();
+                    return result;
+                }
+                finally
+                {
+                    Console.SetOut(original);
+                }
+            }
+        }
+
+        [Fact]
+        public void GenerateMigrationScript_WritesParsableScriptsForEntityAndHistory()
+        {
+            using (var files = new DataModelTestFiles())
+            {
+                Assert.Equal(0, Run(out string output, "-gms", files.ModelFile("Customer"), "-w", files.WorkingDirectory));
+                Assert.Equal(0, Run(out output, "-gms", files.ModelFile("Country"), "-w", files.WorkingDirectory));
+
+                string folder = Path.Combine(files.PackageDirectory, "Migration", "[Next]");
+                Assert.Equal(new[] { "Country.sql", "CountryHst.sql", "Customer.sql" }, Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(f => f).ToArray());
+
+                string script = File.ReadAllText(Path.Combine(folder, "Customer.sql"));
+                Assert.Empty(DataModelTestFiles.ParseErrors(script, out TSqlFragment fragment));
+                Assert.Contains("CREATE TABLE [dbo].[tCustomer](", script);
+                Assert.Contains("FOREIGN KEY([CountryId]) REFERENCES [dbo].[tCountry]([Id]) ON DELETE NO ACTION ON UPDATE CASCADE", script);
+                Assert.Contains("CREATE UNIQUE NONCLUSTERED INDEX [IX1_Customer_Name] ON [dbo].[tCustomer] ([Name])", script);
+                Assert.Empty(DataModelTestFiles.ParseErrors(File.ReadAllText(Path.Combine(folder, "CountryHst.sql")), out fragment));
+            }
+        }
+
+        [Theory]
+        [InlineData(false, 0, "is valid.")]
+        [InlineData(true, 20, "Keyref fails to refer to some key")]
+        public void ValidateDataModel_ReportsSchemaErrors(bool bBroken, int nExpected, string strExpected)
+        {
+            using (var files = new DataModelTestFiles())
+            {
+                string file = bBroken ? Path.Combine(DataModelTestFiles.DataDirectory, "Broken.xml") : files.ModelFile("Customer");
+                Assert.Equal(nExpected, Run(out string output, "-vdm", file));
+                Assert.Contains(strExpected, output);
+            }
+        }
+
+        [Fact]
+        public void GetSQLObject_ReadsTypeAndDefinitionFromFile()
+        {
+            using (var files = new DataModelTestFiles())
+            {
+                string file = Path.Combine(files.PackageDirectory, "SQL", "StoredProcedures", "usp_CustomerList.sql");
+                Assert.Equal(0, Run(out string output, "-gso", file, "-w", files.WorkingDirectory));
+                Assert.Contains("Name: usp_CustomerList, Type: StoredProcedure", output);
+            }
+        }
+
+        [Fact]
+        public void ListADETypes_PrintsTypesWithSQLType()
+        {
+            Assert.Equal(0, Run(out string output, "-lat"));
+            Assert.Contains("Anzahl: int", output);
+        }
+
+        [Fact]
+        public void ListFormatTypesAndConverters_ReflectWebCommonLibrary()
+        {
+            string standIn = Path.Combine(AppContext.BaseDirectory, "StandIns", "GalmeZo.Common", "GalmeZo.Common.dll");
+            Assert.True(File.Exists(standIn), "The stand-in GalmeZo.Common.dll is built beside the tests.");
+            using (var files = new DataModelTestFiles())
+            {
+                Directory.CreateDirectory(Path.Combine(files.WorkingDirectory, "bin"));
+                File.Copy(standIn, Path.Combine(files.WorkingDirectory, "bin", "GalmeZo.Common.dll"));
+
+                Assert.Equal(0, Run(out string output, "-lft", "-w", files.WorkingDirectory));
+                Assert.Contains("FormatType: GalmeZo.Common.CustomerName, MaxLength: 100, StdFormatType: GalmeZo.Common.StdText, .NET DataType: System.String, SQL DataType: varchar(100)", output);
+                Assert.Contains("SQL DataType: decimal(18,2)", output);
+                // A redefined format type is left out.
+                Assert.DoesNotContain("CustomerNameOld", output);
+
+                Assert.Equal(0, Run(out output, "-lfc", "-w", files.WorkingDirectory));
+                Assert.Contains("Type: GalmeZo.Common.TextConverter", output);
+            }
+        }
+    }
+}

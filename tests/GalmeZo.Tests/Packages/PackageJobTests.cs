@@ -1,0 +1,243 @@
+using System;
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace GalmeZo.Tests.Packages
+{
+    /// <summary>
+    /// The package jobs run through Program.Main against a local folder feed.
+    /// </summary>
+    [Collection("Program")]
+    public class PackageJobTests
+    {
+        private static (int Result, string Output) Run(params string[] args)
+        {
+            var writer = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(writer);
+            try
+            {
+                return (Program.Main(args), writer.ToString());
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+        }
+
+        [Fact]
+        public void Deploy_InstallsFilteredContent_ThenUpdatesAndRemoves()
+        {
+            using (var feed = new PackageFeed())
+            {
+                File.WriteAllText(feed.WebFile("licence.json"), PackageFeed.Licence("Test.A 1.0.0.1"));
+                Assert.Equal(0, Run(feed.Args("-d")).Result);
+
+                Assert.Equal("A 1", File.ReadAllText(feed.WebFile("bin/Test.A.dll")));
+                Assert.True(File.Exists(feed.WebFile("bin/Test.B.dll")));
+                Assert.True(File.Exists(feed.WebFile("a.aspx")));
+                Assert.True(File.Exists(feed.WebFile("Database/Test.B/Data/Base/b.xml")));
+                // Tools, Setup.inf, DevContent and data types not asked for are not extracted.
+                Assert.False(Directory.Exists(feed.WebFile("Tools")));
+                Assert.False(File.Exists(feed.WebFile("Database/Test.B/Setup.inf")));
+                Assert.False(Directory.Exists(feed.WebFile("Database/Test.B/Data/Demo")));
+                Assert.False(Directory.Exists(feed.WebFile("Test")));
+                var installed = JArray.Parse(File.ReadAllText(feed.WebFile("packages.json")));
+                Assert.Equal(new[] { "Test.A", "Test.B" }, installed.Select(p => (string)p["Id"]).OrderBy(i => i));
+                string webConfig = File.ReadAllText(feed.WebFile("web.config"));
+                Assert.Contains("key=\"a\"", webConfig);
+                Assert.Contains("key=\"b\"", webConfig);
+
+                // 1.2.0 no longer needs Test.B: Test.A is updated, Test.B uninstalled.
+                File.WriteAllText(feed.WebFile("licence.json"), PackageFeed.Licence("Test.A 1.2.0"));
+                Assert.Equal(0, Run(feed.Args("-d")).Result);
+
+                Assert.Equal("A 1.2 changed", File.ReadAllText(feed.WebFile("bin/Test.A.dll")));
+                Assert.True(File.Exists(feed.WebFile("new.aspx")));
+                Assert.False(File.Exists(feed.WebFile("a.aspx")));
+                Assert.False(File.Exists(feed.WebFile("bin/Test.B.dll")));
+                Assert.False(Directory.Exists(feed.WebFile("Database/Test.B")));
+                installed = JArray.Parse(File.ReadAllText(feed.WebFile("packages.json")));
+                Assert.Equal("1.2.0", (string)installed.Single(p => (string)p["Id"] == "Test.A")["Version"]);
+                Assert.DoesNotContain(installed, p => (string)p["Id"] == "Test.B");
+                Assert.Contains("value=\"12\"", File.ReadAllText(feed.WebFile("web.config")));
+            }
+        }
+
+        [Fact]
+        public void Deploy_WhatIf_WritesNothing()
+        {
+            using (var feed = new PackageFeed())
+            {
+                var (result, output) = Run(feed.Args("-d", PackageFeed.Licence("Test.A 1.0.0.1"), "-wf"));
+
+                Assert.Equal(0, result);
+                Assert.Contains("Package 'Test.A (1.0.0.1)' would be installed.", output);
+                Assert.Empty(Directory.GetFiles(feed.Web, "*", SearchOption.AllDirectories));
+            }
+        }
+
+        [Fact]
+        public void Deploy_CleanInstallation_RestoresChangedAndRemovesUnknownFiles()
+        {
+            using (var feed = new PackageFeed())
+            {
+                string licence = PackageFeed.Licence("Test.A 1.0.0.1");
+                Assert.Equal(0, Run(feed.Args("-d", licence)).Result);
+                File.WriteAllText(feed.WebFile("bin/Test.A.dll"), "changed here");
+                File.WriteAllText(feed.WebFile("unknown.txt"), "x");
+                Directory.CreateDirectory(feed.WebFile("App_Data"));
+                File.WriteAllText(feed.WebFile("App_Data/keep.txt"), "x");
+
+                Assert.Equal(0, Run(feed.Args("-d", licence, "-ci")).Result);
+
+                Assert.Equal("A 1", File.ReadAllText(feed.WebFile("bin/Test.A.dll")));
+                Assert.False(File.Exists(feed.WebFile("unknown.txt")));
+                Assert.True(File.Exists(feed.WebFile("App_Data/keep.txt")));
+            }
+        }
+
+        [Theory]
+        [InlineData(new string[0], 40)]
+        [InlineData(new[] { "-inap" }, 0)]
+        public void Deploy_DependencyThatDoesNotResolve(string[] options, int expected)
+        {
+            using (var feed = new PackageFeed())
+            {
+                var (result, output) = Run(feed.Args(new[] { "-d", PackageFeed.Licence("Test.C 1.0.0.0") }.Concat(options).ToArray()));
+
+                Assert.Equal(expected, result);
+                Assert.Contains("Test.B (9.9.9.9)", output);
+                Assert.Equal(expected == 0, File.Exists(feed.WebFile("bin/Test.C.dll")));
+            }
+        }
+
+        [Fact]
+        public void InstallThenUpdate()
+        {
+            using (var feed = new PackageFeed())
+            {
+                Assert.Equal(0, Run(feed.Args("-i", "Test.A", "1.0.0.1", "-rd")).Result);
+                Assert.Equal("A 1", File.ReadAllText(feed.WebFile("bin/Test.A.dll")));
+                Assert.True(File.Exists(feed.WebFile("bin/Test.B.dll")));
+
+                var (again, output) = Run(feed.Args("-i", "Test.A"));
+                Assert.Equal(20, again);
+                Assert.Contains("already installed", output);
+
+                Assert.Equal(0, Run(feed.Args("-update", "Test.A")).Result);
+                Assert.Equal("A 1.2 changed", File.ReadAllText(feed.WebFile("bin/Test.A.dll")));
+                var installed = JArray.Parse(File.ReadAllText(feed.WebFile("packages.json")));
+                Assert.Equal("1.2.0", (string)installed.Single(p => (string)p["Id"] == "Test.A")["Version"]);
+            }
+        }
+
+        [Theory]
+        [InlineData("Test.E", "1.0.0.0", 0)]
+        [InlineData("Test.X", "1.0.0.0", 51)]
+        [InlineData("Test.B", "3.0.0.0", 50)]
+        public void Delete(string id, string version, int expected)
+        {
+            using (var feed = new PackageFeed())
+            {
+                Assert.Equal(expected, Run("-dl", id, version, "-ps", feed.Feed).Result);
+                Assert.False(File.Exists(Path.Combine(feed.Feed, $"{id}.{version}.nupkg")));
+                Assert.True(File.Exists(Path.Combine(feed.Feed, "Test.A.1.2.0.nupkg")));
+            }
+        }
+
+        [Fact]
+        public void GetDependencies_ReportsConflict()
+        {
+            using (var feed = new PackageFeed())
+            {
+                var (result, output) = Run(feed.Args("-gd", PackageFeed.Licence("Test.A 1.0.0.1", "Test.E 1.0.0.0"), "-j"));
+
+                Assert.Equal(0, result);
+                var infos = JArray.Parse(output.Trim());
+                var conflict = infos.Single(i => (string)i["Package"]["Id"] == "Test.A")["Conflicts"].Single();
+                Assert.Equal("Test.B", (string)conflict["Package"]["Id"]);
+                Assert.Empty(infos.Single(i => (string)i["Package"]["Id"] == "Test.E")["Conflicts"]);
+            }
+        }
+
+        [Fact]
+        public void CreateOfflineRepository_CopiesResolvedPackages()
+        {
+            using (var feed = new PackageFeed())
+            {
+                Assert.Equal(0, Run(feed.Args("-cor", PackageFeed.Licence("Test.A 1.0.0.1"))).Result);
+
+                Assert.Equal(new[] { "Test.A.1.0.0.1.nupkg", "Test.B.1.0.0.nupkg" },
+                    Directory.GetFiles(feed.Web, "*.nupkg").Select(Path.GetFileName).OrderBy(f => f));
+            }
+        }
+
+        [Fact]
+        public void CreatePackageMetadata_ListsDlls()
+        {
+            using (var feed = new PackageFeed())
+            {
+                Assert.Equal(0, Run(feed.Args("-cpmd", PackageFeed.Licence("Test.A 1.0.0.1"))).Result);
+
+                var metadata = JArray.Parse(File.ReadAllText(feed.WebFile("package-metadata.json")));
+                Assert.Equal("Test.A.dll", (string)metadata.Single(m => (string)m["Name"] == "Test.A")["Dlls"].Single());
+            }
+        }
+
+        [Fact]
+        public void PreloadPackages_FillsCache_ClearCacheEmptiesIt()
+        {
+            using (var feed = new PackageFeed())
+            {
+                Assert.Equal(0, Run(feed.Args("-plp", PackageFeed.Licence("Test.A 1.0.0.1"))).Result);
+                Assert.True(File.Exists(Path.Combine(feed.Cache, "Test.A.1.0.0.1.nupkg")));
+                Assert.True(File.Exists(Path.Combine(feed.Cache, "Test.B.1.0.0.nupkg")));
+
+                var (result, output) = Run("-gci", "-pcp", feed.Cache);
+                Assert.Equal(0, result);
+                Assert.Contains(feed.Cache, output);
+
+                Assert.Equal(0, Run("-cc", "-pcp", feed.Cache).Result);
+                Assert.Empty(Directory.GetFiles(feed.Cache));
+            }
+        }
+
+        [Fact]
+        public void CreateInstalledPackagesFile_WritesResolvedPackagesOnly()
+        {
+            using (var feed = new PackageFeed())
+            {
+                Assert.Equal(0, Run(feed.Args("-cipf", PackageFeed.Licence("Test.A 1.0.0.1"))).Result);
+
+                var installed = JArray.Parse(File.ReadAllText(feed.WebFile("packages.json")));
+                Assert.Equal(new[] { "Test.A", "Test.B" }, installed.Select(p => (string)p["Id"]).OrderBy(i => i));
+                Assert.False(Directory.Exists(feed.WebFile("bin")));
+            }
+        }
+
+        [Fact]
+        public void List_ShowsNewestVersions()
+        {
+            using (var feed = new PackageFeed())
+            {
+                var (result, output) = Run("-l", "-s", feed.Feed, "-pcp", feed.Cache);
+
+                Assert.Equal(0, result);
+                Assert.Contains("Test.A: 1.2.0", output);
+                Assert.DoesNotContain("1.0.0.1", output);
+            }
+        }
+
+        [Fact]
+        public void GetSetting_UnknownKey_Exits60()
+        {
+            var (result, output) = Run("-gs", "NoSuchKey");
+
+            Assert.Equal(60, result);
+            Assert.Contains("PackageCachePath", output);
+        }
+    }
+}
