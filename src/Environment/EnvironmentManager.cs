@@ -794,7 +794,7 @@ namespace GalmeZo.Environment
         /// Appends the inner exception's text to the outer message. When the inner message is a
         /// JSON array of messages, only their Message fields are joined with commas.
         /// </summary>
-        private static string AggregateExceptionMessages(Exception exception)
+        internal static string AggregateExceptionMessages(Exception exception)
         {
             string strMessage = exception.Message;
             if (exception.InnerException != null)

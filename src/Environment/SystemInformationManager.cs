@@ -239,7 +239,7 @@ namespace GalmeZo.Environment
             }
             catch (Exception ex)
             {
-                information.Message = ex.InnerException != null ? $"{ex.Message} ({ex.InnerException.Message})" : ex.Message;
+                information.Message = EnvironmentManager.AggregateExceptionMessages(ex);
             }
 
             return information;

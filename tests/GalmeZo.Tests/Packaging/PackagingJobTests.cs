@@ -130,8 +130,8 @@ namespace GalmeZo.Tests.Packaging
             "My.Pkg.nuspec", "Tools/setup.ps1", "WebContent/Site/css/site.css", "WebContent/Site/default.aspx", "WebContent/Site/extra.txt",
             "WebContent/bin/Data.Core.dll", "WebContent/readme.txt")]
         [InlineData("Blazor", "DbContent/My.Pkg/Data/Base/Thing/a.xml", "DbContent/My.Pkg/SQL/Initial/init.sql", "DevContent/Web/bin/Data.Core.xml",
-            "My.Pkg.nuspec", "Tools/setup.ps1", "WebContent/Data.Core.dll", "WebContent/config/My.Pkg/sub/nlog.config", "WebContent/default.aspx",
-            "WebContent/extra.txt", "WebContent/readme.txt", "WebContent/wwwroot/My.Pkg/css/site.css")]
+            "My.Pkg.nuspec", "Tools/setup.ps1", "WebContent/Data.Core.dll", "WebContent/Site/extra.txt", "WebContent/config/My.Pkg/sub/nlog.config",
+            "WebContent/default.aspx", "WebContent/readme.txt", "WebContent/wwwroot/My.Pkg/css/site.css")]
         public void Pack_TakesContentByRules(string framework, params string[] expected)
         {
             using (var folder = new PackagingFolder())
@@ -174,7 +174,7 @@ namespace GalmeZo.Tests.Packaging
         {
             using (var folder = new PackagingFolder())
             {
-                WriteProject(folder, "WebForms");
+                WriteProject(folder, "WebForms", "Test.B 1.0.0.0");
 
                 var result = folder.Run(new[] { "-p" }.Concat(args.Select(a => a == "FEED" ? folder.Feed : a)).Concat(new[] { "-w", folder.Path2("proj") }).ToArray());
 
@@ -194,7 +194,7 @@ namespace GalmeZo.Tests.Packaging
             using (var folder = new PackagingFolder())
             {
                 folder.Write(("b/Test.B.nuspec", PackagingFolder.Nuspec("Test.B", "1.0.0.0", null, "Web/B")), ("b/Web/B/b.aspx", "b"));
-                WriteProject(folder, "WebForms");
+                WriteProject(folder, "WebForms", "Test.B 1.0.0.0");
                 Assert.Equal(0, folder.Run("-p", "-w", folder.Path2("b"), "-s", folder.Feed, "-ps", folder.Feed).ExitCode);
                 Assert.Equal(0, folder.Run("-p", "-w", folder.Path2("proj"), "-s", folder.Feed, "-ps", folder.Feed).ExitCode);
                 Assert.Equal(new[] { "My.Pkg.1.0.0.1.nupkg", "Test.B.1.0.0.0.nupkg" }, Directory.GetFiles(folder.Feed).Select(Path.GetFileName).OrderBy(n => n));
@@ -277,14 +277,14 @@ namespace GalmeZo.Tests.Packaging
         }
 
         /// <summary>
-        /// A project folder "proj" with web content, a binary project, a database folder, a tool
+        /// A project folder "proj" with an optional dependency, web content, a binary project, a database folder, a tool
         /// and explicit files; for Blazor the web folder holds wwwroot and a config file, and the
         /// binaries sit in bin/Release/net8.0.
         /// </summary>
-        private static void WriteProject(PackagingFolder folder, string framework)
+        private static void WriteProject(PackagingFolder folder, string framework, string dependency = null)
         {
             folder.Write(
-                ("proj/My.Pkg.nuspec", PackagingFolder.Nuspec("My.Pkg", "1.0.0.1", "Test.B 1.0.0.0",
+                ("proj/My.Pkg.nuspec", PackagingFolder.Nuspec("My.Pkg", "1.0.0.1", dependency,
                     "Web/Site", "Core/Data", "Data/My.Pkg", "readme.txt|WebContent", "Web/Site/extra.txt", "Tools/setup.ps1")),
                 ("proj/Web/Site/default.aspx", "page"), ("proj/Web/Site/notes.txt", "not web content"), ("proj/Web/Site/extra.txt", "explicit"),
                 ("proj/Web/Site/bin/junk.dll", "excluded"), ("proj/Web/Site/obj/gen.aspx", "excluded"), ("proj/Web/Site/x_temp/t.aspx", "excluded"),
