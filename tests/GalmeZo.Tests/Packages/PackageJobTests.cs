@@ -12,20 +12,7 @@ namespace GalmeZo.Tests.Packages
     [Collection("Program")]
     public class PackageJobTests
     {
-        private static (int Result, string Output) Run(params string[] args)
-        {
-            var writer = new StringWriter();
-            var console = Console.Out;
-            Console.SetOut(writer);
-            try
-            {
-                return (Program.Main(args), writer.ToString());
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
-        }
+        private static (int Result, string Output) Run(params string[] args) => ProgramRun.Main(args);
 
         [Fact]
         public void Deploy_InstallsFilteredContent_ThenUpdatesAndRemoves()

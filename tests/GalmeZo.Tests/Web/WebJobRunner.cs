@@ -52,21 +52,7 @@ namespace GalmeZo.Tests.Web
             return path;
         }
 
-        public (int ExitCode, string Output) Run(params string[] args)
-        {
-            var oldOut = Console.Out;
-            var writer = new StringWriter();
-            Console.SetOut(writer);
-            try
-            {
-                var exitCode = Program.Main(args);
-                return (exitCode, writer.ToString());
-            }
-            finally
-            {
-                Console.SetOut(oldOut);
-            }
-        }
+        public (int ExitCode, string Output) Run(params string[] args) => ProgramRun.Main(args);
 
         public void Dispose()
         {
