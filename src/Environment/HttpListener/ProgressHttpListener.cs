@@ -58,7 +58,7 @@ namespace GalmeZo.Environment.HttpListener
 					string Scheme	= uri.Scheme;
 					strHostPort		= uri.Port.ToString();
 					StartListener(Scheme + "://+:" + strHostPort + uri.AbsolutePath);
-					strURL			= Scheme + "://" + strHostName + uri.AbsolutePath;
+					strURL			= Scheme + "://" + uri.Authority + uri.AbsolutePath;
 				}
 				catch
 				{
