@@ -14,21 +14,9 @@ namespace GalmeZo.Tests.DataModel
     {
         private static int Run(out string strOutput, params string[] args)
         {
-            TextWriter original = Console.Out;
-            using (var writer = new StringWriter())
-            {
-                Console.SetOut(writer);
-                try
-                {
-                    int result = Program.Main(args);
-                    strOutput = writer.ToString();
-                    return result;
-                }
-                finally
-                {
-                    Console.SetOut(original);
-                }
-            }
+            int result;
+            (result, strOutput) = ProgramRun.Main(args);
+            return result;
         }
 
         [Fact]
