@@ -45,6 +45,18 @@ namespace GalmeZo.Tests.CommandLine
             Assert.Contains("Operations:", output);
         }
 
+        [Theory]
+        [InlineData("-gs \"No  Such\"", "'No  Such'")]
+        [InlineData("-gs   \"Say \"\"Hi\"\"\"", "'Say \"Hi\"'")]
+        [InlineData("-gs Odd\\\"", "'Odd\"'")]
+        public void RunMain_SplitsOutsideQuotesAndUnescapesQuotes(string arguments, string key)
+        {
+            var (exitCode, output) = ProgramRun.RunMain(arguments);
+
+            Assert.Equal(60, exitCode);
+            Assert.StartsWith("Unknown setting key " + key + ".", output);
+        }
+
         [Fact]
         public void RejectedOptionValue_IsAnInputError()
         {
