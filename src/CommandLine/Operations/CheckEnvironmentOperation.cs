@@ -26,10 +26,9 @@ namespace GalmeZo.CommandLine.Operations
             Description = "Checks if the environment is reachable and up to date. " +
                 "If no first arguments specified, it searches for a file 'environment.json'. " +
                 "If no second arguments specified, it searches for a file 'newlicence.json'.";
-            // Usages print uenv, not chkenv or checkenvironment.
-            Usages = new string[] { $"{CommandLineParser.CommandPrefix}uenv", $"{CommandLineParser.CommandPrefix}uenv <environment file-name>", $"{CommandLineParser.CommandPrefix}uenv <environment json content>",
-                $"{CommandLineParser.CommandPrefix}uenv <environment file-name> <newlicence file-name>", $"{CommandLineParser.CommandPrefix}uenv <environment json content> <newlicence file-name>",
-                $"{CommandLineParser.CommandPrefix}uenv <environment file-name> <newlicence json content>", $"{CommandLineParser.CommandPrefix}uenv <environment json content> <newlicence json content>" };
+            Usages = new string[] { $"{CommandLineParser.CommandPrefix}checkenvironment", $"{CommandLineParser.CommandPrefix}checkenvironment <environment file-name>", $"{CommandLineParser.CommandPrefix}checkenvironment <environment json content>",
+                $"{CommandLineParser.CommandPrefix}checkenvironment <environment file-name> <newlicence file-name>", $"{CommandLineParser.CommandPrefix}checkenvironment <environment json content> <newlicence file-name>",
+                $"{CommandLineParser.CommandPrefix}checkenvironment <environment file-name> <newlicence json content>", $"{CommandLineParser.CommandPrefix}checkenvironment <environment json content> <newlicence json content>" };
         }
     }
 }

@@ -22,9 +22,8 @@ namespace GalmeZo.CommandLine.Operations
             LongCommand = "createinstalledpackagesfile";
             Description = "Creates a packages.json file based on a licence.";
 
-            // Usages print createindivdatafile instead of cipf or createinstalledpackagesfile.
-            Usages = new string[] { $"{CommandLineParser.CommandPrefix}createindivdatafile", $"{CommandLineParser.CommandPrefix}createindivdatafile <Licence-File>",
-                $"{CommandLineParser.CommandPrefix}createindivdatafile <Licence JSON>" };
+            Usages = new string[] { $"{CommandLineParser.CommandPrefix}createinstalledpackagesfile", $"{CommandLineParser.CommandPrefix}createinstalledpackagesfile <Licence-File>",
+                $"{CommandLineParser.CommandPrefix}createinstalledpackagesfile <Licence JSON>" };
         }
     }
 }

@@ -24,8 +24,7 @@ namespace GalmeZo.CommandLine.Operations
             LongCommand = "generatepackagecleanupscript";
             Description = "Generates an SQL script that removes all entities and SQL objects of the component in the working directory from the database. Prints the result script, if a file name is provided it writes"
                 + " the generated script to the file.";
-            // Usages print createdatamodel, not gpcs or generatepackagecleanupscript.
-            Usages = new string[] { $"{CommandLineParser.CommandPrefix}createdatamodel <PackageID>", $"{CommandLineParser.CommandPrefix}createdatamodel <PackageID> <FileName>" };
+            Usages = new string[] { $"{CommandLineParser.CommandPrefix}generatepackagecleanupscript <PackageID>", $"{CommandLineParser.CommandPrefix}generatepackagecleanupscript <PackageID> <FileName>" };
         }
     }
 }
