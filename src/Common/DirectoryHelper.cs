@@ -234,7 +234,7 @@ namespace GalmeZo.Common
 			if (strPath.Length < strRoot.Length)
 				return string.Empty;
 
-			return strPath.Substring(strRoot.Length).Trim('\\');
+			return strPath.Substring(strRoot.Length).Trim('\\', Path.DirectorySeparatorChar);
 		}
 
 		/// <summary>

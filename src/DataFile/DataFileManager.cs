@@ -1044,7 +1044,7 @@ namespace GalmeZo.DataFile
                     if (!String.IsNullOrEmpty(strDirPath))
                     {
                         // check if current file is part of any development directory
-                        string developmentDir = configuredDevelopmentDirs.FirstOrDefault(d => strDirPath.IndexOf(d, StringComparison.InvariantCultureIgnoreCase) >= 0);
+                        string developmentDir = configuredDevelopmentDirs.FirstOrDefault(d => Path.GetFullPath(strDirPath).IndexOf(d, StringComparison.InvariantCultureIgnoreCase) >= 0);
                         if (!String.IsNullOrEmpty(developmentDir))
                         {
                             // return working dir of current file

@@ -202,7 +202,7 @@ namespace GalmeZo.DataModel
                 throw new ArgumentNullException("strFile");
             }
 
-            return Entities.Where(e => !e.Overridden && e.Path.Equals(strFile, StringComparison.OrdinalIgnoreCase)).ToList();
+            return Entities.Where(e => !e.Overridden && e.Path.Equals(Path.GetFullPath(strFile), StringComparison.OrdinalIgnoreCase)).ToList();
         }
 
         /// <summary>

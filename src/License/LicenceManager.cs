@@ -100,9 +100,9 @@ namespace GalmeZo.License
             }
             else
             {
-                // An existing licence file takes priority over the given input, so the input is
-                // parsed only when the file is absent.
-                licence = ExistsLicenceFile() ? LoadLicence() : ParseLicence(strInput);
+                // An existing licence file takes priority over the given input, so the input (a
+                // licence file or licence JSON) is read only when the file is absent.
+                licence = ExistsLicenceFile() ? LoadLicence() : ParseLicence(File.Exists(strInput) ? File.ReadAllText(strInput) : strInput);
             }
 
             if (licence == null)

@@ -95,9 +95,12 @@ namespace GalmeZo.Output
 
         public void Print(OutputLevel level, Func<Progress> progressFunc, string strMessage)
         {
-            Output?.Print(level, progressFunc, strMessage);
+            // The function advances the progress, so it runs once: the file reuses what the inner
+            // output got, and runs it itself only when the inner output did not.
+            Progress progress = null;
+            Output?.Print(level, () => progress = progressFunc.Invoke(), strMessage);
 
-            WriteLog(strMessage, level, progressFunc);
+            WriteLog(strMessage, level, () => progress ?? progressFunc.Invoke());
         }
 
         /// <summary>

@@ -125,7 +125,7 @@ namespace GalmeZo.SQLObjects
                 var sqlDataProvider = new SqlDataProvider(Command, Output);
                 if (File.Exists(strInput))
                 {
-                    so = InitializeRepository().GetSQLObjectByFile(strInput);
+                    so = InitializeRepository().GetSQLObjectByFile(Path.GetFullPath(strInput));
                     if (so != null)
                     {
                         so = sqlDataProvider.GetSQLObject(so.Name);

@@ -23,8 +23,7 @@ namespace GalmeZo.CommandLine.Operations
             ShortCommand = "dpm";
             LongCommand = "deployphysmodel";
             Description = "Create the tables with primary key, unique constraints and default constraints. The indexes and relations are also created, but this can be disabled by the responding options.";
-            // Usages name deploymodelbyphysnames, which differs from both dpm and deployphysmodel.
-            Usages = new string[] { "-deploymodelbyphysnames", "-deploymodelbyphysnames <PhysName1;PhysName2;...PhysNameN of model>" };
+            Usages = new string[] { "-deployphysmodel", "-deployphysmodel <PhysName1;PhysName2;...PhysNameN of model>" };
         }
     }
 }

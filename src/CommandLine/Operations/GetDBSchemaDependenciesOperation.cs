@@ -23,9 +23,8 @@ namespace GalmeZo.CommandLine.Operations
             LongCommand = "getdbschemadependencies";
             Description = "Get all database dependencies based on the informations in the database (adnversion) in the specified db schema and the web application.";
 
-            // Usages print getdbdependencies, the long name of the unscoped operation.
-            Usages = new string[] { $"{CommandLineParser.CommandPrefix}getdbdependencies <db schema> -cs <connectionstring> -w <workingdirectory>",
-                $"{CommandLineParser.CommandPrefix}getdbdependencies <db schema> <Licence JSONContent> -cs <connectionstring> -w <workingdirectory>" };
+            Usages = new string[] { $"{CommandLineParser.CommandPrefix}getdbschemadependencies <db schema> -cs <connectionstring> -w <workingdirectory>",
+                $"{CommandLineParser.CommandPrefix}getdbschemadependencies <db schema> <Licence JSONContent> -cs <connectionstring> -w <workingdirectory>" };
         }
     }
 }

@@ -17,7 +17,7 @@ namespace GalmeZo.CommandLine.Options
             LongCommand = "directory list";
             Description = "List of directories which will be uses by the operation. The directories are separated by comma or semicolon.";
             Usages = new String[] {
-                $"-3. <directories>",
+                $"-dlst <directories>",
             };
         }
     }

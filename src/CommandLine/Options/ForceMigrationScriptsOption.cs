@@ -18,7 +18,7 @@ namespace GalmeZo.CommandLine.Options
             LongCommand = "forcemigrationscripts";
             Description = "Forces the installation of the migrations scripts of packages, which are installed. This is useful, if a package is added again to the installation and the existing migration scripts will not work with the existing database.";
             Usages = new String[] {
-                "-frcmigscripts",
+                "-fms",
             };
         }
     }

@@ -146,7 +146,7 @@ namespace GalmeZo.DataFile.MetaData
                             list.Add(column);
                             // A referenced field missing from the model drops the whole relation
                             // by clearing table2, so no partial foreign key is built.
-                            Field field2 = entity.Fields.FirstOrDefault((Field f) => f.PhysName == field.RefField);
+                            Field field2 = entity.Fields.FirstOrDefault((Field f) => f.Name == field.RefField);
                             if (field2 == null)
                             {
                                 table2 = null;

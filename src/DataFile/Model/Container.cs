@@ -835,9 +835,7 @@ namespace GalmeZo.DataFile.Model
                 // table definitions here are current again.
                 metaDataLoader.LoadMetaData(this); // switch back to original metaDataLoader
 
-                // newData is added whenever the loaded file has any sets, even if newData received
-                // none.
-                if (data.Sets.Any())
+                if (newData.Sets.Any())
                 {
                     this._data.Add(newData);
                 }

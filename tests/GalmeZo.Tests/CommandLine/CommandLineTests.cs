@@ -108,6 +108,15 @@ namespace GalmeZo.Tests.CommandLine
         }
 
         [Fact]
+        public void Usages_NameTheirOwnOperationOrOption()
+        {
+            var wrong = _parser.Operations.Cast<GalmeZo.CommandLine.Base.CommandLineBase>().Concat(_parser.Options)
+                .SelectMany(o => o.Usages.Where(u => !new[] { "-" + o.ShortCommand, "-" + o.LongCommand }.Contains(u.Split(' ')[0])));
+
+            Assert.Empty(wrong);
+        }
+
+        [Fact]
         public void SecretOptionWithoutValue_IsKeptAsItIs()
         {
             var command = _parser.Parse(new[] { "-h", "-pwd", "-w", "x" });
@@ -162,6 +171,25 @@ namespace GalmeZo.Tests.CommandLine
             Assert.Contains("-cs *****", log);
             Assert.DoesNotContain("secret", log);
             Assert.Equal(fileOnly, !output.Contains("Operation deploy, Short: d"));
+        }
+
+        [Fact]
+        public void LogFileWithVerbose_CountsEachStepOnce()
+        {
+            using (var feed = new GalmeZo.Tests.Packages.PackageFeed())
+            {
+                // Test.A 1.0.0.1 needs Test.B, so two packages are checked.
+                File.WriteAllText(feed.WebFile("licence.json"), GalmeZo.Tests.Packages.PackageFeed.Licence("Test.A 1.0.0.1"));
+                string logFile = Path.Combine(feed.Root, "run.log");
+                var (exitCode, output) = ProgramRun.Main(feed.Args("-d", "-vb", "-log", logFile));
+
+                Assert.Equal(0, exitCode);
+                foreach (string text in new[] { output, File.ReadAllText(logFile) })
+                {
+                    var steps = text.Split('\n').Where(l => l.Contains("Checking package '")).Select(l => l.Substring(l.IndexOf('['), 5)).OrderBy(x => x);
+                    Assert.Equal(new[] { "[1/2]", "[2/2]" }, steps);
+                }
+            }
         }
 
         [Fact]

@@ -96,6 +96,48 @@ namespace GalmeZo.Tests.DataFile
             {
                 Assert.Contains(table + "\n1 Records missing in the database (Action: Insert)\n1 Records more in the database (Action: Delete)\n1 Records different in the database (Action: Update)", output.Replace("\r\n", "\n"));
             }
+            // The compared file has no set of its own, so no nameless data block follows.
+            Assert.DoesNotContain("\n, Type: ", output.Replace("\r\n", "\n"));
+        }
+
+        [Fact]
+        public void GenerateSqlScript_FollowsForeignKeyToFieldWithOtherSqlName()
+        {
+            // Country's key field is named Key in the model and Id in SQL; the relation refers to Key.
+            string web = Path.Combine(_out, "Web");
+            foreach (string file in Directory.GetFiles(WEB, "*", SearchOption.AllDirectories))
+            {
+                string target = Path.Combine(web, Path.GetRelativePath(WEB, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.WriteAllText(target, File.ReadAllText(file).Replace("<Field Name=\"Id\" IsPrimaryKey=\"true\"><SQLField DataType", "<Field Name=\"Key\" IsPrimaryKey=\"true\"><SQLField Name=\"Id\" DataType").Replace("RefField=\"Id\"", "RefField=\"Key\""));
+            }
+            string sqlFile = Path.Combine(_out, "full.sql");
+            var (exitCode, _) = ProgramRun.Main("-gss", Path.Combine(web, "Database", "Demo.Core", "Data", "Base", "Customers.xml"), sqlFile, "-w", web);
+
+            Assert.Equal(0, exitCode);
+            AssertBefore(File.ReadAllText(sqlFile), "INSERT INTO [dbo].[tCountry] ([Id], [Code], [Name]) VALUES (3,", "INSERT INTO [dbo].[tCustomer] ([Id], [Name], [CountryId], [Since]) VALUES (2,");
+        }
+
+        [Fact]
+        public void GenerateSqlScript_Development_RelativeDataFileGoesToItsOwnFolder()
+        {
+            // Two development database folders: DataA holds the model, DataB the data file.
+            File.WriteAllText(Path.Combine(_out, "Demo.Core.nuspec"), "<package xmlns=\"http://schemas.microsoft.com/packaging/2010/07/nuspec.xsd\"><metadata><id>Demo.Core</id><version>1.0.0</version><authors>t</authors><description>d</description></metadata><files><file src=\"DataA\" target=\"Database\" /><file src=\"DataB\" target=\"Database\" /></files></package>");
+            Directory.CreateDirectory(Path.Combine(_out, "Web"));
+            File.Copy(Path.Combine(WEB, "packages.json"), Path.Combine(_out, "Web", "packages.json"));
+            Directory.CreateDirectory(Path.Combine(_out, "DataA", "Data", "Model"));
+            foreach (string file in Directory.GetFiles(Path.Combine(WEB, "Database", "Demo.Core", "Data", "Model")))
+            {
+                File.Copy(file, Path.Combine(_out, "DataA", "Data", "Model", Path.GetFileName(file)));
+            }
+            string dataFile = Path.Combine(_out, "DataB", "Data", "Base", "Customers.xml");
+            Directory.CreateDirectory(Path.GetDirectoryName(dataFile));
+            File.Copy(DATA_FILE, dataFile);
+
+            var (exitCode, output) = ProgramRun.Main("-gss", Path.GetRelativePath(System.Environment.CurrentDirectory, dataFile), "-w", _out, "-dev");
+
+            Assert.True(exitCode == 0, output);
+            Assert.True(File.Exists(Path.Combine(_out, "DataB", "Migration", "[Next]", "Customers.sql")));
         }
 
         /// <summary>

@@ -64,6 +64,27 @@ namespace GalmeZo.Tests.DataModel
         }
 
         [Fact]
+        public void GenerateMigrationScript_AcceptsRelativeModelFile()
+        {
+            using (var files = new DataModelTestFiles())
+            {
+                Assert.Equal(0, Run(out string output, "-gms", Path.GetRelativePath(System.Environment.CurrentDirectory, files.ModelFile("Customer")), "-w", files.WorkingDirectory));
+                Assert.True(File.Exists(Path.Combine(files.PackageDirectory, "Migration", "[Next]", "Customer.sql")));
+            }
+        }
+
+        [Fact]
+        public void GetSQLObject_WithConnection_FindsRelativeFileBeforeConnecting()
+        {
+            using (var files = new DataModelTestFiles())
+            {
+                string file = Path.Combine(files.PackageDirectory, "SQL", "StoredProcedures", "usp_CustomerList.sql");
+                Run(out string output, "-gso", Path.GetRelativePath(System.Environment.CurrentDirectory, file), "-w", files.WorkingDirectory, "-cs", "Server=127.0.0.1,1;Database=Demo;Connect Timeout=1");
+                Assert.Contains("SQL error occurred", output);
+            }
+        }
+
+        [Fact]
         public void ListADETypes_PrintsTypesWithSQLType()
         {
             Assert.Equal(0, Run(out string output, "-lat"));

@@ -54,6 +54,24 @@ namespace GalmeZo.Tests.Packages
         }
 
         [Fact]
+        public void Deploy_SourceIndivDirectory_SkipsIgnoredPaths()
+        {
+            using (var feed = new PackageFeed())
+            {
+                string source = Path.Combine(feed.Root, "sid");
+                Directory.CreateDirectory(Path.Combine(source, "skip"));
+                File.WriteAllText(Path.Combine(source, "keep.txt"), "k");
+                File.WriteAllText(Path.Combine(source, "skip", "s.txt"), "s");
+                Directory.CreateDirectory(feed.WebFile("Indiv"));
+
+                Assert.Equal(0, Run(feed.Args("-d", PackageFeed.Licence("Test.A 1.0.0.1"), "-sid", source, "-ii", "skip")).Result);
+
+                Assert.True(File.Exists(feed.WebFile("Indiv/keep.txt")));
+                Assert.False(File.Exists(feed.WebFile("Indiv/skip/s.txt")));
+            }
+        }
+
+        [Fact]
         public void Deploy_WhatIf_WritesNothing()
         {
             using (var feed = new PackageFeed())

@@ -30,6 +30,20 @@ namespace GalmeZo.Tests.Packaging
             }
         }
 
+        [Fact]
+        public void GetLicence_PrintsGivenFile()
+        {
+            using (var folder = new PackagingFolder())
+            {
+                folder.Write(("lic/my.json", LICENCE));
+
+                var result = folder.Run("-gl", folder.Path2("lic/my.json"), "-w", folder.Root);
+
+                Assert.Equal(0, result.ExitCode);
+                Assert.Contains("Id: Test.A, Version: 1.0.0.1", result.Output);
+            }
+        }
+
         [Theory]
         [InlineData("json", "{\"Configuration\":\"Release\",\"Id\":\"Test.C\",\"Version\":\"\"}")]
         [InlineData("manifest", "[{\"Configuration\":\"Local\",\"Id\":\"My.Pkg\",\"Version\":\"#\"}]")]
