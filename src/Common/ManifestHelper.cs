@@ -215,11 +215,11 @@ namespace GalmeZo.Common
         {
             try
             {
-                // File.Create overwrites an existing file, so a failed save can leave the earlier
-                // contents lost.
-                using (FileStream nuspecStream = System.IO.File.Create(strManifestFile))
+                // The manifest is written to memory first, so a failed save keeps the earlier file.
+                using (MemoryStream nuspecStream = new MemoryStream())
                 {
                     manifest.Save(nuspecStream);
+                    System.IO.File.WriteAllBytes(strManifestFile, nuspecStream.ToArray());
                 }
             }
             catch (Exception ex)

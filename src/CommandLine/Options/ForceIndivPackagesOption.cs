@@ -15,7 +15,7 @@ namespace GalmeZo.CommandLine.Options
             Option = (c, a, co) => c.ForceIndivPackages = CommandLineParser.ExistsOption(a, co);
             ShortCommand = "fip";
             LongCommand = "forceindivpackages";
-            Description = "Runs the command without changes.";
+            Description = "Installs the sql objects of indiv packages, also when sql objects are ignored.";
             Usages = new String[] {
                 $"{CommandLineParser.OptionPrefix}fip",
             };

@@ -112,6 +112,9 @@ namespace GalmeZo.Tests.Packaging
                 Assert.Equal("Test.C", manifest.Metadata.DependencyGroups.Single().Packages.Single().Id);
                 Assert.Equal("readme.txt", manifest.Files.Single().Source);
                 Assert.Equal(20, folder.Run("-um", file, "{\"Id\":").ExitCode);
+                // Without the required authors the save fails and the file stays as it was.
+                Assert.Equal(20, folder.Run("-um", file, "{\"Id\":\"My.Pkg\",\"Version\":\"2.0.0\"}").ExitCode);
+                Assert.Equal("1.2.0", ManifestHelper.GetManifest(file).Metadata.Version.ToString());
             }
         }
 
