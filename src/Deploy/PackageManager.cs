@@ -479,6 +479,8 @@ namespace GalmeZo.Deploy
 			{
 				strSourceIndivDirectory = Path.Combine(Command.WebDirectory, Command.SourceIndivDirectory);
 			}
+			// A trailing separator would shift the relative paths cut below by one character.
+			strSourceIndivDirectory = Path.TrimEndingDirectorySeparator(strSourceIndivDirectory);
 
 			// A path that names an Indiv.zip file directly is extracted instead of being treated
 			// as a directory; next, an Indiv.zip inside the source directory takes precedence over
@@ -913,7 +915,7 @@ namespace GalmeZo.Deploy
 				// A directory is kept when it is an ignored path, lies below one, or contains one,
 				// because deleting a parent recursively would also remove the ignored content.
 				// Trailing separators stop "ab" from matching "a".
-				if (Command.IgnoreIndiv.Any(i => (strDir.Trim('\\') + "\\").StartsWith(Path.Combine(Command.IndivDirectory, i).Trim('\\') + "\\", StringComparison.OrdinalIgnoreCase) || (Path.Combine(Command.IndivDirectory, i).Trim('\\') + "\\").StartsWith(strDir.Trim('\\') + "\\", StringComparison.OrdinalIgnoreCase)))
+				if (Command.IgnoreIndiv.Any(i => (strDir.Trim(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar).StartsWith(Path.Combine(Command.IndivDirectory, i).Trim(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || (Path.Combine(Command.IndivDirectory, i).Trim(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar).StartsWith(strDir.Trim(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
 				{
 					Output.Print(OutputLevel.Trace, Command.Progress[ProgressType.Step], $"Skipping indiv directory '{strDir}' because it is specified to be ignored.");
 					continue;

@@ -1053,10 +1053,9 @@ namespace GalmeZo.Environment
             }
 
             bool bCanRollback = this.IsEnvironmentRollbackCapable(environment);
-            var strRollbackMessage = string.Empty;
+            var strRollbackMessage = "Rollback of web servers is not supported:";
             if (bCanRollback == false)
             {
-                strRollbackMessage = "Rollback of web servers is not supported:";
                 if (environment.Servers.Count(s => s.ServerType == ServerType.Database) == 0)
                 {
                     strRollbackMessage += " No database server found.";
@@ -1320,7 +1319,7 @@ namespace GalmeZo.Environment
 
                         // Commands that grant access to UNC paths are prepended, so the network
                         // shares are reachable before the deploy command runs.
-                        if (!string.IsNullOrWhiteSpace(this.Command.SourceIndivDirectory) && new Uri(this.Command.SourceIndivDirectory).IsUnc && !string.IsNullOrWhiteSpace(server.Username))
+                        if (!string.IsNullOrWhiteSpace(this.Command.SourceIndivDirectory) && Uri.TryCreate(this.Command.SourceIndivDirectory, UriKind.Absolute, out var sourceIndivUri) && sourceIndivUri.IsUnc && !string.IsNullOrWhiteSpace(server.Username))
                         {
                             strScript = executor.GetAccessToRemoteDirectoryScript(this.Command.SourceIndivDirectory, server.Username, server.Password) + strScript;
                         }

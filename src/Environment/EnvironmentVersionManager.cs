@@ -1036,7 +1036,7 @@ namespace GalmeZo.Environment
                         // Access to the UNC source indiv directory is requested first, and only
                         // when a remote username is given; the prefix must come before the deploy
                         // call that reads from that share.
-                        if (!String.IsNullOrWhiteSpace(Command.SourceIndivDirectory) && new Uri(Command.SourceIndivDirectory).IsUnc && !String.IsNullOrWhiteSpace(strRemoteUsername))
+                        if (!String.IsNullOrWhiteSpace(Command.SourceIndivDirectory) && Uri.TryCreate(Command.SourceIndivDirectory, UriKind.Absolute, out Uri uriSourceIndiv) && uriSourceIndiv.IsUnc && !String.IsNullOrWhiteSpace(strRemoteUsername))
                         {
                             strPSCode = executor.GetAccessToRemoteDirectoryScript(Command.SourceIndivDirectory, strRemoteUsername, strRemotePassword) + strPSCode;
                         }

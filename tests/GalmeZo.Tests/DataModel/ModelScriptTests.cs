@@ -104,6 +104,20 @@ namespace GalmeZo.Tests.DataModel
             }
         }
 
+        [Fact]
+        public void HistoryEntity_OfEntityWithoutAlias_IsNamedByItsPhysName()
+        {
+            using (var files = new DataModelTestFiles())
+            {
+                var repository = LoadRepository(files);
+                string sql = new ModelSqlScript(repository.Resolve("CountryHst")) { Repository = repository }.GenerateMigrationScript();
+
+                // Not "Hst_P" and legacy rows of alias 'Hst', which every alias-less history table would share.
+                Assert.Contains("ADD CONSTRAINT [tCountryHst_P] PRIMARY KEY", sql);
+                Assert.DoesNotContain("adeTABELLE", sql);
+            }
+        }
+
         [Theory]
         [InlineData("datetime2", "datetime2(7)", true)]
         [InlineData("decimal", "DECIMAL (18, 0)", true)]

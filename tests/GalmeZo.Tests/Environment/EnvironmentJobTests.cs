@@ -109,6 +109,29 @@ namespace GalmeZo.Tests.Environment
         }
 
         [Fact]
+        public void UpdateEnvironment_TakesASourceIndivDirectoryRelativeToTheWeb()
+        {
+            using var trial = new EnvironmentTrial();
+            Directory.CreateDirectory(Path.Combine(trial.WebPath("WEB1"), "App_Data", "IndivSource"));
+            File.WriteAllText(Path.Combine(trial.WebPath("WEB1"), "App_Data", "IndivSource", "extra.txt"), "extra");
+
+            var (exitCode, output) = trial.Run("-uenv", trial.EnvironmentFile("Application Update"), trial.NewLicence, "-w", trial.Controller, "-s", trial.Feed, "-sid", "App_Data/IndivSource");
+
+            Assert.Equal(0, exitCode);
+            Assert.True(File.Exists(Path.Combine(trial.WebPath("WEB1"), "Indiv", "extra.txt")), output);
+        }
+
+        [Fact]
+        public void UpdateEnvironment_SaysRollbackIsNotSupported_WhenNoCurrentLicenceIsFound()
+        {
+            using var trial = new EnvironmentTrial();
+
+            var (_, output) = trial.Run("-uenv", trial.EnvironmentFile("Application Update", withDatabase: true), trial.NewLicence, "-w", trial.Controller, "-s", trial.Feed, "-trantype", "Single");
+
+            Assert.Contains("Rollback of web servers is not supported: No current configuration was found.", output);
+        }
+
+        [Fact]
         public void PreloadEnvironment_LoadsTheLicencePackagesIntoTheServerCache()
         {
             using var trial = new EnvironmentTrial();

@@ -72,6 +72,41 @@ namespace GalmeZo.Tests.Packages
         }
 
         [Fact]
+        public void Deploy_ForceSourceIndiv_KeepsParentOfIgnoredFolder()
+        {
+            using (var feed = new PackageFeed())
+            {
+                string source = Path.Combine(feed.Root, "sid");
+                Directory.CreateDirectory(source);
+                Directory.CreateDirectory(feed.WebFile("Indiv/a/b"));
+                File.WriteAllText(feed.WebFile("Indiv/a/b/keep.txt"), "k");
+                File.WriteAllText(feed.WebFile("Indiv/a/old.txt"), "o");
+
+                Assert.Equal(0, Run(feed.Args("-d", PackageFeed.Licence("Test.B 2.0.0.0"), "-sid", source, "-fsid", "-ii", "a/b")).Result);
+
+                Assert.True(File.Exists(feed.WebFile("Indiv/a/b/keep.txt")));
+                Assert.False(File.Exists(feed.WebFile("Indiv/a/old.txt")));
+            }
+        }
+
+        [Fact]
+        public void Deploy_ForceSourceIndiv_SourceWithTrailingSeparator()
+        {
+            using (var feed = new PackageFeed())
+            {
+                string source = Path.Combine(feed.Root, "sid");
+                Directory.CreateDirectory(Path.Combine(source, "c"));
+                File.WriteAllText(Path.Combine(source, "c", "s.txt"), "s");
+                Directory.CreateDirectory(feed.WebFile("Indiv/c"));
+                File.WriteAllText(feed.WebFile("Indiv/c/s.txt"), "old");
+
+                Assert.Equal(0, Run(feed.Args("-d", PackageFeed.Licence("Test.B 2.0.0.0"), "-sid", source + Path.DirectorySeparatorChar, "-fsid")).Result);
+
+                Assert.Equal("s", File.ReadAllText(feed.WebFile("Indiv/c/s.txt")));
+            }
+        }
+
+        [Fact]
         public void Deploy_WhatIf_WritesNothing()
         {
             using (var feed = new PackageFeed())

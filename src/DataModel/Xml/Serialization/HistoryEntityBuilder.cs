@@ -70,10 +70,10 @@ namespace GalmeZo.DataModel.Xml.Serialization
             var sqlEntity = entity.SQLEntity.Clone();
             sqlEntity.Entity = hstEntity;
 
-            // Example: PhysName "Order" becomes "OrderHst". A null Alias becomes "Hst", because
-            // concatenating null yields the empty string.
+            // Example: PhysName "Order" becomes "OrderHst". A blank Alias stays blank, so the
+            // history table, like its original, is named by its PhysName ("OrderHst_P").
             sqlEntity.PhysName = sqlEntity.PhysName + HISTORY_SUFFIX;
-            sqlEntity.Alias = sqlEntity.Alias + HISTORY_SUFFIX;
+            sqlEntity.Alias = string.IsNullOrEmpty(sqlEntity.Alias) ? sqlEntity.Alias : sqlEntity.Alias + HISTORY_SUFFIX;
 
             return sqlEntity;
         }
