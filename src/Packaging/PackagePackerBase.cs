@@ -102,10 +102,10 @@ namespace GalmeZo.Packaging
             Manifest manifest = null;
 
             // Without a package id, ManifestHelper picks the manifest from the working directory
-            // alone. With an id, it picks that package's manifest.
+            // alone. With an id, it picks that package's manifest; a manifest file is taken as is.
             string strFilePath = String.IsNullOrEmpty(strPackageId)
                 ? ManifestHelper.GetManifestFile(this.WorkingDirectory)
-                : ManifestHelper.GetManifestFile(this.WorkingDirectory, strPackageId);
+                : ManifestHelper.IsManifestFile(strPackageId) ? strPackageId : ManifestHelper.GetManifestFile(this.WorkingDirectory, strPackageId);
 
             if (String.IsNullOrEmpty(strFilePath))
             {
@@ -796,7 +796,7 @@ namespace GalmeZo.Packaging
                     }
                 }
 
-                DBPackage.IsValid(strDependencyFile);
+                if (File.Exists(strDependencyFile)) DBPackage.IsValid(strDependencyFile);
 
                 string[] allFiles = Directory.GetFiles(dir, "*.*", SearchOption.AllDirectories);
                 // A version folder holding nothing but Dependency.xml is rejected because there is

@@ -226,7 +226,7 @@ namespace GalmeZo.Web
 
         public void InitializeIIS(string strDirectory, string strHostURL)
         {
-            strDirectory = string.IsNullOrEmpty(strDirectory) ? Command.WorkingDirectory : strDirectory.TrimEnd(Path.GetInvalidPathChars());
+            strDirectory = string.IsNullOrEmpty(strDirectory) ? Command.WorkingDirectory : Path.GetFullPath(strDirectory.TrimEnd(Path.GetInvalidPathChars()));
             string strRootDirectory = GetRootDirectory(strDirectory);
             string strAlias = GetAlias(strRootDirectory);
             string fullQualifiedHostUrl;
@@ -747,11 +747,12 @@ namespace GalmeZo.Web
             }
             // Only .config files exactly two folder levels below the web directory are merged, and
             // the top-level "Indiv" folder is skipped. app.config is appended after them, so it is
-            // the last input to the merge.
-            return (from dir in rootDirectory.GetDirectories()
+            // the last input to the merge. Folders and files are taken in the order of their names,
+            // as Windows lists them, whatever order the file system returns.
+            return (from dir in rootDirectory.GetDirectories().OrderBy(d => d.Name, StringComparer.OrdinalIgnoreCase)
                     where !dir.Name.Equals("Indiv", StringComparison.OrdinalIgnoreCase)
-                    from subdir in dir.GetDirectories()
-                    from file in subdir.GetFiles("*.config")
+                    from subdir in dir.GetDirectories().OrderBy(d => d.Name, StringComparer.OrdinalIgnoreCase)
+                    from file in subdir.GetFiles("*.config").OrderBy(f => f.Name, StringComparer.OrdinalIgnoreCase)
                     select file.FullName).ToList();
         }
 

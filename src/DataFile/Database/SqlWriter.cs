@@ -543,9 +543,9 @@ namespace GalmeZo.DataFile.Database
             Write(".");
             WriteName(recordHst.Set.Table.Name);
             Write(" (");
-            WriteColumns(recordHst, true, false);
+            WriteHistorySelectColumns(recordHst, true);
             Write(") SELECT TOP 1 ");
-            WriteHistorySelectColumns(recordHst);
+            WriteHistorySelectColumns(recordHst, false);
             Write(" FROM ");
             WriteName(recordHst.Set.Table.Schema);
             Write(".");
@@ -560,7 +560,7 @@ namespace GalmeZo.DataFile.Database
             WriteLine(string.Empty);
         }
 
-        private void WriteHistorySelectColumns(Record record)
+        private void WriteHistorySelectColumns(Record record, bool bNamesOnly)
         {
             BeginNewList();
             foreach (var column in record.Set.Table.Columns)
@@ -573,10 +573,10 @@ namespace GalmeZo.DataFile.Database
                 object? oValue = GetContainerValue(record, column, true);
 
                 WriteListSeparator(", ");
-                if (oValue == null)
+                if (bNamesOnly || oValue == null)
                 {
                     // A column with no value takes its current value from the closed row through
-                    // the SELECT.
+                    // the SELECT; the insert list names the same columns.
                     WriteName(column.Name);
                 }
                 else if (column.Name == "CrtDat")
@@ -1126,22 +1126,22 @@ namespace GalmeZo.DataFile.Database
         }
 
         /// <summary>
-        /// Compares every column except the creation/update stamps and identity columns, so two
-        /// history rows count as equal on data alone.
+        /// Compares every column except the creation/update stamps, identity columns and columns
+        /// without a value, so two history rows count as equal on data alone.
         /// </summary>
         private void WriteContentClause(Record record, RecordVersion version)
         {
             BeginNewList();
             foreach (var column in record.Set.Table.Columns)
             {
-                if (column.IsUpdCrtColumn || column.IsIdentity)
+                object? oValue = record.GetValue(column, version);
+                if (column.IsUpdCrtColumn || column.IsIdentity || oValue == null)
                 {
                     continue;
                 }
 
                 WriteListSeparator(" AND ");
                 WriteName(column.Name);
-                object? oValue = record.GetValue(column, version);
                 Write(oValue == DBNull.Value ? " IS " : " = ");
                 WriteValue(oValue, column);
             }

@@ -204,11 +204,9 @@ namespace GalmeZo.DataFile.Model
 
                 result.AddSet(newSet);
 
-                // The loop reads each rule back from newSet itself, using the columns of the old
-                // set's table, so the rules of setOld are not copied here.
                 foreach (Column column in setOld.Table.Columns)
                 {
-                    UpdateRule updateRule = newSet.GetUpdateRule(column);
+                    UpdateRule updateRule = setOld.GetUpdateRule(column);
                     if (updateRule != UpdateRule.Unspecified)
                     {
                         newSet.SetUpdateRule(column.Name, updateRule);

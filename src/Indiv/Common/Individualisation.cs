@@ -209,7 +209,7 @@ namespace GalmeZo.Indiv.Common
 
 				// Stores the path relative to WebDirectory, e.g. "<WebDirectory>\Indiv\a.aspx"
 				// becomes "Indiv\a.aspx". This assumes WebDirectory is a prefix of the path.
-				strName = strPath.IndexOf(command.WebDirectory, StringComparison.InvariantCultureIgnoreCase) >= 0 ? strPath.Substring(command.WebDirectory.Length + 1) : strPath;
+				strName = strPath.IndexOf(command.WebDirectory, StringComparison.InvariantCultureIgnoreCase) >= 0 ? strPath.Substring(command.WebDirectory.TrimEnd(Path.DirectorySeparatorChar).Length + 1) : strPath;
 			}
 			return strName;
 		}

@@ -251,9 +251,9 @@ namespace GalmeZo.Web.Common {
 				info.Start();
 				var data = info.StandardOutput.ReadToEnd();
 				// Builds the other spelling of the path so a vdir matches with or without a
-				// trailing backslash. For example, "C:\web\site" also tries "C:\web\site\", and
+				// trailing separator. For example, "C:\web\site" also tries "C:\web\site\", and
 				// "C:\web\site\" also tries "C:\web\site".
-				var directory = strWebDirectory.EndsWith(@"\") ? strWebDirectory.Substring(0, strWebDirectory.Length - 1) : strWebDirectory + @"\";
+				var directory = strWebDirectory.EndsWith(Path.DirectorySeparatorChar) ? strWebDirectory.Substring(0, strWebDirectory.Length - 1) : strWebDirectory + Path.DirectorySeparatorChar;
 				var virtualApp = XDocument
 					.Parse(data)
 					.Descendants("VDIR")

@@ -209,6 +209,39 @@ namespace GalmeZo.Tests.DataFile
             Assert.Contains("ELSE\r\nBEGIN\r\n    UPDATE [dbo].[tValue] SET [Value] = " + expected + " WHERE [Id] = 1", sql.Replace(System.Environment.NewLine, "\r\n"));
         }
 
+        [Fact]
+        public void WriteRecord_HistoryRowsHandleColumnsWithoutValue()
+        {
+            var container = new Container(false);
+            Set s = AddSet(container, container.CreateEmptyData(), "tProduct", ("Id", typeof(int)), ("Code", typeof(string)), ("Price", typeof(decimal)));
+            s.UpdateHistory = true;
+            s.Table.HasHistoryTable = true;
+            // The record gives no Price, as a data file may leave out a nullable field.
+            Record r = AddRecord(s, DatabaseAction.Insert, 1, "A");
+
+            var writer = new SqlWriter(null) { UseGetDateFunction = true };
+            writer.WriteRecord(r);
+
+            string sql = writer.ToString();
+            Assert.Contains("IF NOT EXISTS (SELECT 0 FROM [tProductHst] WHERE [Id] = 1 AND [Code] = 'A')", sql);
+            // The new history version copies Price from the closed row, so the insert list names it too.
+            Assert.Contains("INSERT INTO [dbo].[tProductHst] ([Id], [Code], [Price], [DelDat]) SELECT TOP 1 1, 'A', [Price], '99991231' FROM", sql);
+        }
+
+        [Fact]
+        public void CreateDataFromContainerData_CopiesColumnUpdateRules()
+        {
+            var container = new Container(false);
+            Set s = AddSet(container, container.CreateEmptyData(), "tCustomer", ("Id", typeof(int)), ("Since", typeof(DateTime)));
+            // A record read before the Column element takes the first row slot of the table.
+            AddRecord(s, DatabaseAction.None, 1, DBNull.Value);
+            s.SetUpdateRule("Since", UpdateRule.KeepChanges);
+
+            Set copy = new Container(false).CreateDataFromContainerData(s.Data).Sets.Single();
+
+            Assert.Equal(UpdateRule.KeepChanges, copy.GetUpdateRule("Since"));
+        }
+
         [Theory]
         [InlineData(false, "DELETE FROM [dbo].[tCountry] WHERE [Id] = 4")]
         [InlineData(true, "UPDATE [dbo].[tCountry] SET [DelDat] = @CURRENTDATE WHERE [Id] = 4")]

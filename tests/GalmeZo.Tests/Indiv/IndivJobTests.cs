@@ -24,6 +24,18 @@ namespace GalmeZo.Tests.Indiv
         }
 
         [Fact]
+        public void AcceptIndividualisation_NamesTheFileRelativeToAWebDirectoryGivenWithTrailingSeparator()
+        {
+            using (var web = new IndivWeb())
+            {
+                var result = ProgramRun.Main(new[] { "-ai", "Indiv/js/a.js", "js/a.js", "-w", web.Directory + Path.DirectorySeparatorChar });
+
+                Assert.Equal(0, result.ExitCode);
+                Assert.Contains("Indiv/js/a.js (File, Indiv): Accepted", result.Output);
+            }
+        }
+
+        [Fact]
         public void AcceptIndividualisations_AcceptsEveryEntryOfJsonFile()
         {
             using (var web = new IndivWeb())

@@ -201,6 +201,40 @@ namespace GalmeZo.Tests.Packaging
             }
         }
 
+        [Fact]
+        public void Pack_TakesManifestFile()
+        {
+            using (var folder = new PackagingFolder())
+            {
+                WriteProject(folder, "WebForms");
+
+                var result = folder.Run("-p", folder.Path2("proj/My.Pkg.nuspec"), "-w", folder.Path2("proj"), "-s", folder.Feed);
+
+                Assert.Equal(0, result.ExitCode);
+                Assert.True(File.Exists(Path.Combine(folder.Out, "My.Pkg.1.0.0.1.nupkg")));
+            }
+        }
+
+        /// <summary>
+        /// Migration folders are checked together: a name that is no version and a version folder
+        /// without Dependency.xml are both reported.
+        /// </summary>
+        [Fact]
+        public void Pack_ReportsAllMigrationFolderErrors()
+        {
+            using (var folder = new PackagingFolder())
+            {
+                WriteProject(folder, "WebForms");
+                folder.Write(("proj/Data/My.Pkg/Migration/foo/a.sql", "select 1"), ("proj/Data/My.Pkg/Migration/1.0.0.2/a.sql", "select 2"));
+
+                var result = folder.Run("-p", "-w", folder.Path2("proj"), "-s", folder.Feed, "-wf");
+
+                Assert.Equal(20, result.ExitCode);
+                Assert.Contains("2 errors in migration folder found", result.Output);
+                Assert.Contains("1.0.0.2' doesn't contain a 'Dependency.xml' file.", result.Output);
+            }
+        }
+
         /// <summary>
         /// A package packed and pushed to a folder feed (-ps) is deployed from it, with its
         /// dependency and the package metadata file (-addpmd).

@@ -18,15 +18,18 @@ namespace GalmeZo.Tests.Web
         public void BuildWebConfig_MergesTheFragments_AndRemovesWebConfigWhenNoneIsLeft()
         {
             using var run = new WebJobRunner();
-            var fragment = run.Write("web/Comm/TelnoTix/TelnoTix.config", Fragment);
+            var second = run.Write("web/Comm/B/B.config", Fragment.Replace("\"A\"", "\"Bee\""));
+            var fragment = run.Write("web/Comm/A/A.config", Fragment);
             run.Write("web/app.config", "<configuration><appSettings><add key=\"B\" value=\"2\" /></appSettings></configuration>");
             run.Write("web/Indiv/Skip/Skip.config", "<configuration><appSettings><add key=\"Skip\" /></appSettings></configuration>");
 
             Assert.Equal(0, run.Run("-bw", "-w", run.In("web")).ExitCode);
             var adds = XDocument.Load(run.In("web", "web.config")).Descendants("add").Select(a => (string)a.Attribute("key"));
-            Assert.Equal(new[] { "A", "B" }, adds);
+            // Fragments in the order of their folder names, app.config last.
+            Assert.Equal(new[] { "A", "Bee", "B" }, adds);
 
             File.Delete(fragment);
+            File.Delete(second);
             File.Delete(run.In("web", "app.config"));
             Assert.Equal(0, run.Run("-bw", "-w", run.In("web")).ExitCode);
             Assert.False(File.Exists(run.In("web", "web.config")));
@@ -61,8 +64,10 @@ namespace GalmeZo.Tests.Web
             Assert.Equal("1", (string)XDocument.Load(run.In("web", "web.config")).Descendants("add").Single().Attribute("value"));
         }
 
-        [Fact]
-        public void RestartApplicationPool_StopsThePoolKillsItsWorkerAndStartsItAgain()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void RestartApplicationPool_StopsThePoolKillsItsWorkerAndStartsItAgain(bool bTrailingSeparator)
         {
             using var run = new WebJobRunner();
             var web = run.In("Shop");
@@ -79,7 +84,7 @@ namespace GalmeZo.Tests.Web
 
             try
             {
-                var result = run.Run("-rstapp", "-w", web);
+                var result = run.Run("-rstapp", "-w", bTrailingSeparator ? web + Path.DirectorySeparatorChar : web);
 
                 Assert.Equal(0, result.ExitCode);
                 Assert.DoesNotContain("not found", result.Output);
@@ -133,6 +138,18 @@ namespace GalmeZo.Tests.Web
             Assert.Equal(0, result.ExitCode);
             Assert.Contains("URL: http://localhost" + alias, result.Output);
             Assert.Contains(XDocument.Load(run.ApplicationHostConfig).Descendants("application"), a => (string)a.Attribute("path") == alias);
+        }
+
+        [Fact]
+        public void InitializeIIS_RegistersARelativeDirectoryWithItsFullPath()
+        {
+            using var run = new WebJobRunner();
+            Directory.CreateDirectory(run.In("Shop", "Web"));
+
+            Assert.Equal(0, run.Run("-iw", Path.GetRelativePath(System.Environment.CurrentDirectory, run.In("Shop", "Web"))).ExitCode);
+
+            var application = XDocument.Load(run.ApplicationHostConfig).Descendants("application").Single(a => (string)a.Attribute("path") == "/Shop");
+            Assert.Equal(run.In("Shop", "Web"), (string)application.Element("virtualDirectory").Attribute("physicalPath"));
         }
 
         [Theory]
