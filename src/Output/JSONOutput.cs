@@ -99,8 +99,9 @@ namespace GalmeZo.Output
 
         public void Print(ICollection<PackageDependencyInfo> dependencies)
         {
-			// Null and empty are both skipped, so nothing at all is printed instead of "[]".
-			if (dependencies == null || !dependencies.Any())
+			// Only null is skipped; an empty list prints "[]", which readers of -gd take as no
+			// dependencies.
+			if (dependencies == null)
 				return;
 
 			Collection<JSONDependencyInfo> jsonDependencies = new Collection<JSONDependencyInfo>();
