@@ -37,7 +37,7 @@ namespace GalmeZo.Dependency.Analysis
                     foreach (PackageDependency packageDependency in package.Package.DependencyGroups.First().Packages)
                     {
                         // Dependencies that are not among the given packages are not checked.
-                        PackageEntry packageEntry = packages.FirstOrDefault(p => p.Package.Id == packageDependency.Id);
+                        PackageEntry packageEntry = packages.FirstOrDefault(p => p.Package.Id.Equals(packageDependency.Id, StringComparison.OrdinalIgnoreCase));
                         if (packageEntry != null)
                         {
                             // The trailing "-d" is stripped from both sides so debug builds
@@ -76,13 +76,13 @@ namespace GalmeZo.Dependency.Analysis
             {
                 return null;
             }
-            // A version with no release label returns unchanged.
-            if (!version.Release.EndsWith("-d"))
+            // A version with no release label returns unchanged. The label of "1.2.0-d" is "d".
+            if (!("-" + version.Release).EndsWith("-d"))
             {
                 return version;
             }
 
-            return new LegacyNuGetVersion(new NuGetVersion(version.Version, version.Release.Substring(0, version.Release.Length - "-d".Length), null));
+            return new LegacyNuGetVersion(new NuGetVersion(version.Version, version.Release.Substring(0, Math.Max(0, version.Release.Length - "-d".Length)), null));
         }
     }
 }

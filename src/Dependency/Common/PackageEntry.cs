@@ -33,7 +33,7 @@ namespace GalmeZo.Dependency.Common
         /// This is null when no stored version matches Version, for example while Version itself is
         /// null.
         /// </summary>
-        public IPackage Package { get { return PackageVersions.FirstOrDefault(p => p.Id == Id && p.Version == Version); } }
+        public IPackage Package { get { return PackageVersions.FirstOrDefault(p => p.Id.Equals(Id, StringComparison.OrdinalIgnoreCase) && p.Version == Version); } }
         /// <summary>
         /// A directly requested version always wins. Otherwise the highest version any dependent
         /// asked for is used, so with dependents keyed 1.2.0 and 1.10.0 the result is 1.10.0. With

@@ -204,6 +204,34 @@ namespace GalmeZo.Tests.Packages
         }
 
         [Fact]
+        public void GetDependencies_IdInOtherCaseNotAvailable_ReportsConflict()
+        {
+            using (var feed = new PackageFeed())
+            {
+                var (result, output) = Run(feed.Args("-gd", PackageFeed.Licence("Test.A 1.0.0.1", "test.b 3.0.0.0"), "-j"));
+
+                Assert.Equal(0, result);
+                var conflict = JArray.Parse(output.Trim()).Single(i => (string)i["Package"]["Id"] == "Test.A")["Conflicts"].Single();
+                Assert.Equal("3.0.0.0", (string)conflict["InstalledVersion"]);
+            }
+        }
+
+        [Theory]
+        [InlineData("9.0.9.0-beta", 0)]
+        [InlineData("9.0.9.0-d", 1)]
+        public void GetDependencies_DebugBuildComparesLikeItsPlainVersion(string version, int conflicts)
+        {
+            using (var feed = new PackageFeed())
+            {
+                // Test.C needs Test.B 9.9.9.9; a prerelease with the same build number passes, a debug build does not.
+                var (result, output) = Run(feed.Args("-gd", PackageFeed.Licence("Test.C 1.0.0.0", "Test.B " + version), "-j"));
+
+                Assert.Equal(0, result);
+                Assert.Equal(conflicts, JArray.Parse(output.Trim()).Single(i => (string)i["Package"]["Id"] == "Test.C")["Conflicts"].Count());
+            }
+        }
+
+        [Fact]
         public void CreateOfflineRepository_CopiesResolvedPackages()
         {
             using (var feed = new PackageFeed())
