@@ -661,7 +661,7 @@ namespace GalmeZo.Environment
                 if (dictIndivConfig != null &&
                     dictIndivConfig.Any(i =>
                         i.Key.Equals("Environment", StringComparison.OrdinalIgnoreCase)
-                        && i.Value.Equals("Production", StringComparison.OrdinalIgnoreCase)))
+                        && "Production".Equals(i.Value, StringComparison.OrdinalIgnoreCase)))
                 {
                     throw new Exception("Failed to start loading environment. Reason: Production environments are not allowed to be loaded.");
                 }

@@ -97,7 +97,7 @@ namespace GalmeZo.Environment
                 if (Command.DirectoryList.Any())
                 {
                     // Remove manually added directories
-                    aFiles = aFiles.Where(f => Command.DirectoryList.Any(d => f.FullName.StartsWith(d, StringComparison.OrdinalIgnoreCase)) == false).ToList();
+                    aFiles = aFiles.Where(f => Command.DirectoryList.Any(d => f.FullName.StartsWith(Path.TrimEndingDirectorySeparator(Path.GetFullPath(d)) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) == false).ToList();
                     strAppliedDirectorieSettings = " and with additional directories '" + string.Join(", ", Command.DirectoryList) + "'";
                 }
 

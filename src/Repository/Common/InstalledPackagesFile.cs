@@ -280,9 +280,7 @@ namespace GalmeZo.Repository.Common
 
             foreach (PackageEntry package in unsortedPackages)
             {
-                // Ordinal, case-sensitive id comparison here, unlike the case-insensitive matching
-                // elsewhere in this class.
-                if (packageReferences.FirstOrDefault(p => p.PackageIdentity.Id == package.Id) == null)
+                if (packageReferences.FirstOrDefault(p => p.PackageIdentity.Id.Equals(package.Id, StringComparison.InvariantCultureIgnoreCase)) == null)
                 {
                     package.MarkToUninstall = true;
                 }

@@ -45,10 +45,10 @@ namespace GalmeZo.Repository.Common
                 return;
 
             Collection<PackageDependencyGroup> lstAllDependencyGroups = new Collection<PackageDependencyGroup>();
-            // Unlike DBRepositoryPackage, blank ids or versions are not checked here before being
-            // passed on.
+            // A dependency stored without a version (written for a range without a minimum) reads
+            // back as any version.
             List<PackageDependency> lstDependency = installedPackage.Dependencies.Select(dependency =>
-                new PackageDependency(dependency.Id,
+                new PackageDependency(dependency.Id, dependency.Version == null ? VersionRange.All :
                     new VersionRange(new LegacyNuGetVersion(
                         dependency.Version)))).ToList();
 

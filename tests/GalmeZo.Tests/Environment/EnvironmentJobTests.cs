@@ -211,6 +211,20 @@ namespace GalmeZo.Tests.Environment
         }
 
         [Fact]
+        public void LoadEnvironmentVersion_GoesOn_WhenTheControllerIndivConfigHasAnEnvironmentKeyWithoutValue()
+        {
+            using var trial = new EnvironmentTrial();
+            Directory.CreateDirectory(Path.Combine(trial.Controller, "Indiv"));
+            File.WriteAllText(Path.Combine(trial.Controller, "Indiv", "Indiv.config"), "<appSettings><add key=\"Environment\" /></appSettings>");
+            var version = trial.In("versions", "v1");
+            Directory.CreateDirectory(version);
+
+            var (_, output) = trial.Run("-lev", trial.EnvironmentFile("Load Environment Version"), version, "-w", trial.Controller);
+
+            Assert.Contains($"Start loading environment version '{version}'", output);
+        }
+
+        [Fact]
         public void RemoveEnvironmentVersion_DeletesTheFolder_AndOnlyWarnsWhenItIsGone()
         {
             using var trial = new EnvironmentTrial();

@@ -102,6 +102,20 @@ namespace GalmeZo.Tests.Environment
             Assert.Equal(expected, string.Join(",", files));
         }
 
+        [Fact]
+        public void BackupStorage_LeavesOutOnlyFilesUnderTheListedDirectory_GivenRelative()
+        {
+            using var trial = new EnvironmentTrial();
+            File.WriteAllText(Path.Combine(trial.Storage, "Temp", "t.txt"), "t");
+            File.WriteAllText(Path.Combine(trial.Storage, "Temp2.txt"), "kept");
+            var backup = trial.In("backup");
+            var temp = Path.GetRelativePath(System.Environment.CurrentDirectory, Path.Combine(trial.Storage, "Temp"));
+
+            Assert.Equal(0, trial.Run("-bst", trial.Storage, backup, "-dlst", temp).ExitCode);
+
+            Assert.Equal(new[] { "Temp2.txt" }, Directory.GetFiles(backup, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(backup, f)));
+        }
+
         private static void Write(string file, DateTime lastWrite)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(file));

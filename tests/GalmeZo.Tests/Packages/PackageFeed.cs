@@ -13,7 +13,8 @@ namespace GalmeZo.Tests.Packages
     /// A temporary folder with a local package feed, a cache folder and a working directory.
     /// Feed: Test.B 1.0.0.0 (web, database, tools, dev and setup content), Test.A 1.0.0.1 (needs
     /// Test.B 1.0.0.0), Test.A 1.2.0 (no dependency), Test.B 2.0.0.0, Test.C 1.0.0.0 (needs
-    /// Test.B 9.9.9.9, which the feed lacks), Test.E 1.0.0.0 (needs Test.B 2.0.0.0).
+    /// Test.B 9.9.9.9, which the feed lacks), Test.E 1.0.0.0 (needs Test.B 2.0.0.0), Test.F 1.0.0.0
+    /// (needs Test.B of any version).
     /// </summary>
     internal sealed class PackageFeed : IDisposable
     {
@@ -47,6 +48,7 @@ namespace GalmeZo.Tests.Packages
             Add("Test.B", "2.0.0.0", null, ("WebContent/bin/Test.B.dll", "B 2"));
             Add("Test.C", "1.0.0.0", ("Test.B", "9.9.9.9"), ("WebContent/bin/Test.C.dll", "C"));
             Add("Test.E", "1.0.0.0", ("Test.B", "2.0.0.0"), ("WebContent/bin/Test.E.dll", "E"));
+            Add("Test.F", "1.0.0.0", ("Test.B", null), ("WebContent/bin/Test.F.dll", "F"));
         }
 
         /// <summary>
@@ -80,7 +82,7 @@ namespace GalmeZo.Tests.Packages
             if (dependency.HasValue)
             {
                 builder.DependencyGroups.Add(new PackageDependencyGroup(NuGetFramework.AnyFramework,
-                    new[] { new PackageDependency(dependency.Value.Id, new VersionRange(NuGetVersion.Parse(dependency.Value.Version))) }));
+                    new[] { new PackageDependency(dependency.Value.Id, dependency.Value.Version == null ? VersionRange.All : new VersionRange(NuGetVersion.Parse(dependency.Value.Version))) }));
             }
 
             string source = Path.Combine(Root, "src", id, version);

@@ -287,6 +287,30 @@ namespace GalmeZo.Tests.Packages
         }
 
         [Fact]
+        public void CreateInstalledPackagesFile_SecondRunReadsDependencyWithoutVersion()
+        {
+            using (var feed = new PackageFeed())
+            {
+                Assert.Equal(0, Run(feed.Args("-cipf", PackageFeed.Licence("Test.F 1.0.0.0"))).Result);
+                Assert.Equal(0, Run(feed.Args("-cipf", PackageFeed.Licence("Test.F 1.0.0.0"))).Result);
+            }
+        }
+
+        [Fact]
+        public void PreloadPackages_MigratesPackagesConfigWithIdInOtherCase()
+        {
+            using (var feed = new PackageFeed())
+            {
+                File.WriteAllText(feed.WebFile("packages.config"),
+                    "<packages><package id=\"Test.A\" version=\"1.0.0.1\" /><package id=\"test.b\" version=\"1.0.0.0\" /></packages>");
+                Assert.Equal(0, Run(feed.Args("-plp", PackageFeed.Licence("Test.A 1.0.0.1"))).Result);
+
+                var installed = JArray.Parse(File.ReadAllText(feed.WebFile("packages.json")));
+                Assert.Equal(new[] { "Test.A", "Test.B" }, installed.Select(p => (string)p["Id"]).OrderBy(i => i));
+            }
+        }
+
+        [Fact]
         public void List_ShowsNewestVersions()
         {
             using (var feed = new PackageFeed())
