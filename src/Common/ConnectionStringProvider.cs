@@ -23,11 +23,11 @@ namespace GalmeZo.Common
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         /// <summary>
-        /// Values are word characters, backslash and hyphen only. A name with dots or spaces is cut
+        /// Values are word characters, dots, backslash and hyphen only. A name with spaces is cut
         /// short, and the master replacement below only swaps that part.
         /// </summary>
         private static readonly Regex DATABASE_REGEX = new Regex(
-            @"(?<=(Database|Initial Catalog)\s*=\s*)[\w\\-]+",
+            @"(?<=(Database|Initial Catalog)\s*=\s*)[\w\.\\-]+",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         private static readonly Regex TRUSTEDCONNECTION_REGEX = new Regex(
@@ -39,11 +39,10 @@ namespace GalmeZo.Common
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         /// <summary>
-        /// Only word characters are matched. A password with symbols is partly masked and partly
-        /// parsed.
+        /// The value runs up to the next semicolon, so a password with symbols is masked whole.
         /// </summary>
         private static readonly Regex PASSWORD_REGEX = new Regex(
-            @"(?<=(Password|Pwd)\s*=\s*)[\w]+",
+            @"(?<=(Password|Pwd)\s*=\s*)[^;]+",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         private static readonly Regex COMMAND_TIMEOUT_VALUE_REGEX = new Regex(

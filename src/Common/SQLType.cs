@@ -148,7 +148,8 @@ namespace GalmeZo.Common
                     throw new ArgumentException("Data type '" + type + "' takes no length.", nameof(dataType));
                 if (length == "max" && !allowsMax)
                     throw new ArgumentException("Data type '" + type + "' takes no length max.", nameof(dataType));
-                if (length != "max" && int.Parse(length, CultureInfo.InvariantCulture) == 0)
+                // Fractional seconds may be 0, e.g. time(0) or datetime2(0).
+                if (length != "max" && int.Parse(length, CultureInfo.InvariantCulture) == 0 && (!PRECISION_TYPES.Contains(type) || type.Equals("float", StringComparison.OrdinalIgnoreCase)))
                     throw new ArgumentException("Invalid length in data type '" + dataType + "'.", nameof(dataType));
             }
             if (scale != null && !SCALE_TYPES.Contains(type))

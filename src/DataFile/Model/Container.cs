@@ -182,6 +182,7 @@ namespace GalmeZo.DataFile.Model
             }
 
             Data result = CreateEmptyData();
+            result.Caption = dataOld.Caption;
             result.Template = dataOld.Template;
             result.Type = dataOld.Type;
 

@@ -242,11 +242,9 @@ namespace GalmeZo.DataFile.Xml
                                     {
                                         writer.WriteStartElement(DataFileXmlConstants.FIELD_XMLELEMENT_NAME);
                                         writer.WriteAttributeString(DataFileXmlConstants.NAME_XMLATTRIBUTE_NAME, column.Name);
-                                        // Each field repeats the set-level rule, not the field's
-                                        // own rule.
-                                        if (set.UpdateRule != UpdateRule.Unspecified)
+                                        if (record.GetUpdateRule(column) != UpdateRule.Unspecified)
                                         {
-                                            writer.WriteAttributeString(DataFileXmlConstants.UPDATERULE_XMLATTRIBUTE_NAME, set.UpdateRule.ToString());
+                                            writer.WriteAttributeString(DataFileXmlConstants.UPDATERULE_XMLATTRIBUTE_NAME, record.GetUpdateRule(column).ToString());
                                         }
 
                                         string strValue = TypeConverter.ConvertToString(value);
@@ -385,7 +383,7 @@ namespace GalmeZo.DataFile.Xml
             {
                 if (reader.IsEmptyElement == false)
                 {
-                    reader.Skip();
+                    using (reader.ReadSubtree()) { }
                 }
                 return;
             }

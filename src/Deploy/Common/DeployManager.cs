@@ -344,7 +344,7 @@ namespace GalmeZo.Deploy.Common
             // Besides package files, everything under the indiv directory and App_Data, plus the
             // listed root configuration and data files, is never treated as unknown.
             return this.LocalFiles.Where(file => !packageFiles.Exists(packageFile => string.Equals(packageFile, file.Path, StringComparison.OrdinalIgnoreCase))
-                && !file.Path.StartsWith(Path.Combine(new string[] { this.Command.IndivDirectory }), StringComparison.OrdinalIgnoreCase)
+                && !file.Path.StartsWith(Path.Combine(new string[] { this.Command.IndivDirectory }) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
                 && !file.Path.StartsWith(Path.Combine(this.Command.WebDirectory, "App_Data"), StringComparison.OrdinalIgnoreCase)
                 && !file.Path.Equals(Path.Combine(this.Command.WebDirectory, "app.config"), StringComparison.OrdinalIgnoreCase)
                 && !file.Path.Equals(Path.Combine(this.Command.WebDirectory, "web.config"), StringComparison.OrdinalIgnoreCase)

@@ -278,7 +278,7 @@ namespace GalmeZo.Indiv.Common
 				// Strips IndivDirectory and then the leading package id, so
 				// "<IndivDirectory>\P1\js\a.js" maps to "<WebDirectory>\js\a.js".
 				string str = strPath.IndexOf(command.IndivDirectory, StringComparison.OrdinalIgnoreCase) >= 0 ? strPath.Substring(command.IndivDirectory.Length + 1) : strPath;
-				str = str.IndexOf(strPackageId, StringComparison.OrdinalIgnoreCase) == 0 ? str.Substring(strPackageId.Length + 1) : str;
+				str = str.StartsWith(strPackageId + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ? str.Substring(strPackageId.Length + 1) : str;
 				string strFile = Path.Combine(command.WebDirectory, str);
 				if(File.Exists(strFile))
 				{

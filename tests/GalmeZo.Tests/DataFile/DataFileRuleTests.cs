@@ -4,6 +4,7 @@ using System.Linq;
 using GalmeZo.DataFile.Common;
 using GalmeZo.DataFile.Database;
 using GalmeZo.DataFile.Model;
+using GalmeZo.DataFile.Xml;
 using Xunit;
 using Record = GalmeZo.DataFile.Model.Record;
 
@@ -271,6 +272,59 @@ namespace GalmeZo.Tests.DataFile
 
             Assert.Equal(Path.Combine(new[] { strWorkingDirectory, "Data", "Standard" }.Concat(expected).ToArray()), data.FileName);
             Assert.Equal("T.xml", data.Template);
+        }
+
+        private static readonly string DATA_FILE = Path.Combine(AppContext.BaseDirectory, "Data", "DataFile", "Web", "Database", "Demo.Core", "Data", "Base", "Customers.xml");
+
+        /// <summary>
+        /// Saves data as -udf, -cidf and -g do and reads the file back.
+        /// </summary>
+        private static Data WriteAndRead(Container container, Data data)
+        {
+            string strFile = Path.Combine(Path.GetTempPath(), "GalmeZo.Tests.DataFile." + Guid.NewGuid().ToString("N") + ".xml");
+            try
+            {
+                container.SaveDataToFile(data, strFile);
+                return new Container(false).LoadDataFromFile(strFile);
+            }
+            finally
+            {
+                File.Delete(strFile);
+            }
+        }
+
+        [Fact]
+        public void WrittenDataFile_KeepsUpdateRulesOfFieldsAndSetColumns()
+        {
+            var container = new Container(false);
+            Data data = container.LoadDataFromFile(DATA_FILE);
+            data.Sets.First().Records[0].SetUpdateRule("Name", UpdateRule.KeepChanges);
+
+            Set set = WriteAndRead(container, data).Sets.First();
+
+            // The set is Overwrite with Since KeepChanges; fields carry only their own rules.
+            Assert.Equal(UpdateRule.KeepChanges, set.Records[0].GetUpdateRule("Name"));
+            Assert.All(set.Records, r => Assert.Equal(UpdateRule.KeepChanges, r.GetEvaluatedUpdateRule(set.Table.GetColumn("Since"))));
+        }
+
+        [Fact]
+        public void CreateDataFromContainerData_KeepsCaptionInWrittenFile()
+        {
+            var container = new Container(false);
+            Data data = container.CreateDataFromContainerData(new Container(false).LoadDataFromFile(DATA_FILE));
+
+            Assert.Equal("Demo customers", WriteAndRead(container, data).Caption);
+        }
+
+        [Fact]
+        public void Read_SetFilterSkipsSetsWithoutWhitespaceBetween()
+        {
+            var data = new Data("compact.xml");
+            using var stream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes("<Container><Data><Set name=\"A\"><Record><Field name=\"Id\">1</Field></Record></Set><Set name=\"B\"><Record><Field name=\"Id\">2</Field></Record></Set><Set name=\"C\"/></Data></Container>"));
+
+            new ContainerSerializer(new Container(false)).Read(data, new[] { "a", "C" }, stream);
+
+            Assert.Equal(new[] { "A", "C" }, data.Sets.Select(s => s.Name));
         }
     }
 }

@@ -51,6 +51,7 @@ namespace GalmeZo.Tests.DataModel
         [InlineData("nvarchar(max)", true)]
         [InlineData("[decimal] (10, 3)", true)]
         [InlineData("datetime2(3)", true)]
+        [InlineData("time(0)", true)]
         [InlineData("bigint identity(1,1)", true)]
         [InlineData("decimal(18,2,4)", false)]
         [InlineData("varchar(abc)", false)]

@@ -132,12 +132,19 @@ namespace GalmeZo.Tests.Database
         [InlineData("Server=srv;Database=Demo-1;Command Timeout=60", "Demo-1", "Server=srv;Database=master;Command Timeout=60", "Server=srv;Database=Demo-1;Encrypt=False", 60)]
         [InlineData("Data Source=srv;Initial Catalog=Demo;Encrypt=True;Flags=A,B", "Demo", "Data Source=srv;Initial Catalog=master;Encrypt=True;Flags=A,B", "Data Source=srv;Initial Catalog=Demo;Encrypt=True", 0)]
         [InlineData("Server=srv;Trusted_Connection=yes;", "", "Server=srv;Trusted_Connection=yes;", "Server=srv;Trusted_Connection=yes;Encrypt=False", 0)]
+        [InlineData("Server=srv;Database=Demo.Test", "Demo.Test", "Server=srv;Database=master", "Server=srv;Database=Demo.Test;Encrypt=False", 0)]
         public void ConnectionString_GivesDatabaseMasterStandardFormAndTimeout(string strInput, string strDatabase, string strMaster, string strStandard, int nCommandTimeout)
         {
             Assert.Equal(strDatabase, ConnectionStringProvider.GetDatabaseName(strInput));
             Assert.Equal(strMaster, ConnectionStringProvider.ConvertToMasterConnectionString(strInput));
             Assert.Equal(strStandard, ConnectionStringProvider.ConvertToStandardConnectionString(strInput));
             Assert.Equal(nCommandTimeout, ConnectionStringProvider.GetDefaultCommandTimeout(strInput));
+        }
+
+        [Fact]
+        public void ObfuscatedConnectionString_MasksPasswordWithSymbolsWhole()
+        {
+            Assert.Equal("Server=srv;User ID=sa;Password=*****;Encrypt=False", ConnectionStringProvider.GetObfuscatedConnectionString("Server=srv;User ID=sa;Password=Pa$$w0rd!x;Encrypt=False"));
         }
     }
 }

@@ -36,6 +36,20 @@ namespace GalmeZo.Tests.Indiv
         }
 
         [Fact]
+        public void AcceptIndividualisation_FindsStandardOfDefaultPackageFolderStartingWithIndiv()
+        {
+            using (var web = new IndivWeb())
+            {
+                web.Write("IndivTheme/t.css", "std t");
+                web.Write("Indiv/IndivTheme/t.css", "indiv t");
+
+                Assert.Equal(0, web.Run(out string output, "-ai", "Indiv/IndivTheme/t.css"));
+
+                Assert.Equal(IndivWeb.Sha512(web["IndivTheme/t.css"]), File.ReadAllBytes(web["Indiv/IndivTheme/t.css.hash"]));
+            }
+        }
+
+        [Fact]
         public void AcceptIndividualisations_AcceptsEveryEntryOfJsonFile()
         {
             using (var web = new IndivWeb())

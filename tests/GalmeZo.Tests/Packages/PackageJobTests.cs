@@ -130,12 +130,18 @@ namespace GalmeZo.Tests.Packages
                 File.WriteAllText(feed.WebFile("unknown.txt"), "x");
                 Directory.CreateDirectory(feed.WebFile("App_Data"));
                 File.WriteAllText(feed.WebFile("App_Data/keep.txt"), "x");
+                Directory.CreateDirectory(feed.WebFile("Indiv"));
+                File.WriteAllText(feed.WebFile("Indiv/keep.txt"), "x");
+                Directory.CreateDirectory(feed.WebFile("IndivTheme"));
+                File.WriteAllText(feed.WebFile("IndivTheme/unknown.css"), "x");
 
                 Assert.Equal(0, Run(feed.Args("-d", licence, "-ci")).Result);
 
                 Assert.Equal("A 1", File.ReadAllText(feed.WebFile("bin/Test.A.dll")));
                 Assert.False(File.Exists(feed.WebFile("unknown.txt")));
+                Assert.False(File.Exists(feed.WebFile("IndivTheme/unknown.css")));
                 Assert.True(File.Exists(feed.WebFile("App_Data/keep.txt")));
+                Assert.True(File.Exists(feed.WebFile("Indiv/keep.txt")));
             }
         }
 
