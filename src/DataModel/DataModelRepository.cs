@@ -300,7 +300,7 @@ namespace GalmeZo.DataModel
                         databaseDirectories.Select(databaseDirectory => Path.Combine(databaseDirectory, "Data", "Model"))
                             .Where(Directory.Exists)
                             .SelectMany(
-                                modelFolder => Directory.GetFiles(modelFolder, "*.xml", SearchOption.AllDirectories),
+                                modelFolder => Directory.GetFiles(modelFolder, "*.xml", new EnumerationOptions { RecurseSubdirectories = true, MatchCasing = MatchCasing.CaseInsensitive, AttributesToSkip = 0 }),
                                 (_, file) => new FileToLoad { PackageEntry = packageEntry, FilePath = file }));
                 }
 

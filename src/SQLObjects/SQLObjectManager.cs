@@ -162,13 +162,14 @@ namespace GalmeZo.SQLObjects
             {
                 throw new Exception("No packages found.");
             }
-            // The installed dependencies are reversed, and the repository and every script phase
-            // below use this same reversed order.
+            // The installed dependencies are reversed for every script phase below. The repository
+            // reads them in their installed order, as the other jobs do, so that the object of an
+            // overriding (top or indiv) package is the one kept.
             directDependencies = directDependencies.Reverse().ToList();
 
             Output.Print("Reading sql object files...");
 
-            var repository = new SQLObjectRepository(Command, directDependencies);
+            var repository = new SQLObjectRepository(Command, directDependencies.AsEnumerable().Reverse().ToList());
             ICollection<SQLObject> sqlObjects;
             if (!string.IsNullOrEmpty(strType))
             {

@@ -565,8 +565,8 @@ namespace GalmeZo.Web
                     strContent = reader.ReadToEnd();
                     // Missing operation or task id values are written as "Unknown", so the
                     // placeholders never remain in the file.
-                    strContent = strContent.Replace("APPCENTER_OPERATION_VALUE", string.IsNullOrWhiteSpace(strOperation) ? "Unknown" : strOperation);
-                    strContent = strContent.Replace("APPCENTER_TASKID_VALUE", string.IsNullOrWhiteSpace(strTaskId) ? "Unknown" : strTaskId);
+                    strContent = strContent.Replace("APPCENTER_OPERATION_VALUE", string.IsNullOrWhiteSpace(strOperation) ? "Unknown" : System.Security.SecurityElement.Escape(strOperation));
+                    strContent = strContent.Replace("APPCENTER_TASKID_VALUE", string.IsNullOrWhiteSpace(strTaskId) ? "Unknown" : System.Security.SecurityElement.Escape(strTaskId));
                     if (!Command.WhatIf)
                     {
                         Output.Print(OutputLevel.Info, "Creating offline web.config '" + WebConfigPath + "'...");

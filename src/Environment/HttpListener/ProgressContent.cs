@@ -389,11 +389,11 @@ namespace GalmeZo.Environment.HttpListener
                 .Replace("{progress_action}", lastActionLogEntry == null ? string.Empty : lastActionLogEntry.Progress.Summary)
                 .Replace("{porgress_action_text}", lastActionLogEntry == null ? string.Empty : lastActionLogEntry.Message)
                 .Replace("{progress_state}", GetStateStyleClass(serverState))
-                .Replace("{progress_action_procent}", (lastActionLogEntry != null ? lastActionLogEntry.Progress.Percent.ToString("###.##") : null) ?? "0")
+                .Replace("{progress_action_procent}", (lastActionLogEntry != null ? lastActionLogEntry.Progress.Percent.ToString("0.##") : null) ?? "0")
                 .Replace("{progress_step}", lastStepLogEntry == null || serverState == ServerState.Success || serverState == ServerState.Failed ? string.Empty : lastStepLogEntry.Progress.Summary)
                 .Replace("{progress_step_text}", lastStepLogEntry == null || serverState == ServerState.Success || serverState == ServerState.Failed ? string.Empty : lastStepLogEntry.Message)
                 .Replace("{progress_state}", GetStateStyleClass(serverState))
-                .Replace("{progress_step_procent}", serverState == ServerState.Success || serverState == ServerState.Failed ? "0" : (lastStepLogEntry != null ? lastStepLogEntry.Progress.Percent.ToString("###.##") : null) ?? "0");
+                .Replace("{progress_step_procent}", serverState == ServerState.Success || serverState == ServerState.Failed ? "0" : (lastStepLogEntry != null ? lastStepLogEntry.Progress.Percent.ToString("0.##") : null) ?? "0");
         }
 
         private void PrepareStaticContent()

@@ -367,7 +367,7 @@ namespace GalmeZo.Environment.HttpListener
 						return null;
 					}
 
-					var strServerName	= System.Web.HttpUtility.UrlDecode(query[key]);
+					var strServerName	= query[key];
 					content				= s_progressContent.GetServerLogContent(strServerName);
 					// Entferne ungültige Zeichen im Dateinamen
 					foreach (var c in System.IO.Path.GetInvalidFileNameChars()) 

@@ -95,9 +95,9 @@ namespace GalmeZo.SQLObjects.Model
 		{
 			get
 			{
-				// Built once on demand; an empty string is treated as unset, so assigning one
-				// causes a rebuild from DropDefinition and Definition on the next read.
-				if (string.IsNullOrEmpty(_strFullDefinition))
+				// Built once on demand from DropDefinition and Definition; the content of an empty
+				// file stays empty, so callers can skip it.
+				if (_strFullDefinition == null)
 				{
 					var strFullContent = DropDefinition;
 					strFullContent += "\r\n\r\n";

@@ -297,6 +297,9 @@ namespace GalmeZo.Web.Config
         {
             foreach (XmlNode sourceNode in sourceContainer.ChildNodes)
             {
+                // The text of an element (e.g. <value>abc</value>) replaces the destination's text
+                if (sourceNode.NodeType == XmlNodeType.Text || sourceNode.NodeType == XmlNodeType.CDATA)
+                    destContainer.InnerText = sourceNode.Value;
                 // Do nothing if not an element node (i.e. comments, whitespace, etc)
                 if (sourceNode.NodeType != XmlNodeType.Element)
                     continue;
@@ -380,9 +383,8 @@ namespace GalmeZo.Web.Config
                         element.SetAttribute(attribName, attribute.Value);
                 }
             }
-            // The merged tree holds only element nodes, because the merge imports nothing else.
-            // That is why the cast in this loop always succeeds.
-            foreach (XmlElement child in element.ChildNodes)
+            // Besides element nodes, the merged tree holds only the text of elements.
+            foreach (XmlElement child in element.ChildNodes.OfType<XmlElement>())
                 ApplyDefaultAttributes(child);
         }
     }

@@ -53,6 +53,32 @@ namespace GalmeZo.Tests.DataModel
         }
 
         [Fact]
+        public void ValidateDataModel_RejectsBooleanTheReaderIgnores()
+        {
+            using (var files = new DataModelTestFiles())
+            {
+                // The reader takes only true/false; IsPrimaryKey="1" would give a table without key.
+                string file = files.ModelFile("Customer");
+                File.WriteAllText(file, File.ReadAllText(file).Replace("IsPrimaryKey=\"true\"", "IsPrimaryKey=\"1\""));
+                Assert.Equal(20, Run(out string output, "-vdm", file));
+                Assert.Contains("'IsPrimaryKey' attribute is invalid", output);
+            }
+        }
+
+        [Fact]
+        public void GenerateMigrationScript_ReadsModelFileWithUpperCaseExtension()
+        {
+            using (var files = new DataModelTestFiles())
+            {
+                // Read in parallel (the default); on Linux the file pattern must ignore case as the sequential path does.
+                string file = Path.ChangeExtension(files.ModelFile("Country"), ".XML");
+                File.Move(files.ModelFile("Country"), file);
+                Assert.Equal(0, Run(out string output, "-gms", file, "-w", files.WorkingDirectory));
+                Assert.True(File.Exists(Path.Combine(files.PackageDirectory, "Migration", "[Next]", "Country.sql")), output);
+            }
+        }
+
+        [Fact]
         public void GetSQLObject_ReadsTypeAndDefinitionFromFile()
         {
             using (var files = new DataModelTestFiles())
@@ -81,6 +107,18 @@ namespace GalmeZo.Tests.DataModel
                 string file = Path.Combine(files.PackageDirectory, "SQL", "StoredProcedures", "usp_CustomerList.sql");
                 Run(out string output, "-gso", Path.GetRelativePath(System.Environment.CurrentDirectory, file), "-w", files.WorkingDirectory, "-cs", "Server=127.0.0.1,1;Database=Demo;Connect Timeout=1");
                 Assert.Contains("SQL error occurred", output);
+            }
+        }
+
+        [Fact]
+        public void DeploySQLObjectFile_EmptyFileIsRejectedBeforeConnecting()
+        {
+            using (var files = new DataModelTestFiles())
+            {
+                string file = Path.Combine(files.PackageDirectory, "SQL", "StoredProcedures", "usp_Empty.sql");
+                File.WriteAllText(file, string.Empty);
+                Assert.NotEqual(0, Run(out string output, "-dsf", file, "-cs", "Server=127.0.0.1,1;Database=Demo;Connect Timeout=1"));
+                Assert.Contains("doesn't have any definition", output);
             }
         }
 

@@ -106,6 +106,22 @@ namespace GalmeZo.Tests.DataModel
         }
 
         [Fact]
+        public void WrittenModel_KeepsTMRelationRulesOtherThanCascade()
+        {
+            using (var files = new DataModelTestFiles())
+            {
+                string file = files.ModelFile("Customer");
+                File.WriteAllText(file, File.ReadAllText(file).Replace("<RelationField ", "<TMRelation DeleteRule=\"None\" UpdateRule=\"SetNull\" /><RelationField "));
+                Entity entity = new EntityModelReader().Read(file);
+                string written = new EntityModelWriter(files.WorkingDirectory, new StandardOutput()).Write(entity, Path.Combine(files.WorkingDirectory, "Written.xml"));
+
+                TMRelation read = Assert.Single(new EntityModelReader().Read(written).Relations).TMRelation;
+                Assert.Equal(GalmeZo.DataModel.Common.RelationRule.None, read.DeleteRule);
+                Assert.Equal(GalmeZo.DataModel.Common.RelationRule.SetNull, read.UpdateRule);
+            }
+        }
+
+        [Fact]
         public void HistoryEntity_OfEntityWithoutAlias_IsNamedByItsPhysName()
         {
             using (var files = new DataModelTestFiles())

@@ -1,8 +1,16 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Runtime.Caching;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using GalmeZo.Common;
 using GalmeZo.Environment.Common;
+using GalmeZo.Environment.HttpListener;
+using GalmeZo.Output;
 using GalmeZo.Output.Logging;
 using Xunit;
 
@@ -13,7 +21,7 @@ namespace GalmeZo.Tests.Environment
     /// parsing and the storage date filters.
     /// </summary>
     [Collection("Program")]
-    public class EnvironmentRuleTests
+    public class EnvironmentRuleTests : IDisposable
     {
         private const string Web = "{\"Name\":\"WEB1\",\"Type\":\"Application\",\"Master\":true,\"Hostname\":\"localhost\",\"Path\":\"/srv/web\"}";
         private const string Db = "{\"Name\":\"DB1\",\"Type\":\"Database\",\"ConnectionString\":\"Server=x\"}";
@@ -114,6 +122,64 @@ namespace GalmeZo.Tests.Environment
             Assert.Equal(0, trial.Run("-bst", trial.Storage, backup, "-dlst", temp).ExitCode);
 
             Assert.Equal(new[] { "Temp2.txt" }, Directory.GetFiles(backup, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(backup, f)));
+        }
+
+        [Fact]
+        public void ProgressPage_DrawsAnActionAtZero_ZeroWide()
+        {
+            using var trial = new EnvironmentTrial();
+            WriteServerLog(trial, "WEB1", "01.01.2026 12:00:00 TRACE [ACTION  0/11] Executing operation 'deploy'...\r\n");
+            var content = new ProgressContent(new Command { InputWorkingDirectory = trial.Controller },
+                EnvironmentHelper.GetEnvironment(trial.Environment("Application Update"), new Command()), null, new Uri("http://localhost/p/"), null);
+
+            var servers = content.GetServersContent();
+
+            Assert.Contains("0/11", servers);
+            Assert.DoesNotContain("width:%", servers);
+        }
+
+        [Fact]
+        public async Task ProgressPage_ServesTheLogOfAServerWithAPlusInItsName_FromItsLink()
+        {
+            using var trial = new EnvironmentTrial();
+            WriteServerLog(trial, "WEB+1", "01.01.2026 12:00:01 TRACE [ACTION 1/1] Operation 'deploy' succeeded.\r\n");
+            var command = new Command { InputWorkingDirectory = trial.Controller };
+            var environment = EnvironmentHelper.GetEnvironment(trial.Environment("Application Update").Replace("\"Name\":\"WEB1\"", "\"Name\":\"WEB+1\""), command);
+            var port = new TcpListener(IPAddress.Loopback, 0);
+            port.Start();
+            var url = $"http://localhost:{((IPEndPoint)port.LocalEndpoint).Port}/p/";
+            port.Stop();
+
+            ProgressHttpListener.Start(command, new StandardOutput(command), environment, null, url, "http://localhost/home");
+            try
+            {
+                using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
+                var link = Regex.Match(await client.GetStringAsync(url + "Servers"), "href=\"/p/(Serverlog[^\"]*)\"").Groups[1].Value;
+
+                Assert.Contains("Operation 'deploy' succeeded.", await client.GetStringAsync(url + link));
+            }
+            finally
+            {
+                ProgressHttpListener.Stop();
+            }
+        }
+
+        /// <summary>
+        /// The progress page keeps the parsed logs for a second under one key for the whole
+        /// process; dropped so that no other test reads these servers' logs.
+        /// </summary>
+        public void Dispose() => MemoryCache.Default.Remove("LogFiles");
+
+        /// <summary>
+        /// A server log of the task's controller log, with the parsed logs the page keeps dropped.
+        /// </summary>
+        private static void WriteServerLog(EnvironmentTrial trial, string server, string content)
+        {
+            Directory.CreateDirectory(trial.Logs);
+            var log = Path.Combine(trial.Logs, $"GalmeZo_2026-01-01-120000_{EnvironmentTrial.TaskId}");
+            File.WriteAllText(log + ".log", string.Empty);
+            File.WriteAllText(log + "_" + server + ".log", content);
+            MemoryCache.Default.Remove("LogFiles");
         }
 
         private static void Write(string file, DateTime lastWrite)

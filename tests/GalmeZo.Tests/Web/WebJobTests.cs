@@ -64,6 +64,17 @@ namespace GalmeZo.Tests.Web
             Assert.Equal("1", (string)XDocument.Load(run.In("web", "web.config")).Descendants("add").Single().Attribute("value"));
         }
 
+        [Fact]
+        public void TakeWebOffline_WritesOperationAndTaskIdWithXmlCharactersAsTheirHeaders()
+        {
+            using var run = new WebJobRunner();
+            Directory.CreateDirectory(run.In("web"));
+
+            Assert.Equal(0, run.Run("-twoff", "Backup & \"Restore\"", "<7>", "-w", run.In("web")).ExitCode);
+            var values = XDocument.Load(run.In("web", "web.config")).Descendants("add").Select(a => (string)a.Attribute("value"));
+            Assert.Equal(new[] { "Backup & \"Restore\"", "<7>" }, values);
+        }
+
         [Theory]
         [InlineData(false)]
         [InlineData(true)]

@@ -38,6 +38,8 @@ namespace GalmeZo.Tests.Web
         [InlineData("<compilation debug-='false'/>", "<compilation targetFramework='4.8'/>", "<compilation targetFramework='4.8' debug='false' />")]
         // configSections comes first, whatever the order of the files.
         [InlineData("<appSettings/>", "<configSections><section name='x'/></configSections>", "<configSections><section name='x' /></configSections><appSettings />")]
+        // The text of an element is kept, and a later file's text replaces it.
+        [InlineData("<setting name='u'><value>a</value></setting>", "<setting name='u'><value>b</value></setting>", "<setting name='u'><value>b</value></setting>")]
         public void ConfigFileMerger_MergesFragmentsInOrder(string first, string second, string merged)
         {
             var files = new[] { first, second }.Select((content, i) =>

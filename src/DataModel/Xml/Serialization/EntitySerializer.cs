@@ -313,8 +313,8 @@ namespace GalmeZo.DataModel.Xml.Serialization
 
             var xmlAttributes = new List<XAttribute>()
             {
-                CreateAttribute(EntityAttributes.DeleteRule, tmRelation.DeleteRule == RelationRule.Cascade ? tmRelation.DeleteRule.ToString() : null),
-                CreateAttribute(EntityAttributes.UpdateRule, tmRelation.UpdateRule == RelationRule.Cascade ? tmRelation.UpdateRule.ToString() : null)
+                CreateAttribute(EntityAttributes.DeleteRule, tmRelation.DeleteRule != RelationRule.Cascade ? tmRelation.DeleteRule.ToString() : null),
+                CreateAttribute(EntityAttributes.UpdateRule, tmRelation.UpdateRule != RelationRule.Cascade ? tmRelation.UpdateRule.ToString() : null)
             };
 
             return new XElement(EntityElements.TMRelation, xmlAttributes);
