@@ -242,10 +242,9 @@ namespace GalmeZo.Environment
                 // After a failure, every server whose log shows neither Failed nor Success is
                 // marked as skipped, with the cause, so that each server log ends with a final
                 // state.
-                foreach (var server in environment.Servers)
+                foreach (var server in this.LogFiles.Keys)
                 {
-                    // LogFiles is indexed directly. This relies on PrepareLogFiles having run, and
-                    // on it containing an entry for every server.
+                    // Only servers with a prepared log are marked; a KeepDatabase server has none.
                     var logger = new FileOutput(new Command { LogFile = this.LogFiles[server] });
 
                     bool isUntouched = !File.Exists(logger.LogFile) || 

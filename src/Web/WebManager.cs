@@ -133,7 +133,7 @@ namespace GalmeZo.Web
                     // root\Abc\x.ascx and virtual "/App/Abc/x.ascx". These lists narrow which
                     // errors count as errors in CallBack.
                     callback.PhysicalPathes = files.Select(f => Path.Combine(strRootDirectory, f.Source.Substring(4))).ToArray();
-                    callback.VirtualPathes = files.Select(f => "/" + strVirtualDirectory.Trim('/') + "/" + f.Source.Substring(4).Replace("\\", "/")).ToArray();
+                    callback.VirtualPathes = files.Select(f => ("/" + strVirtualDirectory.Trim('/')).TrimEnd('/') + "/" + f.Source.Substring(4).Replace("\\", "/")).ToArray();
                 }
                 else
                 {
@@ -292,6 +292,7 @@ namespace GalmeZo.Web
             {
                 strDirectory = Command.WorkingDirectory;
             }
+            strDirectory = Path.GetFullPath(strDirectory);
             string strRootDirectory = GetRootDirectory(strDirectory);
             string strAlias = GetAlias(strRootDirectory);
             using (ServerManager mgr = ServerManager.OpenRemote(System.Environment.MachineName.ToLower()))

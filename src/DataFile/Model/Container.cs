@@ -1472,7 +1472,7 @@ namespace GalmeZo.DataFile.Model
                 }
                 else
                 {
-                    existingRecord.Action = existingRecord.Delete ? DatabaseAction.Update : DatabaseAction.None;
+                    existingRecord.Action = existingRecord.Delete ? DatabaseAction.Ignore : DatabaseAction.None;
                 }
 
                 foreach (Column column in existingRecord.Set.Table.Columns)

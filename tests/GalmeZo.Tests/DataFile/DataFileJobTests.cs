@@ -101,6 +101,19 @@ namespace GalmeZo.Tests.DataFile
         }
 
         [Fact]
+        public void CompareDataFile_IgnoresDeleteMarkedRecordFoundInOtherFile()
+        {
+            // As against a database: a record marked delete="true" that the other file holds is ignored, not updated.
+            string dataFile = Path.Combine(_out, "Marked.xml");
+            File.WriteAllText(dataFile, File.ReadAllText(INSTALLED).Replace("<Record><Field name=\"Id\">2</Field><Field name=\"Code\">DE", "<Record delete=\"true\"><Field name=\"Id\">2</Field><Field name=\"Code\">DE"));
+
+            var (exitCode, output) = ProgramRun.Main("-cdd", dataFile, INSTALLED, "-w", WEB);
+
+            Assert.Equal(0, exitCode);
+            Assert.Contains("tCountry\nNo Differences", output.Replace("\r\n", "\n"));
+        }
+
+        [Fact]
         public void GenerateSqlScript_FollowsForeignKeyToFieldWithOtherSqlName()
         {
             // Country's key field is named Key in the model and Id in SQL; the relation refers to Key.

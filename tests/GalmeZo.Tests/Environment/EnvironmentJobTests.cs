@@ -132,6 +132,19 @@ namespace GalmeZo.Tests.Environment
         }
 
         [Fact]
+        public void UpdateEnvironment_ReportsTheFailure_WhenADatabaseIsKept()
+        {
+            using var trial = new EnvironmentTrial();
+            File.Delete(Path.Combine(trial.ToolPath("WEB1"), "GalmeZo.exe"));
+            var environment = trial.Environment("Application Update", withDatabase: true).Replace("\"Type\":\"Database\",", "\"Type\":\"Database\",\"KeepDatabase\":true,");
+
+            var (_, output) = trial.Run("-uenv", environment, trial.NewLicence, "-w", trial.Controller, "-s", trial.Feed);
+
+            Assert.DoesNotContain("was not present in the dictionary", output);
+            Assert.Contains("Operation 'cleanupdirectories' failed: Skip server", trial.ServerLog("SHARED1"));
+        }
+
+        [Fact]
         public void PreloadEnvironment_LoadsTheLicencePackagesIntoTheServerCache()
         {
             using var trial = new EnvironmentTrial();

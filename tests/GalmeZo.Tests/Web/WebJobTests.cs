@@ -163,6 +163,26 @@ namespace GalmeZo.Tests.Web
             Assert.Equal(run.In("Shop", "Web"), (string)application.Element("virtualDirectory").Attribute("physicalPath"));
         }
 
+        [Fact]
+        public void CleanupIIS_RemovesTheApplicationOfARelativeDirectory()
+        {
+            using var run = new WebJobRunner();
+            Directory.CreateDirectory(run.In("Shop", "Web"));
+            Assert.Equal(0, run.Run("-iw", run.In("Shop", "Web")).ExitCode);
+            var currentDirectory = System.Environment.CurrentDirectory;
+            System.Environment.CurrentDirectory = run.In("Shop", "Web");
+            try
+            {
+                Assert.Equal(0, run.Run("-cw", ".").ExitCode);
+            }
+            finally
+            {
+                System.Environment.CurrentDirectory = currentDirectory;
+            }
+
+            Assert.DoesNotContain(XDocument.Load(run.ApplicationHostConfig).Descendants("application"), a => (string)a.Attribute("path") == "/Shop");
+        }
+
         [Theory]
         [InlineData("/Shop", 20)]
         [InlineData("/PagesCore", 0)]
@@ -177,6 +197,22 @@ namespace GalmeZo.Tests.Web
 
             Assert.Equal(exitCode, result.ExitCode);
             Assert.Equal(exitCode != 0, result.Output.Contains("Parse error for '" + virtualDirectory + "/Bad/Broken.aspx' (Line 2): Server block is not well formed."));
+        }
+
+        [Fact]
+        public void PrecompileWeb_WithManifest_FailsOnAManifestPageOfTheRootApplication()
+        {
+            using var run = new WebJobRunner();
+            run.Write("Shop/Pages/Broken.aspx", "<% if (x) {");
+            run.Write("Shop/Shop.nuspec", "<package><metadata><id>Shop</id><version>1.0.0</version><authors>a</authors><description>d</description></metadata><files><file src=\"Web\\Pages\\Broken.aspx\" target=\"Web\" /></files></package>");
+            Directory.CreateDirectory(run.IisDirectory);
+            new XElement("configuration", new XElement("system.applicationHost", new XElement("sites", new XElement("site", new XAttribute("name", "Default Web Site"),
+                new XElement("application", new XAttribute("path", "/"), new XElement("virtualDirectory", new XAttribute("path", "/"), new XAttribute("physicalPath", run.In("Shop")))))))).Save(run.ApplicationHostConfig);
+
+            var result = run.Run("-pw", run.In("Shop"), "/", "true", "true", "-w", run.In("Shop"), "-wm");
+
+            Assert.Equal(20, result.ExitCode);
+            Assert.Contains("Parse error for '/Pages/Broken.aspx'", result.Output);
         }
 
         [Fact]
