@@ -1179,7 +1179,7 @@ namespace GalmeZo.Environment
                 String strAzClientIdArgument = (String.IsNullOrWhiteSpace(Command.AzureClientId) ? String.Empty : $@" -azci ""{Command.AzureClientId}""");
                 String strAzClientSecretArgument = (String.IsNullOrWhiteSpace(Command.AzureClientSecret) ? String.Empty : $@" -azcs ""{Command.AzureClientSecret}""");
                 String strAzUsernameArgument = (String.IsNullOrWhiteSpace(Command.AzureUsername) ? String.Empty : $@" -azusr ""{Command.AzureUsername}""");
-                String strAzPasswordArgument = (String.IsNullOrWhiteSpace(Command.AzurePassword) ? String.Empty : $@" -azpwd '{Command.AzurePassword}'");
+                String strAzPasswordArgument = (String.IsNullOrWhiteSpace(Command.AzurePassword) ? String.Empty : $@" -azpwd ""{Command.AzurePassword}""");
 
                 String strCreateSubdirectoriesArgument = (bCreateSubdirectories ? " -cdir" : String.Empty);
 
@@ -1553,7 +1553,7 @@ namespace GalmeZo.Environment
                 String strAzClientIdArgument = (String.IsNullOrWhiteSpace(Command.AzureClientId) ? String.Empty : $@" -azci ""{Command.AzureClientId}""");
                 String strAzClientSecretArgument = (String.IsNullOrWhiteSpace(Command.AzureClientSecret) ? String.Empty : $@" -azcs ""{Command.AzureClientSecret}""");
                 String strAzUsernameArgument = (String.IsNullOrWhiteSpace(Command.AzureUsername) ? String.Empty : $@" -azusr ""{Command.AzureUsername}""");
-                String strAzPasswordArgument = (String.IsNullOrWhiteSpace(Command.AzurePassword) ? String.Empty : $@" -azpwd '{Command.AzurePassword}'");
+                String strAzPasswordArgument = (String.IsNullOrWhiteSpace(Command.AzurePassword) ? String.Empty : $@" -azpwd ""{Command.AzurePassword}""");
 
                 // The .bak name comes from the database's initial catalog.
                 SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder(ConnectionStringProvider.ConvertToStandardConnectionString(server.ConnectionString));
@@ -1563,7 +1563,7 @@ namespace GalmeZo.Environment
                 String strBakArgument = backupFiles != null && backupFiles.Length > 0 ? String.Join(";", backupFiles) : strBakFile;
                 // For non-file backup URLs a local placeholder JSON is written next to the
                 // expected .bak path; DeleteBlobStorageContent uses it later.
-                String strPlaceholderArgument = (backupFiles != null && backupFiles.Length>0 && !new Uri(backupFiles[0]).IsFile) ? $@" ""{strBakFile}.json""" : string.Empty;
+                String strPlaceholderArgument = (backupFiles != null && backupFiles.Length>0 && Uri.TryCreate(backupFiles[0], UriKind.Absolute, out Uri uriBackup) && !uriBackup.IsFile) ? $@" ""{strBakFile}.json""" : string.Empty;
 
                 Int32 iExitCode =
                     Program.RunMain(

@@ -196,6 +196,20 @@ namespace GalmeZo.Tests.Environment
             Assert.EndsWith("Operation 'backupstorage' succeeded.", trial.ServerLog("Ablage").TrimEnd());
         }
 
+        [Theory]
+        [InlineData("\"BackupFilePath\":\"bak/AppDb.bak\"", "Operation 'backupdb' failed: SQL error occurred")]
+        [InlineData("\"BackupFilePaths\":[\"https://x.blob.core.windows.net/c/AppDb.bak\"]", "-azpwd ***** -log")]
+        public void CreateEnvironmentVersion_HandsTheDatabaseTargetAndAzurePasswordToTheBackup(string backupMember, string expectedInLog)
+        {
+            using var trial = new EnvironmentTrial();
+            File.WriteAllText(trial.In("environment.json"), trial.Environment("Create Environment Version", withDatabase: true)
+                .Replace("\"Type\":\"Database\",", "\"Type\":\"Database\"," + backupMember + ","));
+
+            trial.Run("-cev", trial.In("environment.json"), trial.In("versions", "v1"), "-w", trial.Controller, "-azusr", "u@x", "-azpwd", "p w");
+
+            Assert.Contains(expectedInLog, trial.ServerLog("DB1"));
+        }
+
         [Fact]
         public void LoadEnvironmentVersion_RestoresStorageAndWebs_OrRefusesAMissingVersion()
         {
