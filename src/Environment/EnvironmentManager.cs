@@ -933,7 +933,7 @@ namespace GalmeZo.Environment
             var maintenanceMessages = MaintenanceMessage.GetMaintenanceMessagesByServerType(server.Type, this.Command.MaintenanceMessages);
             // A maintenance message is sent only when going offline, and only when messages exist
             // for this server type.
-            var strMaintenanceMessage = bTakeOnline == true || maintenanceMessages.Count == 0 ? string.Empty : " -mmsg " + MaintenanceMessage.MaintenanceMessagesToOptionString(maintenanceMessages);
+            var strMaintenanceMessage = bTakeOnline == true || maintenanceMessages.Count == 0 ? string.Empty : " -mmsg " + MaintenanceMessage.MaintenanceMessagesToOptionString(maintenanceMessages.ToDictionary(m => m.Key, m => EscapeInDoubleQuotes(EscapeNativeQuotes(m.Value))));
 
             using (var runspace = PowerShellExecutor.GetRunspace(server))
             {
@@ -1598,6 +1598,16 @@ namespace GalmeZo.Environment
         internal static string QuoteArgument(string strValue)
         {
             return "'" + EscapeSingleQuoted(strValue) + "'";
+        }
+
+        /// <summary>
+        /// Native commands get their arguments the legacy way, parsed by Windows rules, so a double
+        /// quote (and the backslashes before it) in a value is escaped with backslashes. Example:
+        /// a"b becomes a\"b.
+        /// </summary>
+        private static string EscapeNativeQuotes(string strValue)
+        {
+            return System.Text.RegularExpressions.Regex.Replace(strValue ?? string.Empty, "(\\\\*)\"", "$1$1\\\"");
         }
 
         /// <summary>

@@ -145,6 +145,18 @@ namespace GalmeZo.Tests.Environment
         }
 
         [Fact]
+        public void UpdateEnvironment_HandsTheMaintenanceMessageUnchangedToTheWeb()
+        {
+            using var trial = new EnvironmentTrial();
+            const string message = "Zurück <a href=\"x\">$x</a> a`b; 'c'";
+
+            trial.Run("-uenv", trial.EnvironmentFile("Application Update"), trial.NewLicence, "-w", trial.Controller, "-s", trial.Feed, "-mmsg", "Application_Message", message);
+
+            var controllerLog = Directory.GetFiles(trial.Logs, $"GalmeZo_*_{EnvironmentTrial.TaskId}.log").Single();
+            Assert.Contains("-mmsg Message " + message + ")...", File.ReadAllText(controllerLog));
+        }
+
+        [Fact]
         public void PreloadEnvironment_LoadsTheLicencePackagesIntoTheServerCache()
         {
             using var trial = new EnvironmentTrial();
