@@ -564,12 +564,14 @@ namespace GalmeZo.Deploy
 			Output.Print(OutputLevel.Info, Command.Progress[ProgressType.Action], $"Deploying source indiv directory '{strIndivZip}'...");
 
 			var webIndivZip = Path.Combine(Command.WebDirectory, "Indiv.zip");
+			// A source that already is the web directory's Indiv.zip is neither copied nor deleted.
+			var copyIndivZip = !Path.GetFullPath(strIndivZip).Equals(Path.GetFullPath(webIndivZip));
 
 			try
 			{
 				// The archive is copied into the web directory first and opened from there; the
 				// finally block deletes that copy whether extraction succeeds or throws.
-				File.Copy(strIndivZip, webIndivZip, true);
+				if (copyIndivZip) File.Copy(strIndivZip, webIndivZip, true);
 
 				using (var archive = ZipFile.OpenRead(webIndivZip))
 				{
@@ -582,12 +584,12 @@ namespace GalmeZo.Deploy
 					.Where(i => !entries.Any(f => f.FullName.Replace('/', Path.DirectorySeparatorChar).Equals(i.Substring(Command.IndivDirectory.Length + 1), StringComparison.OrdinalIgnoreCase))).ToArray();
 
 					var directoriesToDelete = (Directory.Exists(Command.IndivDirectory) ? Directory.GetDirectories(Command.IndivDirectory, "*", SearchOption.AllDirectories) : Array.Empty<string>())
-						.Where(i => !entries.Any(f => f.FullName.Replace('/', Path.DirectorySeparatorChar).StartsWith(i.Substring(Command.IndivDirectory.Length + 1), StringComparison.OrdinalIgnoreCase))).ToArray();
+						.Where(i => !entries.Any(f => f.FullName.Replace('/', Path.DirectorySeparatorChar).StartsWith(i.Substring(Command.IndivDirectory.Length + 1) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))).ToArray();
 
-					// Directory entries end in a separator and are not counted, because
-					// ExtractIndivZip only advances the step progress for file entries; deletions
-					// are counted only when they will actually be attempted.
-					Command.Progress[ProgressType.Step].Initialize(entries.Count(e => !e.FullName.Replace('/', Path.DirectorySeparatorChar).EndsWith(Path.DirectorySeparatorChar)) + (Command.ForceSourceIndivDirectory ? filesToDelete.Length + directoriesToDelete.Length : 0));
+					// Directory entries end in a separator and are counted only in WhatIf mode,
+					// because ExtractIndivZip advances the step progress for them only there;
+					// deletions are counted only when they will actually be attempted.
+					Command.Progress[ProgressType.Step].Initialize(entries.Count(e => Command.WhatIf || !e.FullName.Replace('/', Path.DirectorySeparatorChar).EndsWith(Path.DirectorySeparatorChar)) + (Command.ForceSourceIndivDirectory ? filesToDelete.Length + directoriesToDelete.Length : 0));
 
 					ExtractIndivZip(entries);
 
@@ -608,7 +610,7 @@ namespace GalmeZo.Deploy
 			}
 			finally
 			{
-				if (File.Exists(webIndivZip))
+				if (copyIndivZip && File.Exists(webIndivZip))
 				{
 					File.Delete(webIndivZip);
 				}
@@ -780,9 +782,9 @@ namespace GalmeZo.Deploy
 					}
 				}
 
-				// Recursion into a folder happens only when it exists, which in WhatIf mode means
-				// only folders that were already there.
-				if (Directory.Exists(targetSubDirectory.FullName))
+				// Recursion into a folder happens when it exists or, in WhatIf mode, where it would
+				// have been created, so its files are listed and counted too.
+				if (Command.WhatIf || Directory.Exists(targetSubDirectory.FullName))
 				{
 					DeployIndivDirectories(sourceSubDirectory, targetSubDirectory);
 				}

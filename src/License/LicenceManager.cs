@@ -604,7 +604,7 @@ namespace GalmeZo.License
             {
                 // Existing entries keep their own version and configuration; only new Ids are
                 // added, marked "Release" with the range's lower bound.
-                if (references.FirstOrDefault(p => p.Id == dependency.Id) == null)
+                if (references.FirstOrDefault(p => p.Id.Equals(dependency.Id, StringComparison.InvariantCultureIgnoreCase)) == null)
                 {
                     references.Add(new JSONPackage { Id = dependency.Id, Version = dependency.VersionRange.MinVersion.ToString(), Configuration = "Release" });
                 }
@@ -637,17 +637,14 @@ namespace GalmeZo.License
             foreach (JSONPackage reference in references)
             {
                 string version = null;
-                // Configuration is dereferenced without a null check, so every package reaching
-                // this point needs a configuration value.
-                if (reference.Configuration.Equals("Local", StringComparison.InvariantCultureIgnoreCase))
+                if (string.Equals(reference.Configuration, "Local", StringComparison.InvariantCultureIgnoreCase))
                 {
                     version = manifest.Metadata.Version.ToString();
                 }
                 else if (dependencies.Any())
                 {
                     // Takes the lower bound of the range: "[1.2.0, 2.0.0)" resolves to "1.2.0".
-                    // The Id match is case-sensitive.
-                    version = dependencies.FirstOrDefault(x => x.Id == reference.Id)?.VersionRange.MinVersion?.ToString();
+                    version = dependencies.FirstOrDefault(x => x.Id.Equals(reference.Id, StringComparison.InvariantCultureIgnoreCase))?.VersionRange.MinVersion?.ToString();
                 }
 
                 // References with no resolvable version keep their value, including a "#"

@@ -107,6 +107,82 @@ namespace GalmeZo.Tests.Packages
         }
 
         [Fact]
+        public void Deploy_ForceSourceIndivZip_DeletesFolderNamedLikeAnEntryPrefix()
+        {
+            using (var feed = new PackageFeed())
+            {
+                string source = Path.Combine(feed.Root, "sid");
+                Directory.CreateDirectory(source);
+                using (var zip = System.IO.Compression.ZipFile.Open(Path.Combine(source, "Indiv.zip"), System.IO.Compression.ZipArchiveMode.Create))
+                {
+                    using (var writer = new StreamWriter(zip.CreateEntry("xy.txt").Open())) writer.Write("y");
+                }
+                Directory.CreateDirectory(feed.WebFile("Indiv/x"));
+                File.WriteAllText(feed.WebFile("Indiv/x/f.txt"), "f");
+
+                Assert.Equal(0, Run(feed.Args("-d", PackageFeed.Licence("Test.B 2.0.0.0"), "-sid", source, "-fsid")).Result);
+
+                Assert.True(File.Exists(feed.WebFile("Indiv/xy.txt")));
+                Assert.False(Directory.Exists(feed.WebFile("Indiv/x")));
+            }
+        }
+
+        [Fact]
+        public void Deploy_SourceIndivZipInWebDirectory_KeepsTheZip()
+        {
+            using (var feed = new PackageFeed())
+            {
+                using (var zip = System.IO.Compression.ZipFile.Open(feed.WebFile("Indiv.zip"), System.IO.Compression.ZipArchiveMode.Create))
+                {
+                    using (var writer = new StreamWriter(zip.CreateEntry("a.txt").Open())) writer.Write("a");
+                }
+
+                Assert.Equal(0, Run(feed.Args("-d", PackageFeed.Licence("Test.B 2.0.0.0"), "-sid", "Indiv.zip")).Result);
+
+                Assert.Equal("a", File.ReadAllText(feed.WebFile("Indiv/a.txt")));
+                Assert.True(File.Exists(feed.WebFile("Indiv.zip")));
+            }
+        }
+
+        [Fact]
+        public void Deploy_WhatIfSourceIndivZip_CountsDirectoryEntries()
+        {
+            using (var feed = new PackageFeed())
+            {
+                string source = Path.Combine(feed.Root, "Indiv.zip");
+                using (var zip = System.IO.Compression.ZipFile.Open(source, System.IO.Compression.ZipArchiveMode.Create))
+                {
+                    zip.CreateEntry("d/");
+                    using (var writer = new StreamWriter(zip.CreateEntry("d/f.txt").Open())) writer.Write("f");
+                }
+                Directory.CreateDirectory(feed.WebFile("Indiv"));
+                File.WriteAllText(feed.WebFile("Indiv/old.txt"), "o");
+
+                var (result, output) = Run(feed.Args("-d", PackageFeed.Licence("Test.B 2.0.0.0"), "-sid", source, "-fsid", "-wf", "-vb"));
+
+                Assert.Equal(0, result);
+                Assert.Contains("[3/3] Would delete indiv file", output);
+            }
+        }
+
+        [Fact]
+        public void Deploy_WhatIfSourceIndivDirectory_ListsFilesOfNewFolders()
+        {
+            using (var feed = new PackageFeed())
+            {
+                string source = Path.Combine(feed.Root, "sid");
+                Directory.CreateDirectory(Path.Combine(source, "n"));
+                File.WriteAllText(Path.Combine(source, "n", "f.txt"), "f");
+
+                var (result, output) = Run(feed.Args("-d", PackageFeed.Licence("Test.B 2.0.0.0"), "-sid", source, "-wf", "-vb"));
+
+                Assert.Equal(0, result);
+                Assert.Contains("[1/1] Would copy source indiv file", output);
+                Assert.False(Directory.Exists(feed.WebFile("Indiv/n")));
+            }
+        }
+
+        [Fact]
         public void Deploy_WhatIf_WritesNothing()
         {
             using (var feed = new PackageFeed())

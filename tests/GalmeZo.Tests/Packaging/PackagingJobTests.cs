@@ -287,13 +287,16 @@ namespace GalmeZo.Tests.Packaging
         /// Version resolution of a licence against the manifest of the working directory: "#" of
         /// the Local package is its manifest version, "#" of another package the version its
         /// manifest depends on, "*" is empty (newest), concrete versions stay; the manifest's
-        /// dependencies are added. A manifest as input is for development only.
+        /// dependencies are added; a package may leave out its configuration; ids match in any
+        /// case. A manifest as input is for development only.
         /// </summary>
         [Theory]
         [InlineData("[{'Id':'My.Pkg','Version':'#','Configuration':'Local'},{'Id':'Test.B','Version':'#','Configuration':'Release'}]", false, "My.Pkg 1.0.0.1, Test.B 1.0.0.0")]
         [InlineData("[{'Id':'Test.C','Version':'*','Configuration':'Release'},{'Id':'My.Pkg','Version':'#','Configuration':'Local'}]", false, "Test.C , My.Pkg 1.0.0.1, Test.B 1.0.0.0")]
         [InlineData("[{'Id':'Test.B','Version':'2.0.0.0','Configuration':'Release'},{'Id':'My.Pkg','Version':'#','Configuration':'Local'}]", false, "Test.B 2.0.0.0, My.Pkg 1.0.0.1")]
         [InlineData("[{'Id':'Test.B','Version':'#','Configuration':'Release'}]", false, "Test.B #")]
+        [InlineData("[{'Id':'My.Pkg','Version':'#','Configuration':'Local'},{'Id':'Test.C','Version':'1.0.0.0'}]", false, "My.Pkg 1.0.0.1, Test.C 1.0.0.0, Test.B 1.0.0.0")]
+        [InlineData("[{'Id':'My.Pkg','Version':'#','Configuration':'Local'},{'Id':'test.b','Version':'#','Configuration':'Release'}]", false, "My.Pkg 1.0.0.1, test.b 1.0.0.0")]
         [InlineData("manifest", true, "My.Pkg 1.0.0.1, Test.B 1.0.0.0")]
         [InlineData("manifest", false, "Manifest files are only supported in development environments.")]
         public void Licence_ResolvesVersions(string packages, bool development, string expected)
