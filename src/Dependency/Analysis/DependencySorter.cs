@@ -26,7 +26,8 @@ namespace GalmeZo.Dependency.Analysis
                 if (references.Any())
                 {
                     // The top-level package is then placed one level below its lowest reference,
-                    // which can differ from the 1 that CreateLevel just gave it.
+                    // which can differ from the 1 that CreateLevel just gave it; with none of its
+                    // references in the list (ignored packages) it keeps that 1.
                     long minimumLevel = int.MaxValue;
                     foreach (string referenceId in references)
                     {
@@ -36,7 +37,8 @@ namespace GalmeZo.Dependency.Analysis
                             minimumLevel = reference.Level;
                         }
                     }
-                    dependency.Level = minimumLevel - 1;
+                    if (minimumLevel < int.MaxValue)
+                        dependency.Level = minimumLevel - 1;
                 }
             }
 

@@ -14,7 +14,7 @@ namespace GalmeZo.Tests.Packages
     /// Feed: Test.B 1.0.0.0 (web, database, tools, dev and setup content), Test.A 1.0.0.1 (needs
     /// Test.B 1.0.0.0), Test.A 1.2.0 (no dependency), Test.B 2.0.0.0, Test.C 1.0.0.0 (needs
     /// Test.B 9.9.9.9, which the feed lacks), Test.E 1.0.0.0 (needs Test.B 2.0.0.0), Test.F 1.0.0.0
-    /// (needs Test.B of any version).
+    /// (needs Test.B of any version), Test.G 1.0.0.0 (needs Test.A 1.0.0.1).
     /// </summary>
     internal sealed class PackageFeed : IDisposable
     {
@@ -49,6 +49,7 @@ namespace GalmeZo.Tests.Packages
             Add("Test.C", "1.0.0.0", ("Test.B", "9.9.9.9"), ("WebContent/bin/Test.C.dll", "C"));
             Add("Test.E", "1.0.0.0", ("Test.B", "2.0.0.0"), ("WebContent/bin/Test.E.dll", "E"));
             Add("Test.F", "1.0.0.0", ("Test.B", null), ("WebContent/bin/Test.F.dll", "F"));
+            Add("Test.G", "1.0.0.0", ("Test.A", "1.0.0.1"), ("WebContent/bin/Test.G.dll", "G"));
         }
 
         /// <summary>

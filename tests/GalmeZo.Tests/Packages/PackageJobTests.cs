@@ -286,6 +286,20 @@ namespace GalmeZo.Tests.Packages
         }
 
         [Fact]
+        public void GetDependencies_IgnoredPackage_KeepsReferrerAboveItsReferences()
+        {
+            using (var feed = new PackageFeed())
+            {
+                // Test.G's only reference (Test.A) is ignored; Test.G is linked to Test.B instead.
+                var (result, output) = Run(feed.Args("-gd", PackageFeed.Licence("Test.G 1.0.0.0", "Test.E 1.0.0.0"), "-ipkg", "Test.A", "-j"));
+
+                Assert.True(result == 0, output);
+                var ids = JArray.Parse(output.Trim()).Select(i => (string)i["Package"]["Id"]).ToList();
+                Assert.True(ids.IndexOf("Test.G") < ids.IndexOf("Test.B"), string.Join(",", ids));
+            }
+        }
+
+        [Fact]
         public void GetDependencies_IdInOtherCaseNotAvailable_ReportsConflict()
         {
             using (var feed = new PackageFeed())
