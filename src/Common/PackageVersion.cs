@@ -8,7 +8,7 @@ namespace GalmeZo.Common
     /// or development part, "-d" for a debug build). Two versions are equal when they compare equal,
     /// e.g. "1.0" and "1.0.0.0".
     /// </summary>
-    public class PackageVersion : IComparable<PackageVersion>, IComparable, IEquatable<PackageVersion>
+    public class PackageVersion : IComparable<PackageVersion>, IEquatable<PackageVersion>
     {
         private const string DEBUG_SUFFIX = "-d";
 
@@ -97,22 +97,6 @@ namespace GalmeZo.Common
             }
 
             return VersionComparer.Default.Compare(_version, other._version);
-        }
-
-        public int CompareTo(object obj)
-        {
-            if (obj == null)
-            {
-                return 1;
-            }
-
-            var other = obj as PackageVersion;
-            if (other == null)
-            {
-                throw new ArgumentException("Object is not a PackageVersion.", nameof(obj));
-            }
-
-            return CompareTo(other);
         }
 
         public bool Equals(PackageVersion other)

@@ -52,8 +52,6 @@ namespace GalmeZo.Settings
             get { return Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile, System.Environment.SpecialFolderOption.DoNotVerify), SETTINGS_FILE_NAME); }
         }
 
-        private Command Command { get; }
-
         private IOutput Output { get; }
 
         public SettingsManager(Command command, IOutput output)
@@ -68,7 +66,6 @@ namespace GalmeZo.Settings
                 throw new ArgumentNullException(nameof(output));
             }
 
-            Command = command;
             Output = output;
         }
 

@@ -9,13 +9,9 @@ namespace GalmeZo.Packaging.Package
     /// </summary>
     public interface IRepository<out T> where T : IPackage
     {
-        IEnumerable<T> GetPackages();
-
         /// <summary>
         /// All versions of the package when no version is given, else the given version.
         /// </summary>
         IEnumerable<T> GetPackageById(string id, NuGetVersion version = null);
-
-        bool Exists(string id, NuGetVersion version = null);
     }
 }
