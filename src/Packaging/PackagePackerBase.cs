@@ -300,13 +300,9 @@ namespace GalmeZo.Packaging
 
         private void PushNuPkgFile(string strNuPkgFile)
         {
-            string strPushSource = ServerRepositoryFactory.GetSourcePath(this.Command.PushRepository);
-            var repository = new PackageRepository(strPushSource,
-                this.Command.NoAuthentication ? null : this.Command.Username,
-                this.Command.NoAuthentication ? null : this.Command.Password,
-                ServerRepositoryFactory.GetCachePath(this.Command));
+            var repository = ServerRepositoryFactory.GetRepository(this.Command, this.Command.PushRepository);
             repository.Publish(Path.GetFullPath(strNuPkgFile), null, this.WorkingDirectory);
-            this.Output.Print(OutputLevel.Info, "Nupkg file " + Path.GetFileName(strNuPkgFile) + " pushed to '" + strPushSource + "'.");
+            this.Output.Print(OutputLevel.Info, "Nupkg file " + Path.GetFileName(strNuPkgFile) + " pushed to '" + ServerRepositoryFactory.GetSourcePath(this.Command.PushRepository) + "'.");
         }
 
         private ManifestMetadata GetSpecifiedMetadata(Manifest manifest)

@@ -80,7 +80,10 @@ namespace GalmeZo.Repository
             return Directory.Exists(strSource) ? Path.GetFullPath(strSource) : strSource;
         }
 
-        private static PackageRepository GetRepository(Command command, string strSource)
+        /// <summary>
+        /// The repository of the given source, with the credentials and cache of the command.
+        /// </summary>
+        internal static PackageRepository GetRepository(Command command, string strSource)
         {
             strSource = GetSourcePath(strSource);
             string strUsername = command.NoAuthentication ? null : command.Username;
