@@ -62,16 +62,17 @@ namespace GalmeZo.SelfUpdate
 
             Output.Print($"Updating {ExeName} to version '{newPackage.Version}'.");
 
+            // The package's entry and the file it replaces are the running program file (GalmeZo.dll on .NET).
+            var exePath = AssemblyResolver.GetAssemblyPath();
             var exeFile = newPackage.GetFiles()
-                .FirstOrDefault(f => ExeName.Equals(Path.GetFileName(f), StringComparison.OrdinalIgnoreCase));
+                .FirstOrDefault(f => Path.GetFileName(exePath).Equals(Path.GetFileName(f), StringComparison.OrdinalIgnoreCase));
 
             if (exeFile == null)
             {
-                Output.Print($"Update failed. {ExeName} not found in package.");
+                Output.Print($"Update failed. {Path.GetFileName(exePath)} not found in package.");
                 return;
             }
 
-            var exePath = AssemblyResolver.GetAssemblyPath();
             var oldExePath = exePath + ".old";
 
             Move(exePath, oldExePath);

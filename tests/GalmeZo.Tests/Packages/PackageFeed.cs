@@ -76,7 +76,7 @@ namespace GalmeZo.Tests.Packages
         private static string Config(string key, string value) =>
             $"<configuration><appSettings><add key=\"{key}\" value=\"{value}\"/></appSettings></configuration>";
 
-        private void Add(string id, string version, (string Id, string Version)? dependency, params (string Path, string Content)[] files)
+        public void Add(string id, string version, (string Id, string Version)? dependency, params (string Path, string Content)[] files)
         {
             var builder = new PackageBuilder { Id = id, Version = NuGetVersion.Parse(version), Description = id };
             builder.Authors.Add("tests");

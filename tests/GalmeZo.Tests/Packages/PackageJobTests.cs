@@ -1,7 +1,13 @@
 using System;
 using System.IO;
 using System.Linq;
+using GalmeZo.Common;
+using GalmeZo.Output;
+using GalmeZo.Repository;
+using GalmeZo.SelfUpdate;
+using GalmeZo.SelfUpdate.Resolver;
 using Newtonsoft.Json.Linq;
+using NuGet.Versioning;
 using Xunit;
 
 namespace GalmeZo.Tests.Packages
@@ -254,6 +260,37 @@ namespace GalmeZo.Tests.Packages
                 var installed = JArray.Parse(File.ReadAllText(feed.WebFile("packages.json")));
                 Assert.Equal("1.2.0", (string)installed.Single(p => (string)p["Id"] == "Test.A")["Version"]);
             }
+        }
+
+        [Fact]
+        public void UpdateSelf_ReplacesRunningProgramFile_ThenIsUpToDate()
+        {
+            using (var feed = new PackageFeed())
+            {
+                feed.Add("GalmeZo.Exe", "2.0.0.0", null, ("lib/GalmeZo.dll", "program 2"), ("lib/GalmeZo.exe", "launcher"));
+                var program = new RunningProgram { Path = Path.Combine(feed.Root, "GalmeZo.dll"), Version = "1.0.0.0" };
+                File.WriteAllText(program.Path, "program 1");
+                var command = new Command { Repository = feed.Feed, PackageCachePath = feed.Cache, SelfVersion = "2.0.0.0" };
+                var updater = new SelfUpdater(ServerRepositoryFactory.GetPackageFeedSource(command), new StandardOutput(command), command) { AssemblyResolver = program };
+
+                updater.UpdateSelf();
+                Assert.Equal("program 2", File.ReadAllText(program.Path));
+                Assert.Equal("program 1", File.ReadAllText(program.Path + ".old"));
+
+                program.Version = "2.0.0.0";
+                command.SelfVersion = null;
+                File.Delete(program.Path + ".old");
+                updater.UpdateSelf();
+                Assert.False(File.Exists(program.Path + ".old"));
+            }
+        }
+
+        private sealed class RunningProgram : IAssemblyResolver
+        {
+            public string Path { get; set; }
+            public string Version { get; set; }
+            public NuGetVersion GetVersion() => NuGetVersion.Parse(Version);
+            public string GetAssemblyPath() => Path;
         }
 
         [Theory]
