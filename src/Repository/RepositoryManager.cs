@@ -144,7 +144,8 @@ namespace GalmeZo.Repository
         {
             var licenceManager = new LicenceManager(Command, Output);
             var licence = licenceManager.GetResolvedLicence(strInput);
-            if (licence == null)
+            // With nothing found, GetResolvedLicence gives an empty licence, which would empty packages.json.
+            if (licence?.Packages == null || !licence.Packages.Any())
             {
                 throw new Exception("No valid licence or manifest found.");
             }

@@ -416,6 +416,12 @@ namespace GalmeZo.Tests.Packages
                 var installed = JArray.Parse(File.ReadAllText(feed.WebFile("packages.json")));
                 Assert.Equal(new[] { "Test.A", "Test.B" }, installed.Select(p => (string)p["Id"]).OrderBy(i => i));
                 Assert.False(Directory.Exists(feed.WebFile("bin")));
+
+                // No argument and no licence.json in the web: an error, packages.json kept.
+                var (result, output) = Run(feed.Args("-cipf"));
+                Assert.Equal(20, result);
+                Assert.Contains("No valid licence", output);
+                Assert.Equal(installed.ToString(), JArray.Parse(File.ReadAllText(feed.WebFile("packages.json"))).ToString());
             }
         }
 
