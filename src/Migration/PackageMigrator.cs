@@ -80,58 +80,63 @@ namespace GalmeZo.Migration
             Output.Print("Create temporary directory.");
             Directory.CreateDirectory(WorkingDirectory);
 
-            string strCurrentSolutionZipFileName = Path.Combine(
-                WorkingDirectory,
-                Path.GetFileName(strCurrentSolutionProjectFileName)
-            );
-            Output.Print(
-                "Copy slnproj file " + strCurrentSolutionProjectFileName + "."
-            );
-            // File.Copy without overwrite throws if the target exists. Resetting attributes first
-            // lets a read-only copy be deleted.
-            if (File.Exists(strCurrentSolutionZipFileName))
+            try
             {
-                File.SetAttributes(
-                    strCurrentSolutionZipFileName, FileAttributes.Normal
+                string strCurrentSolutionZipFileName = Path.Combine(
+                    WorkingDirectory,
+                    Path.GetFileName(strCurrentSolutionProjectFileName)
                 );
-                File.Delete(strCurrentSolutionZipFileName);
+                Output.Print(
+                    "Copy slnproj file " + strCurrentSolutionProjectFileName + "."
+                );
+                // File.Copy without overwrite throws if the target exists. Resetting attributes first
+                // lets a read-only copy be deleted.
+                if (File.Exists(strCurrentSolutionZipFileName))
+                {
+                    File.SetAttributes(
+                        strCurrentSolutionZipFileName, FileAttributes.Normal
+                    );
+                    File.Delete(strCurrentSolutionZipFileName);
+                }
+                File.Copy(
+                    strCurrentSolutionProjectFileName,
+                    strCurrentSolutionZipFileName
+                );
+                Output.Print(
+                    "Extracting zip file " + strCurrentZipFileName +
+                    " into temporary directory."
+                );
+
+                // Runs after the solution file copy. Extraction fails if an archive entry would
+                // overwrite an existing file.
+                ZipFile.ExtractToDirectory(
+                    strCurrentZipFileName, WorkingDirectory
+                );
+                // The nuspec is written into the temporary directory also with -wf, as Pack reads it.
+                ManifestMigrator manifestMigrator = new ManifestMigrator(
+                    WorkingDirectory, Output, false
+                );
+                manifestMigrator.MigrateManifest(strCurrentSolutionZipFileName);
+
+
+                // Must be set before Pack, because GetBinManifestFiles reads it. For a solution file
+                // "Foo.slnproj" this gives <WorkingDirectory>\zzzFooBin\Release.
+                BinaryDirectory = WorkingDirectory + Path.DirectorySeparatorChar +
+                                  "zzz" + strSolutionName +
+                                  "Bin\\Release";
+
+                Output.Print("Create package.");
+                Command.InputWorkingDirectory = WorkingDirectory;
+                Pack(strSolutionName);
             }
-            File.Copy(
-                strCurrentSolutionProjectFileName,
-                strCurrentSolutionZipFileName
-            );
-            Output.Print(
-                "Extracting zip file " + strCurrentZipFileName +
-                " into temporary directory."
-            );
-
-            // Runs after the solution file copy. Extraction fails if an archive entry would
-            // overwrite an existing file.
-            ZipFile.ExtractToDirectory(
-                strCurrentZipFileName, WorkingDirectory
-            );
-            ManifestMigrator manifestMigrator = new ManifestMigrator(
-                WorkingDirectory, Output, WhatIf
-            );
-            manifestMigrator.MigrateManifest(strCurrentSolutionZipFileName);
-
-
-            // Must be set before Pack, because GetBinManifestFiles reads it. For a solution file
-            // "Foo.slnproj" this gives <WorkingDirectory>\zzzFooBin\Release.
-            BinaryDirectory = WorkingDirectory + Path.DirectorySeparatorChar +
-                              "zzz" + strSolutionName +
-                              "Bin\\Release";
-
-            Output.Print("Create package.");
-            Command.InputWorkingDirectory = WorkingDirectory;
-            Pack(strSolutionName);
-
-            // Reached only if every earlier step succeeded. An exception leaves the temporary
-            // directory behind.
-            if (Directory.Exists(WorkingDirectory))
+            finally
             {
-                Output.Print("Removing temporary directory.");
-                Directory.Delete(WorkingDirectory, true);
+                // Also after a failure, no temporary directory is left behind.
+                if (Directory.Exists(WorkingDirectory))
+                {
+                    Output.Print("Removing temporary directory.");
+                    Directory.Delete(WorkingDirectory, true);
+                }
             }
         }
 

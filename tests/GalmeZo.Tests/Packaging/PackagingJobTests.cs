@@ -272,7 +272,18 @@ namespace GalmeZo.Tests.Packaging
                     ("zip/Web/Site/default.aspx", "page"), ("zip/readme.txt", "readme"),
                     ("zip/zzzLegacy.AppBin/Release/Legacy.App.dll", "dll"), ("zip/zzzLegacy.AppBin/Release/Legacy.App.test.dll", "test"));
                 ZipFile.CreateFromDirectory(folder.Path2("zip"), folder.Path2("legacy/Legacy.App.zip"));
+                Func<string[]> temporaryDirectories = () => Directory.GetDirectories(Path.GetTempPath(), "Legacy.App_*");
+                int temporaryBefore = temporaryDirectories().Length;
+                // Basis is not in the feed yet: packing fails (dependency error), and the temporary directory goes.
+                Assert.Equal(40, folder.Run("-mp", folder.Path2("legacy"), "-s", folder.Feed).ExitCode);
+                Assert.Equal(temporaryBefore, temporaryDirectories().Length);
                 Assert.Equal(0, folder.Run("-p", "-w", folder.Path2("basis"), "-s", folder.Feed, "-ps", folder.Feed).ExitCode);
+
+                var whatIf = folder.Run("-mp", folder.Path2("legacy"), "-s", folder.Feed, "-wf");
+                Assert.Equal(0, whatIf.ExitCode);
+                Assert.Contains("Create package for package 'Legacy.App' should be OK.", whatIf.Output);
+                Assert.False(File.Exists(Path.Combine(folder.Out, "Legacy.App.1.2.0.0.nupkg")));
+                Assert.Equal(temporaryBefore, temporaryDirectories().Length);
 
                 var result = folder.Run("-mp", folder.Path2("legacy"), "-s", folder.Feed);
 
