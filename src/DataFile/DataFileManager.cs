@@ -687,6 +687,8 @@ namespace GalmeZo.DataFile
             {
                 throw new FileNotFoundException("Data file not found", strDataFile);
             }
+            // The installed data files are loaded by full path, so the filter below needs one too.
+            strDataFile = Path.GetFullPath(strDataFile);
 
             if (String.IsNullOrEmpty(this.Command.ConnectionString))
             {
@@ -723,7 +725,7 @@ namespace GalmeZo.DataFile
                 {
                     if (File.Exists(f))
                     {
-                        container.LoadDataFromFile("Unknown", f, null, list);
+                        container.LoadDataFromFile("Unknown", Path.GetFullPath(f), null, list);
                     }
                 }
             }
@@ -747,6 +749,8 @@ namespace GalmeZo.DataFile
             {
                 throw new FileNotFoundException("Data file not found", strIndivDataFile);
             }
+            // Individualisation compares the path with the full indiv directory.
+            strIndivDataFile = Path.GetFullPath(strIndivDataFile);
 
             if (String.IsNullOrEmpty(this.Command.ConnectionString))
             {
@@ -834,6 +838,8 @@ namespace GalmeZo.DataFile
             {
                 throw new FileNotFoundException("Data file not found", strDataFile);
             }
+            // The installed data files are loaded by full path, so the lookup below needs one too.
+            strDataFile = Path.GetFullPath(strDataFile);
 
             // check database connection
             if (String.IsNullOrEmpty(this.Command.ConnectionString))

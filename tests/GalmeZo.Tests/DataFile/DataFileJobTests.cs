@@ -168,6 +168,27 @@ namespace GalmeZo.Tests.DataFile
             return result.ToArray();
         }
 
+        [Fact]
+        public void CompareIndivDataFile_RelativePath_FindsStandardFile()
+        {
+            string indivFile = Path.Combine(WEB, "Indiv", "Database", "Cust.Indiv", "Data", "Base", "_Demo.Core", "Customers.xml");
+            Directory.CreateDirectory(Path.GetDirectoryName(indivFile));
+            File.Copy(DATA_FILE, indivFile, true);
+            try
+            {
+                // With its standard file found, the comparison opens the database (none here)
+                // instead of printing "No Differences" for each set.
+                var (exitCode, output) = ProgramRun.Main("-cmidf", Path.GetRelativePath(Directory.GetCurrentDirectory(), indivFile), "-w", WEB, "-cs", "Server=127.0.0.1,1;Database=Demo;Connect Timeout=1");
+
+                Assert.Equal(70, exitCode);
+                Assert.Contains("SQL error occurred", output);
+            }
+            finally
+            {
+                Directory.Delete(Path.Combine(WEB, "Indiv"), true);
+            }
+        }
+
         [Theory]
         [InlineData("Database would be updated with data file '{0}' and with connection 'Server=nohost;Database=Demo;Encrypt=False' (DataType: Standard).", "-df", "{0}", "-dt", "Standard")]
         [InlineData("{1}", "-gdss", "{0}", "{1}")]
