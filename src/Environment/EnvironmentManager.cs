@@ -1197,7 +1197,8 @@ namespace GalmeZo.Environment
                 // prepare parallel tasks
                 var tasks = new List<Task>();
                 Task master = null;
-                foreach (var server in databaseServerGroup.Servers)
+                // A database marked KeepDatabase is left as it is (it has no log file either).
+                foreach (var server in databaseServerGroup.Servers.Where(s => !s.KeepDatabase))
                 {
                     var task = new Task(() => this.UpdateDatabase(masterWebserver, server));
                     tasks.Add(task);

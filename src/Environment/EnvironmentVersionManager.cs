@@ -543,7 +543,8 @@ namespace GalmeZo.Environment
 
             tasks.Add(createWebBackup);
 
-            JSONServer[] dbServers = environment.Servers.Where(s => s.ServerType == ServerType.Database).ToArray();
+            // A database marked KeepDatabase is not part of a version (it has no log file either).
+            JSONServer[] dbServers = environment.Servers.Where(s => s.ServerType == ServerType.Database && !s.KeepDatabase).ToArray();
 
             if (dbServers.Any())
             {

@@ -145,6 +145,22 @@ namespace GalmeZo.Tests.Environment
         }
 
         [Fact]
+        public void UpdateAndCreateVersion_LeaveAKeptDatabaseAlone()
+        {
+            using var trial = new EnvironmentTrial();
+            string Kept(string operation) => trial.Environment(operation, withDatabase: true).Replace("\"Type\":\"Database\",", "\"Type\":\"Database\",\"KeepDatabase\":true,");
+
+            var update = trial.Run("-uenv", Kept("Application Update"), trial.NewLicence, "-w", trial.Controller, "-s", trial.Feed);
+            Assert.Equal(0, update.ExitCode);
+            Assert.EndsWith("Operation 'deploy' succeeded.", trial.ServerLog("WEB1").TrimEnd());
+
+            var version = trial.In("versions", "v1");
+            var create = trial.Run("-cev", Kept("Create Environment Version"), version, "-w", trial.Controller);
+            Assert.Equal(0, create.ExitCode);
+            Assert.False(Directory.Exists(Path.Combine(version, "Database")));
+        }
+
+        [Fact]
         public void UpdateEnvironment_HandsTheMaintenanceMessageUnchangedToTheWeb()
         {
             using var trial = new EnvironmentTrial();
