@@ -1364,12 +1364,12 @@ namespace GalmeZo.Environment
                 // one, it is restored from that source.
                 if (String.IsNullOrWhiteSpace(Command.StorageDirectory))
                 {
-                    strStorageCommandLine = $@"-clst ""{environment.StorageDirectory}""{strDirListParameter} -log ""{LogFiles[server]}"" -lfo -vb";
+                    strStorageCommandLine = $@"-clst ""{environment.StorageDirectory}""{strDirListParameter} -log ""{LogFiles[server]}"" -lfo -vb{(Command.WhatIf ? " -wf" : String.Empty)}";
                     strRestoredMessage = $"Successfully cleaned up storage '{environment.StorageDirectory}'.";
                 }
                 else
                 {
-                    strStorageCommandLine = $@"-rst ""{Command.StorageDirectory}"" ""{environment.StorageDirectory}""{strDirListParameter} -log ""{LogFiles[server]}"" -lfo -vb";
+                    strStorageCommandLine = $@"-rst ""{Command.StorageDirectory}"" ""{environment.StorageDirectory}""{strDirListParameter} -log ""{LogFiles[server]}"" -lfo -vb{(Command.WhatIf ? " -wf" : String.Empty)}";
                     strRestoredMessage = $"Successfully restored storage '{environment.StorageDirectory}' from '{Command.StorageDirectory}'.";
                 }
 

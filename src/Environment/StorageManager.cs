@@ -167,6 +167,12 @@ namespace GalmeZo.Environment
 
             #endregion
 
+            if (Command.WhatIf)
+            {
+                Output.Print($"Storage directory '{strEnvironmentStoragePath}' would be cleaned up and restored from '{strEnvironmentVersionStoragePath}'{GetDirectoryListWhatIf()}.");
+                return;
+            }
+
             try
             {
                 Command.Progress[ProgressType.Action].Increase();
@@ -254,6 +260,12 @@ namespace GalmeZo.Environment
 
             #endregion
 
+            if (Command.WhatIf)
+            {
+                Output.Print($"Storage directory '{strEnvironmentStoragePath}' would be cleaned up{GetDirectoryListWhatIf()}.");
+                return;
+            }
+
             Command.Progress[ProgressType.Action].Increase();
 
             try
@@ -286,6 +298,11 @@ namespace GalmeZo.Environment
                 Command.Progress[ProgressType.Action].SetToTotal();
                 throw new Exception("Failed to clean up directory '" + strEnvironmentStoragePath + "'. Reason: " + ex.Message, ex);
             }
+        }
+
+        private string GetDirectoryListWhatIf()
+        {
+            return Command.DirectoryList.Any() ? ", and the additional directories '" + string.Join(", ", Command.DirectoryList) + "' created or cleaned up" : string.Empty;
         }
 
         /// <summary>

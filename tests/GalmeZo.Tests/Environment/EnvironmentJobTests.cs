@@ -254,6 +254,12 @@ namespace GalmeZo.Tests.Environment
             Assert.Equal(20, missing.ExitCode);
             Assert.Contains("not exists", missing.Output);
 
+            // What-if leaves the storage as it is.
+            Assert.Equal(0, trial.Run("-lev", environment, version, "-w", trial.Controller, "-sd", Path.Combine(version, "Storage"), "-s", trial.Feed, "-wf").ExitCode);
+            Assert.True(File.Exists(Path.Combine(trial.Storage, "docs", "junk.txt")));
+            Assert.False(File.Exists(Path.Combine(trial.Storage, "docs", "kept.txt")));
+            Assert.Contains("would be cleaned up and restored from", trial.ServerLog("Ablage"));
+
             var (exitCode, output) = trial.Run("-lev", environment, version, "-w", trial.Controller, "-sd", Path.Combine(version, "Storage"), "-s", trial.Feed);
 
             Assert.Equal(0, exitCode);
@@ -310,6 +316,10 @@ namespace GalmeZo.Tests.Environment
             Assert.True(File.Exists(Path.Combine(trial.Storage, "docs", "kept.txt")));
             Assert.False(File.Exists(Path.Combine(trial.Storage, "junk.txt")));
             Assert.True(Directory.Exists(temp));
+
+            var whatIf = trial.Run("-clst", trial.Storage, "-dlst", temp, "-wf");
+            Assert.Contains("would be cleaned up, and the additional directories", whatIf.Output);
+            Assert.True(File.Exists(Path.Combine(trial.Storage, "docs", "kept.txt")));
 
             Assert.Equal(0, trial.Run("-clst", trial.Storage, "-dlst", temp).ExitCode);
             Assert.Equal(new[] { temp }, Directory.GetFileSystemEntries(trial.Storage));
