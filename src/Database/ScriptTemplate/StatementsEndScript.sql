@@ -10,7 +10,13 @@ BEGIN
     WHILE @Id IS NOT NULL
     BEGIN
         PRINT N'Executing statement: ' + @Statement
-        EXEC sp_executesql @Statement
+        -- THROW ends the batch, so a failing statement is neither deleted nor the table dropped.
+        BEGIN TRY
+            EXEC sp_executesql @Statement
+        END TRY
+        BEGIN CATCH
+            THROW;
+        END CATCH
         DELETE FROM [dbo].[adnStatements] WHERE [Id] = @Id
 
         SET @Id = NULL
