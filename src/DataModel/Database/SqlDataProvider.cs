@@ -30,12 +30,6 @@ namespace GalmeZo.DataModel.Database
         Command Command { get; }
 
         /// <summary>
-        /// Format types used to give a field the format type whose SQL type equals the column type;
-        /// null gives no format type.
-        /// </summary>
-        ICollection<FormatType> FormatTypes { get; }
-
-        /// <summary>
         /// Gets or sets the connection.
         /// </summary>
         SqlConnection Connection { get; set; }
@@ -70,7 +64,7 @@ namespace GalmeZo.DataModel.Database
         /// Initializes a new instance that reuses an open connection and its transaction.
         /// </summary>
         /// <param name="command">The command.</param>
-        /// <param name="formatTypes">Format types to assign to fields (optional).</param>
+        /// <param name="formatTypes">Not read; the callers pass null.</param>
         /// <param name="connection">An open SQL server connection.</param>
         /// <param name="transaction">An optional transaction.</param>
         public SqlDataProvider(Command command, ICollection<FormatType> formatTypes, SqlConnection connection, SqlTransaction transaction)
@@ -81,7 +75,6 @@ namespace GalmeZo.DataModel.Database
             if (connection.State != ConnectionState.Open)
                 throw new InvalidOperationException("Connection is not open.");
 
-            FormatTypes = formatTypes;
             Connection = connection;
             Transaction = transaction;
             PublicConnection = true;
@@ -342,7 +335,6 @@ namespace GalmeZo.DataModel.Database
                 {
                     Name = reader.GetString(1),
                     AllowsNull = bAllowsNull,
-                    FormatType = GetFormatType(reader.GetString(2), strDataType),
                     Entity = entity
                 };
                 field.SQLField = new SQLField
@@ -539,19 +531,6 @@ namespace GalmeZo.DataModel.Database
                 default:
                     return strType;
             }
-        }
-
-        /// <summary>
-        /// The class name of the first format type whose SQL type is the column type.
-        /// </summary>
-        string GetFormatType(string strType, string strDataType)
-        {
-            if (FormatTypes == null)
-                return null;
-
-            var formatType = FormatTypes.FirstOrDefault(f => strDataType.Equals(f.SQLType, StringComparison.OrdinalIgnoreCase))
-                          ?? FormatTypes.FirstOrDefault(f => strType.Equals(f.SQLType, StringComparison.OrdinalIgnoreCase));
-            return formatType?.ClassName;
         }
 
         static Field GetField(Entity entity, string strName)
