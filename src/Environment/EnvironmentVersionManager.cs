@@ -1355,6 +1355,7 @@ namespace GalmeZo.Environment
                 #endregion
 
                 String strDirListParameter = GetDirectoryListArgument(environment);
+                String strWhatIfArgument = (Command.WhatIf ? " -wf" : String.Empty);
 
                 #region "Clean up entire environment storage directory or restore files as required"
 
@@ -1364,12 +1365,12 @@ namespace GalmeZo.Environment
                 // one, it is restored from that source.
                 if (String.IsNullOrWhiteSpace(Command.StorageDirectory))
                 {
-                    strStorageCommandLine = $@"-clst ""{environment.StorageDirectory}""{strDirListParameter} -log ""{LogFiles[server]}"" -lfo -vb{(Command.WhatIf ? " -wf" : String.Empty)}";
+                    strStorageCommandLine = $@"-clst ""{environment.StorageDirectory}""{strDirListParameter} -log ""{LogFiles[server]}"" -lfo -vb{strWhatIfArgument}";
                     strRestoredMessage = $"Successfully cleaned up storage '{environment.StorageDirectory}'.";
                 }
                 else
                 {
-                    strStorageCommandLine = $@"-rst ""{Command.StorageDirectory}"" ""{environment.StorageDirectory}""{strDirListParameter} -log ""{LogFiles[server]}"" -lfo -vb{(Command.WhatIf ? " -wf" : String.Empty)}";
+                    strStorageCommandLine = $@"-rst ""{Command.StorageDirectory}"" ""{environment.StorageDirectory}""{strDirListParameter} -log ""{LogFiles[server]}"" -lfo -vb{strWhatIfArgument}";
                     strRestoredMessage = $"Successfully restored storage '{environment.StorageDirectory}' from '{Command.StorageDirectory}'.";
                 }
 
