@@ -215,8 +215,8 @@ namespace GalmeZo.Common
             {
                 Server = DATASOURCE_REGEX.Match(InputConnectionString).ToString();
                 Database = DATABASE_REGEX.Match(InputConnectionString).ToString();
-                // Only "yes" counts as a trusted connection, and "true" gives false.
-                TrustedConnection = TRUSTEDCONNECTION_REGEX.IsMatch(InputConnectionString) && TRUSTEDCONNECTION_REGEX.Match(InputConnectionString).ToString().ToLower().Equals("yes");
+                // "yes" and "true" count as a trusted connection.
+                TrustedConnection = TRUSTEDCONNECTION_REGEX.IsMatch(InputConnectionString) && (TRUSTEDCONNECTION_REGEX.Match(InputConnectionString).ToString().ToLower().Equals("yes") || TRUSTEDCONNECTION_REGEX.Match(InputConnectionString).ToString().ToLower().Equals("true"));
                 UserId = USERID_REGEX.Match(InputConnectionString).ToString();
                 Password = PASSWORD_REGEX.Match(InputConnectionString).ToString();
                 Flags = FLAGS_VALUE_REGEX.Match(strConnectionString).Groups["Flag"].Captures.Cast<System.Text.RegularExpressions.Capture>().Select(capture => capture.ToString().ToUpperInvariant()).ToArray();
