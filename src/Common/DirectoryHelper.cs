@@ -91,6 +91,8 @@ namespace GalmeZo.Common
 
 			if (!bDeletionSuccessful)
 			{
+				if (!failedDeletions.Any())
+					failedDeletions.Add(directory.FullName);
 				if (output != null)
 					output.Print(OutputLevel.Warning, command.Progress[ProgressType.Step], $"Failed to delete the directory '{strDirectory}': {failedDeletions.Count} failed deletions: {string.Join(", ", failedDeletions)}");
 			}
