@@ -14,7 +14,7 @@ namespace GalmeZo.DataFile.Database {
 		/// message. The original exception type is lost.
 		/// </summary>
 		internal static Exception MaskSqlException(Exception ex, IDbCommand command) {
-			if (ex is SqlException) {
+			if (ex is SqlException && command != null) {
 				return new Exception(ex.Message + ":\r\n" + command.CommandText);
 			}
 			return ex;
@@ -148,11 +148,7 @@ namespace GalmeZo.DataFile.Database {
 							if (bKeepUserModifiedRows && record.Set.HasCrtColumns && record.Set.UpdateCrtUpd) {
 								if (HasUserChangedRecord(record)) {
 									// A user-edited row has any pending change cancelled.
-									if (record.Action != DatabaseAction.None) {
-										record.Action = DatabaseAction.None;
-									} else if (record.Action == DatabaseAction.None) {
-										record.Action = DatabaseAction.Update;
-									}
+									record.Action = DatabaseAction.None;
 								}
 							}
 						}
@@ -219,6 +215,7 @@ namespace GalmeZo.DataFile.Database {
 				// Emptiness is read once, before any upsert. A table that fills during the upsert
 				// phase is therefore still treated as empty for the delete skip.
 				var emptyTables = GetEmptyTables(schemas);
+				cmd = CreateCommand();
 				// Build set of keys: "Schema.TableName" for empty tables present in this batch
 				var emptyTableKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 				foreach (var grouping in changesByTable) {
