@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using GalmeZo.Common;
@@ -206,7 +207,7 @@ namespace GalmeZo.DataFile.Database
                         if (tierOf.TryGetValue(constraint.ReferencedTable, out int dependencyTier) && dependencyTier > maxDependencyTier)
                             maxDependencyTier = dependencyTier;
                     }
-                    int newTier = maxDependencyTier + 1;
+                    int newTier = Math.Min(maxDependencyTier + 1, sortedTables.Count - 1);
                     if (tierOf[table] != newTier)
                     {
                         tierOf[table] = newTier;
@@ -494,11 +495,11 @@ namespace GalmeZo.DataFile.Database
                 catch (Exception ex)
                 {
                     // Only happens in the delete pass. On constraint error 547, a warning is
-                    // printed and the remaining batches of this writer are not run.
+                    // printed and the remaining batches of this writer are still run.
                     if (ignoreFKViolations && IsForeignKeyViolation(ex))
                     {
                         _output.Print(OutputLevel.Warning, "Could not delete from table '" + table.Name + "' due to foreign key constraint: " + ex.Message);
-                        return;
+                        continue;
                     }
                     throw SqlDataProvider.MaskSqlException(ex, cmd);
                 }
@@ -594,11 +595,13 @@ namespace GalmeZo.DataFile.Database
                 return "NULL";
 
             // Strings, dates and GUIDs are quoted, with embedded apostrophes doubled. Every other
-            // type is written with ToString.
+            // type is written with the invariant culture.
+            if (value is DateTime dateTimeValue)
+                return "'" + dateTimeValue.ToString("yyyy-MM-dd'T'HH:mm:ss.FFFFFFF", CultureInfo.InvariantCulture) + "'";
             if (column.Type == typeof(string) || column.Type == typeof(DateTime) || column.Type == typeof(Guid))
-                return "'" + value.ToString().Replace("'", "''") + "'";
+                return "'" + Convert.ToString(value, CultureInfo.InvariantCulture).Replace("'", "''") + "'";
 
-            return value.ToString();
+            return Convert.ToString(value, CultureInfo.InvariantCulture);
         }
 
         private object GetContainerValue(Record record, Column column)
