@@ -541,6 +541,7 @@ namespace GalmeZo.DataFile.Database
             // Check if there's at least one "regular" column that can be updated.
             return table.Columns.Any(col =>
                 col.Type != null &&
+                !col.IsHidden &&
                 !IsCreateInfoColumn(col) &&
                 !col.IsIdentity &&
                 !table.PrimaryKeyConstraint.Columns.Contains(col));
@@ -557,7 +558,7 @@ namespace GalmeZo.DataFile.Database
             BeginNewList();
 
             // MS-TX-1068: bug fix from PR - Filter using Type match instead of a specific list of uppercase Extension names.
-            Column[] columns = table.Columns.Where(col => col.Type != null).ToArray();
+            Column[] columns = table.Columns.Where(col => col.Type != null && !col.IsHidden).ToArray();
             // User UpdUsr column only exists for managed files. All other files shall use Deploy User in the managed files manner.
             // If the UpdUsr exists, it shall not be updated, but monitored if the user is deploy or not
             bool isManagedFile = columns.Any(col => col.Name.Equals("UpdUsr", StringComparison.OrdinalIgnoreCase));
@@ -565,6 +566,7 @@ namespace GalmeZo.DataFile.Database
             var pkColumns = new HashSet<Column>(table.PrimaryKeyConstraint.Columns);
             var changeTrackableColumns = table.Columns
                 .Where(c => c.Type != null
+                    && !c.IsHidden
                     && !IsCreateInfoColumn(c)
                     && !c.IsUpdateInfoColumn
                     && !c.IsIdentity
@@ -642,7 +644,7 @@ namespace GalmeZo.DataFile.Database
             BeginNewList();
             // Identity and update-info columns are not inserted. UpdUsr and UpdDat stay empty
             // until the first real update.
-            foreach (Column col in table.Columns.Where(col => !col.IsUpdateInfoColumn && !col.IsIdentity && col.Type != null))
+            foreach (Column col in table.Columns.Where(col => !col.IsUpdateInfoColumn && !col.IsIdentity && col.Type != null && !col.IsHidden))
             {
                 WriteListSeparator(", ");
                 if (bValueSet)
