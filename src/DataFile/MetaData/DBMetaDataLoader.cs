@@ -230,6 +230,13 @@ namespace GalmeZo.DataFile.MetaData
                     table.HasHistoryTable = true;
             }
 
+            // Load metadata for any tables added after the initial cache, before the cached
+            // foreign keys are replayed, so their columns exist when a key references them.
+            var cachedForeignKeyCount = _cachedForeignKeys.Count;
+            var uncachedTables = container.Tables.Where(t => !_cachedTableNames.Contains(t.Name)).ToList();
+            if (uncachedTables.Count > 0)
+                LoadUncachedTables(uncachedTables, container);
+
             // Apply foreign keys from cache
             if (_cachedHasAnyForeignKeys)
             {
@@ -239,7 +246,8 @@ namespace GalmeZo.DataFile.MetaData
                 Model.Table currentReferencedTable = null;
                 var currentReferencedColumns = new List<Column>();
 
-                foreach (var fk in _cachedForeignKeys)
+                // Rows cached by the load just above were already applied there.
+                foreach (var fk in _cachedForeignKeys.Take(cachedForeignKeyCount))
                 {
                     // Same grouping rule as the load path: rows come sorted by parent table,
                     // constraint name and column order, so a key change means the previous foreign
@@ -289,11 +297,6 @@ namespace GalmeZo.DataFile.MetaData
                     }
                 }
             }
-
-            // Load metadata for any tables added after the initial cache
-            var uncachedTables = container.Tables.Where(t => !_cachedTableNames.Contains(t.Name)).ToList();
-            if (uncachedTables.Count > 0)
-                LoadUncachedTables(uncachedTables, container);
         }
 
         /// <summary>
@@ -378,7 +381,7 @@ namespace GalmeZo.DataFile.MetaData
 
             var cmd = Provider.CreateCommand();
             cmd.CommandText = $@"SELECT o.name AS TableName, c.name AS ColumnName, c.column_id, d.name AS DataType, c.is_identity, c.is_nullable,
-                                 CASE WHEN d.name IN ('nchar', 'nvarchar') THEN c.max_length / 2 ELSE c.max_length END AS MaxLength,
+                                 CASE WHEN d.name IN ('nchar', 'nvarchar') AND c.max_length > 0 THEN c.max_length / 2 ELSE c.max_length END AS MaxLength,
                                  d.name AS SqlTypeName, c.precision, c.scale
                                  FROM sys.columns c
                                  JOIN sys.objects o ON c.object_id = o.object_id
