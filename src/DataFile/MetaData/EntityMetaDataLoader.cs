@@ -153,12 +153,16 @@ namespace GalmeZo.DataFile.MetaData
                                 break;
                             }
                             Column column2 = table2.GetColumn(field2.PhysName);
-                            // A referenced column absent from the target table is skipped; the
-                            // relation is still added if other columns matched, so both lists may
-                            // then differ in length.
+                            // A referenced column absent from the target table also drops the
+                            // whole relation, so both lists always match in length.
                             if (column2 != null)
                             {
                                 list2.Add(column2);
+                            }
+                            else
+                            {
+                                table2 = null;
+                                break;
                             }
                         }
                         if (table2 != null && list.Any() && list2.Any())
