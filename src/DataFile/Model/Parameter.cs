@@ -47,7 +47,7 @@ namespace GalmeZo.DataFile.Model
 		/// <summary>
 		/// The regex used to analyse a multiple parameter.
 		/// </summary>
-		private readonly Regex MULTIPLE_REGEX = new Regex(@"'(?:''|[^']*)*'|\w*",
+		private readonly Regex MULTIPLE_REGEX = new Regex(@"'(?:''|[^'])*'|\w*",
 			RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Compiled | RegexOptions.IgnorePatternWhitespace | RegexOptions.CultureInvariant);
 
 		/// <summary>
