@@ -103,9 +103,9 @@ namespace GalmeZo.DataFile.Model
     {
       // determine actual effective _records by primary key of _records from historisation set
       string strFilter = "(" + Filter + ") AND DelDat='" + DataFileConsts.MAXDAT_STRING + "'";
-      // The history set has no Data, so GetEvaluatedFilter would fail on its parameters unless
-      // that filter is empty.
-      Set set = new Set(null, table) {  Filter = strFilter};
+      // The history set shares this set's Data, so GetEvaluatedFilter can resolve the parameters
+      // of the copied filter.
+      Set set = new Set(Data, table) {  Filter = strFilter};
       return set;
     }
 
