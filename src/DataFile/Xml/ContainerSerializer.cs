@@ -331,6 +331,9 @@ namespace GalmeZo.DataFile.Xml
             data.Caption = caption;
             data.Template = strTemplate;
 
+            if (reader.IsEmptyElement)
+                return;
+
             while (reader.Read() && reader.IsStartElement() && (reader.Name == "Parameter" || reader.Name == "Set"))
             {
                 if (reader.Name == "Parameter")

@@ -68,6 +68,16 @@ namespace GalmeZo.Tests.DataFile
         }
 
         [Fact]
+        public void GenerateSqlScript_ReadsDataElementWithoutParametersOrSets()
+        {
+            // The writer closes an empty Data element as <Data />.
+            string dataFile = Path.Combine(_out, "Empty.xml");
+            File.WriteAllText(dataFile, "<?xml version=\"1.0\" encoding=\"utf-8\"?><Container><Data caption=\"Empty\" /></Container>");
+
+            Assert.Equal(0, ProgramRun.Main("-gss", dataFile, Path.Combine(_out, "empty.sql"), "-w", WEB).ExitCode);
+        }
+
+        [Fact]
         public void GenerateDataFileDiffSqlScript_DeletesChildrenFirstInsertsParentsFirst()
         {
             string sqlFile = Path.Combine(_out, "diff.sql");
