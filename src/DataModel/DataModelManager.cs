@@ -236,6 +236,10 @@ namespace GalmeZo.DataModel
             // directory. A model file less than two folders deep has no grandparent, so the lookup
             // fails.
             String strFolder = GetMigrationNextFolder(strModelFile);
+            if (strFolder == null)
+            {
+                throw new Exception("No migration folder found for model file '" + strModelFile + "'.");
+            }
             if (!Directory.Exists(strFolder))
             {
                 _ = Directory.CreateDirectory(strFolder);
@@ -410,6 +414,7 @@ namespace GalmeZo.DataModel
                 ScriptExecutor scriptexecutor = new ScriptExecutor(Command, Output, connection, transaction);
                 try
                 {
+                    bool bTableFailed = false;
                     foreach (Entity entity in entities)
                     {
                         // Skips entities that have no physical Data or Code table, or no relation
@@ -421,8 +426,8 @@ namespace GalmeZo.DataModel
                         }
 
                         // A failure for one table is printed and the loop goes on. Whether the
-                        // whole run fails is decided only by scriptexecutor.HasExecutionError
-                        // below.
+                        // whole run fails is decided below by scriptexecutor.HasExecutionError
+                        // and the failures caught here.
                         try
                         {
                             Output.Print(Command.WhatIf ? "Check creating relations for table '" + entity.SQLEntity.PhysName + "'." : "Create relations for table '" + entity.SQLEntity.PhysName + "'.");
@@ -437,12 +442,13 @@ namespace GalmeZo.DataModel
                             Output.Print(Command.WhatIf
                                 ? "Creating relations for table '" + entity.SQLEntity.PhysName + "' would fail. Reason: " + ex.Message
                                 : "Creating relations for table '" + entity.SQLEntity.PhysName + "' failed. Reason: " + ex.Message);
+                            bTableFailed = true;
                         }
                     }
 
                     // Everything runs in one transaction. Any execution error, or what-if mode,
                     // rolls back every table's changes, and only a run with no errors commits.
-                    if (scriptexecutor.HasExecutionError || Command.WhatIf)
+                    if (scriptexecutor.HasExecutionError || bTableFailed || Command.WhatIf)
                     {
                         // The transaction's Connection becomes null once it has been committed or
                         // rolled back, or when the server has already aborted it. The check avoids
@@ -463,7 +469,7 @@ namespace GalmeZo.DataModel
                     // This is thrown after the rollback. The outer catch then sees a transaction
                     // that is already finished, and the Connection check there skips a second
                     // rollback.
-                    if (scriptexecutor.HasExecutionError)
+                    if (scriptexecutor.HasExecutionError || bTableFailed)
                     {
                         throw new Exception("Deploy relations failed.");
                     }
@@ -526,6 +532,7 @@ namespace GalmeZo.DataModel
                 ScriptExecutor scriptexecutor = new ScriptExecutor(Command, Output, connection, transaction);
                 try
                 {
+                    bool bTableFailed = false;
                     foreach (Entity entity in entities)
                     {
                         if (entity.SQLEntity == null || !entity.SQLEntity.Exists || (entity.Type != TableType.Data && entity.Type != TableType.Code))
@@ -547,12 +554,13 @@ namespace GalmeZo.DataModel
                             Output.Print(Command.WhatIf
                             ? "Creating indexes for table '" + entity.SQLEntity.PhysName + "' would fail. Reason: " + ex.Message
                             : "Creating indexes for table '" + entity.SQLEntity.PhysName + "' failed. Reason: " + ex.Message);
+                            bTableFailed = true;
                         }
                     }
 
                     // Like DeployRelations, all index scripts share one transaction. A single
                     // failing table rolls back the indexes of every table.
-                    if (scriptexecutor.HasExecutionError || Command.WhatIf)
+                    if (scriptexecutor.HasExecutionError || bTableFailed || Command.WhatIf)
                     {
                         if (transaction.Connection != null)
                         {
@@ -567,7 +575,7 @@ namespace GalmeZo.DataModel
                         }
                     }
 
-                    if (scriptexecutor.HasExecutionError)
+                    if (scriptexecutor.HasExecutionError || bTableFailed)
                     {
                         throw new Exception("Deploy indexes failed.");
                     }
@@ -789,6 +797,7 @@ namespace GalmeZo.DataModel
                         throw new Exception("No legacy infrastructure found to update.");
                     }
 
+                    bool bTableFailed = false;
                     // ToList materializes the filtered entities before any script runs against the
                     // database.
                     foreach (Entity entity in entities.Where(e => e.SQLEntity != null && e.SQLEntity.Exists && (e.Type == TableType.Data || e.Type == TableType.Code)).ToList())
@@ -805,22 +814,36 @@ namespace GalmeZo.DataModel
                         }
                         catch (Exception ex)
                         {
-                            // Per-table failures are only printed. Unlike the deploy methods, this
-                            // method never checks HasExecutionError.
+                            // Per-table failures are printed and noted, so the run fails after the
+                            // loop.
                             Output.Print(OutputLevel.Error, Command.Progress[ProgressType.Step], Command.WhatIf
                                 ? "Updating legacy infrastructure for table '" + entity.SQLEntity.PhysName + "' would fail. Reason: " + ex.Message
                                 : "Updating legacy infrastructure for table '" + entity.SQLEntity.PhysName + "' failed. Reason: " + ex.Message);
+                            bTableFailed = true;
                         }
                     }
 
-                    // Commits even in what-if mode and after per-table failures, because no
-                    // what-if or error check comes before it. Only an exception reaching the catch
-                    // rolls back.
-                    transaction.Commit();
+                    // Any per-table failure throws, so the catch below rolls back. What-if mode
+                    // rolls back, and only a run with no errors commits.
+                    if (scriptexecutor.HasExecutionError || bTableFailed)
+                    {
+                        throw new Exception("Update legacy infrastructure failed.");
+                    }
+                    if (Command.WhatIf)
+                    {
+                        transaction.Rollback();
+                    }
+                    else
+                    {
+                        transaction.Commit();
+                    }
                 }
                 catch (Exception ex)
                 {
-                    transaction.Rollback();
+                    if (transaction.Connection != null)
+                    {
+                        transaction.Rollback();
+                    }
 
                     // Moves the action progress to its total so the progress display ends before
                     // the error is printed.
@@ -865,6 +888,7 @@ namespace GalmeZo.DataModel
                 ScriptExecutor scriptexecutor = new ScriptExecutor(Command, Output, connection, transaction);
                 try
                 {
+                    bool bTableFailed = false;
                     // Only existing Data and Code tables are deployed. Other table types in the
                     // collection are skipped without notice.
                     List<Entity> modelentities = [.. entities.Where(e => e.SQLEntity != null && e.SQLEntity.Exists && (e.Type == TableType.Data || e.Type == TableType.Code))];
@@ -902,6 +926,7 @@ namespace GalmeZo.DataModel
                             Output.Print(Command.WhatIf
                                 ? "Creating table '" + entity.SQLEntity.PhysName + "' would fail. Reason: " + ex.Message
                                 : "Creating table '" + entity.SQLEntity.PhysName + "' failed. Reason: " + ex.Message);
+                            bTableFailed = true;
                         }
                     }
 
@@ -928,6 +953,7 @@ namespace GalmeZo.DataModel
                                 Output.Print(Command.WhatIf
                                     ? "Creating relations for entity '" + entity.SQLEntity.PhysName + "' would fail. Reason: " + ex.Message
                                     : "Creating relations for entity '" + entity.SQLEntity.PhysName + "' failed. Reason: " + ex.Message);
+                                bTableFailed = true;
                             }
                         }
                     }
@@ -938,7 +964,7 @@ namespace GalmeZo.DataModel
 
                     // Tables, indexes and relations all share one transaction. Any error, or
                     // what-if mode, undoes the whole deployment.
-                    if (scriptexecutor.HasExecutionError || Command.WhatIf)
+                    if (scriptexecutor.HasExecutionError || bTableFailed || Command.WhatIf)
                     {
                         if (transaction.Connection != null)
                         {
@@ -953,7 +979,7 @@ namespace GalmeZo.DataModel
                         }
                     }
 
-                    if (scriptexecutor.HasExecutionError)
+                    if (scriptexecutor.HasExecutionError || bTableFailed)
                     {
                         throw new Exception("Deploy models failed.");
                     }
@@ -1092,7 +1118,7 @@ namespace GalmeZo.DataModel
                 return null;
             }
 
-            String strFileDirectory = Path.GetDirectoryName(strModelFile);
+            String strFileDirectory = Path.GetDirectoryName(Path.GetFullPath(strModelFile));
             if (String.IsNullOrEmpty(strFileDirectory))
             {
                 return null;
@@ -1100,9 +1126,9 @@ namespace GalmeZo.DataModel
 
             // Goes two levels up from the model file's folder. For a model at
             // C:\Pkg\Model\Entities\Order.xml this gives C:\Pkg, and the migration folder becomes
-            // C:\Pkg\Migration\[Next]. A folder with no grandparent makes GetParent return null,
-            // and the call throws before the null check below.
-            String strGrandParentDirectory = Directory.GetParent(Directory.GetParent(strFileDirectory).FullName).FullName;
+            // C:\Pkg\Migration\[Next]. A folder with no grandparent gives null, and null is
+            // returned.
+            String strGrandParentDirectory = Directory.GetParent(strFileDirectory)?.Parent?.FullName;
             if (!String.IsNullOrEmpty(strGrandParentDirectory))
             {
                 return Path.Combine(strGrandParentDirectory, "Migration", "[Next]");
@@ -1124,7 +1150,7 @@ namespace GalmeZo.DataModel
                 return null;
             }
 
-            String strFileContent = File.ReadAllText(strFilename);
+            String strFileContent = File.ReadAllText(strFilename, Encoding.GetEncoding(1252));
             return s_MigrationblockRegex.Match(strFileContent).Value;
         }
 

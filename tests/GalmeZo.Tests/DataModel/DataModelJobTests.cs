@@ -90,6 +90,23 @@ namespace GalmeZo.Tests.DataModel
         }
 
         [Fact]
+        public void GenerateMigrationScript_KeepsTheMigrationBlockOfTheScriptItWroteBefore()
+        {
+            using (var files = new DataModelTestFiles())
+            {
+                Assert.Equal(0, Run(out string output, "-gms", files.ModelFile("Country"), "-w", files.WorkingDirectory));
+                string file = Path.Combine(files.PackageDirectory, "Migration", "[Next]", "Country.sql");
+                var encoding = System.Text.Encoding.GetEncoding(1252);
+                string script = File.ReadAllText(file, encoding);
+                int nStart = script.IndexOf("-- <MIGRATION>") + "-- <MIGRATION>".Length;
+                File.WriteAllText(file, script[..nStart] + "\r\n-- Übernahme\r\n" + script[script.IndexOf("-- </MIGRATION>")..], encoding);
+
+                Assert.Equal(0, Run(out output, "-gms", files.ModelFile("Country"), "-w", files.WorkingDirectory));
+                Assert.Contains("-- Übernahme", File.ReadAllText(file, encoding));
+            }
+        }
+
+        [Fact]
         public void GenerateMigrationScript_AcceptsRelativeModelFile()
         {
             using (var files = new DataModelTestFiles())
