@@ -63,29 +63,34 @@ namespace GalmeZo.DataModel
 
             if (RunInParallel)
             {
-                var entities = new ConcurrentBag<Entity>();
+                var entities = new List<Entity>[strFilesToLoad.Length];
 #pragma warning disable RCS1146 // Use conditional access.
-                Parallel.ForEach(strFilesToLoad, strFile =>
+                Parallel.ForEach(strFilesToLoad, (strFile, loopState, index) =>
                 {
                     var reader = new EntityModelReader();
                     var entity = reader.Read(strFile);
                     if (entity != null)
                     {
-                        entities.Add(entity);
+                        entities[index] = new List<Entity>(2) { entity };
                         if (entity.HistoryEntity != null)
                         {
-                            entities.Add(entity.HistoryEntity);
+                            entities[index].Add(entity.HistoryEntity);
                         }
                     }
                 });
 #pragma warning restore RCS1146 // Use conditional access.
-                // ConcurrentBag has no defined enumeration order, so when two files give the same
-                // UniqueName, which one stays active and which is marked Overridden can differ
-                // from run to run. The sequential branch below follows the order of
-                // strFilesToLoad.
-                foreach (var entity in entities)
+                // Results are kept by file position and merged in the order of strFilesToLoad, so
+                // when two files give the same UniqueName the winner matches the sequential branch
+                // below.
+                foreach (var loaded in entities)
                 {
-                    AddEntity(entity);
+                    if (loaded != null)
+                    {
+                        foreach (var entity in loaded)
+                        {
+                            AddEntity(entity);
+                        }
+                    }
                 }
             }
             else
