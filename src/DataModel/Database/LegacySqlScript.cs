@@ -345,8 +345,8 @@ namespace GalmeZo.DataModel.Database
                         GetValue(Substring(Entity.SQLEntity.Alias, MAX_ADETABELLE_ALIAS_LENGTH)), // [Alias]
                         GetValue(Substring(referedEntity.SQLEntity.Alias, MAX_ADETABELLE_ALIAS_LENGTH)), // [RefAlias]
                         relation.RelationNumber, // [SeqNr]
-                        GetValue(Substring(!String.IsNullOrEmpty(relationField.Field.SQLField.Name) ? relationField.Field.SQLField.Name : relationField.Field.Name, MAX_ADEFKEYCOL_SPALTE_LENGTH)), // [Spalte]
-                        GetValue(Substring(!String.IsNullOrEmpty(referedField.SQLField.Name) ? referedField.SQLField.Name : referedField.Name, MAX_ADEFKEYCOL_SPALTE_LENGTH)), // [RefSpalte]
+                        GetValue(Substring(relationField.Field.SQLField != null && !String.IsNullOrEmpty(relationField.Field.SQLField.Name) ? relationField.Field.SQLField.Name : relationField.Field.Name, MAX_ADEFKEYCOL_SPALTE_LENGTH)), // [Spalte]
+                        GetValue(Substring(referedField.SQLField != null && !String.IsNullOrEmpty(referedField.SQLField.Name) ? referedField.SQLField.Name : referedField.Name, MAX_ADEFKEYCOL_SPALTE_LENGTH)), // [RefSpalte]
                         seqNr, // [SpaltenSeqNr]
                         GetValue(CurrentUser))); // [CrtUsr]
                     Indent--;
