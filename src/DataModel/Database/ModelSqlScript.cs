@@ -382,8 +382,10 @@ namespace GalmeZo.DataModel.Database
                         // -1".
                         if (!string.IsNullOrEmpty(length) && length.Equals("max", StringComparison.InvariantCultureIgnoreCase))
                             length = "-1";
-                        // max_length is in bytes, so the model length is compared as written; for
-                        // double-byte types the stored value differs from the declared length.
+                        else if (!string.IsNullOrEmpty(length) && (dataType.ToLower() == "nvarchar" || dataType.ToLower() == "nchar") && int.TryParse(length, out var iChars))
+                            length = (iChars * 2).ToString();
+                        // max_length is in bytes, so double-byte types are compared with twice
+                        // the declared length.
                         length = " AND c.max_length = " + length;
                     }
                 }
@@ -744,7 +746,7 @@ namespace GalmeZo.DataModel.Database
                 {
                     WriteLine("IF EXISTS (SELECT 0 FROM sys.indexes i WHERE i.type = 3 AND i.is_primary_key = 0 AND " +
                               "i.object_id = OBJECT_ID('[" + Entity.SQLEntity.Schema + "].[" + Entity.SQLEntity.PhysName + "]') and i.name = '" + index.PhysName + "')");
-                    WriteLine(" AND NOT EXISTS (SELECT 0 FROM sys.indexes i WHERE i.is_unique = 0 AND i.is_primary_key = 0 " + "AND i.object_id = OBJECT_ID('" + Entity.SQLEntity.PhysName + "') AND i.name = '" + index.PhysName + "'");
+                    WriteLine(" AND NOT EXISTS (SELECT 0 FROM sys.indexes i WHERE i.is_unique = 0 AND i.is_primary_key = 0 " + "AND i.object_id = OBJECT_ID('[" + Entity.SQLEntity.Schema + "].[" + Entity.SQLEntity.PhysName + "]') AND i.name = '" + index.PhysName + "'");
                     WriteLine(" AND ISNULL(SUBSTRING((SELECT ', ' + c.name FROM sys.columns c INNER JOIN sys.index_columns ic ON ic.object_id = c.object_id " +
                               "AND ic.column_id = c.column_id WHERE ic.object_id = i.object_id AND ic.index_id = i.index_id AND ic.is_included_column = 0 " +
                               "ORDER BY ic.key_ordinal FOR XML PATH('')), 3, 8000), '') = '" + index.PhysColumns.First() + "'");
@@ -923,7 +925,7 @@ namespace GalmeZo.DataModel.Database
 
                 WriteLine("-- Drop all unknown indexes");
                 WriteLine("DECLARE curIndexes CURSOR FOR");
-                WriteLine("SELECT i.name FROM sys.indexes i WHERE i.is_primary_key = 0 AND i.object_id = OBJECT_ID('" + Entity.SQLEntity.PhysName + "') AND i.name IS NOT NULL" +
+                WriteLine("SELECT i.name FROM sys.indexes i WHERE i.is_primary_key = 0 AND i.object_id = OBJECT_ID('[" + Entity.SQLEntity.Schema + "].[" + Entity.SQLEntity.PhysName + "]') AND i.name IS NOT NULL" +
                           (indexes.Any() ? " AND i.name NOT IN(" + string.Join(", ", indexes.Select(i => "'" + i.PhysName + "'")) + ")" : string.Empty));
                 WriteLine();
 
@@ -947,7 +949,7 @@ namespace GalmeZo.DataModel.Database
                 // Remove obsolete indexes
                 foreach (var index in indexes.Where(i => !i.IsXML))
                 {
-                    WriteLine("IF EXISTS (SELECT 0 FROM sys.indexes i WHERE i.is_primary_key = 0 AND i.object_id = OBJECT_ID('" + Entity.SQLEntity.PhysName + "') and i.name = '" + index.PhysName + "') AND " +
+                    WriteLine("IF EXISTS (SELECT 0 FROM sys.indexes i WHERE i.is_primary_key = 0 AND i.object_id = OBJECT_ID('[" + Entity.SQLEntity.Schema + "].[" + Entity.SQLEntity.PhysName + "]') and i.name = '" + index.PhysName + "') AND " +
                               "NOT " + GetIndexCheckConstraint(index.PhysIncludedColumns, index.PhysName, index.PhysColumns, index));
                     WriteLine("BEGIN");
                     Indent++;
@@ -967,7 +969,7 @@ namespace GalmeZo.DataModel.Database
                     {
                         WriteLine(string.Format("IF EXISTS (SELECT 0 FROM sys.tables t WHERE t.name = '{0}') AND NOT EXISTS" +
                                                 " (SELECT 0 FROM sys.indexes i WHERE i.is_primary_key = 0 AND i.object_id = " +
-                                                "OBJECT_ID('{0}') AND i.name = '{1}')", Entity.SQLEntity.PhysName, index.PhysName));
+                                                "OBJECT_ID('[{2}].[{0}]') AND i.name = '{1}')", Entity.SQLEntity.PhysName, index.PhysName, Entity.SQLEntity.Schema));
                         WriteLine("BEGIN");
                         Indent++;
                     }
@@ -1058,12 +1060,12 @@ namespace GalmeZo.DataModel.Database
 
             var strFilter = string.IsNullOrEmpty(index.SQLIndex.Filter) ? " AND i.filter_definition IS NULL" : " AND i.filter_definition = '" + index.SQLIndex.Filter.Replace("'", "''") + "'";
             return string.Format("EXISTS (SELECT 0 FROM sys.indexes i WHERE i.is_unique = {5} {6} AND " +
-                                 "i.is_primary_key = 0 AND i.object_id = OBJECT_ID('{0}') AND i.name = '{1}' AND " +
+                                 "i.is_primary_key = 0 AND i.object_id = OBJECT_ID('[{7}].[{0}]') AND i.name = '{1}' AND " +
                                  "ISNULL(SUBSTRING((SELECT ', ' + c.name FROM sys.columns c INNER JOIN sys.index_columns ic ON ic.object_id = c.object_id " +
                                  "AND ic.column_id = c.column_id WHERE ic.object_id = i.object_id AND ic.index_id = i.index_id AND ic.is_included_column = 0 " +
                                  "ORDER BY ic.key_ordinal FOR XML PATH('')), 3, 8000), '') = '{2}'{3} AND i.type = {4})", Entity.SQLEntity.PhysName,
                                  strName, string.Join(", ", columns), strSubSelectInner, index.SQLIndex.IsClustered ? "1" : "2",
-                                 index.IsUniqueConstraint ? "1" : "0", strFilter);
+                                 index.IsUniqueConstraint ? "1" : "0", strFilter, Entity.SQLEntity.Schema);
         }
 
         /// <summary>
@@ -1091,13 +1093,16 @@ namespace GalmeZo.DataModel.Database
             {
                 var fields = Entity.Fields.Where(f => f.SQLField != null && f.SQLField.Exists).ToList();
                 var strColumns = string.Join(", ", fields.Select(f => !string.IsNullOrEmpty(f.SQLField.Name) ? "[" + f.SQLField.Name + "]" : "[" + f.Name + "]"));
+                var bIdentity = fields.Any(f => SQLType.Parse(f.SQLField.DataType).Identity == true);
+                var strIdentityInsert = "SET IDENTITY_INSERT [" + Entity.SQLEntity.Schema + "].[" + strMigrationName + "]";
 
                 // The copy is wrapped in EXEC so it is compiled only when reached; otherwise the
                 // batch would fail to compile when the old table lacks a column that the model
                 // adds.
-                WriteLine("EXEC('INSERT [" + Entity.SQLEntity.Schema + "].[" + strMigrationName + "] WITH (TABLOCK) (" + strColumns + ")");
+                WriteLine("EXEC('" + (bIdentity ? strIdentityInsert + " ON; " : string.Empty) + "INSERT [" + Entity.SQLEntity.Schema + "].[" + strMigrationName + "] WITH (TABLOCK) (" + strColumns + ")");
                 // Both tables are locked for the copy so no rows change between copy and drop.
-                WriteLine("\t  SELECT " + strColumns + " FROM [" + Entity.SQLEntity.Schema + "].[" + Entity.SQLEntity.PhysName + "] WITH (HOLDLOCK TABLOCK) OPTION (MAXDOP 1)')");
+                WriteLine("\t  SELECT " + strColumns + " FROM [" + Entity.SQLEntity.Schema + "].[" + Entity.SQLEntity.PhysName + "] WITH (HOLDLOCK TABLOCK) OPTION (MAXDOP 1)" +
+                          (bIdentity ? "; " + strIdentityInsert + " OFF" : string.Empty) + "')");
             }
             WriteLine("-- </MIGRATION>");
             WriteLine();
@@ -1129,9 +1134,8 @@ namespace GalmeZo.DataModel.Database
             WriteLine();
 
             WriteLine("-- Rename migration table");
-            // sp_rename takes the name without schema here, so it resolves the _MIG table through
-            // the caller's default schema.
-            WriteLine("EXECUTE sp_rename '" + strMigrationName + "', '" + Entity.SQLEntity.PhysName + "', 'OBJECT'");
+            // sp_rename takes the schema-qualified _MIG name and the new name without schema.
+            WriteLine("EXECUTE sp_rename '[" + Entity.SQLEntity.Schema + "].[" + strMigrationName + "]', '" + Entity.SQLEntity.PhysName + "', 'OBJECT'");
         }
 
         private void WriteCreateTable(string strDBSchema, string strTableName)

@@ -35,6 +35,8 @@ namespace GalmeZo.Tests.DataModel
                 Assert.Contains("CREATE TABLE [dbo].[tCustomer](", script);
                 Assert.Contains("FOREIGN KEY([CountryId]) REFERENCES [dbo].[tCountry]([Id]) ON DELETE NO ACTION ON UPDATE CASCADE", script);
                 Assert.Contains("CREATE UNIQUE NONCLUSTERED INDEX [IX1_Customer_Name] ON [dbo].[tCustomer] ([Name])", script);
+                // The copy into the migration table keeps the identity values of tCustomer.Id.
+                Assert.Contains("EXEC('SET IDENTITY_INSERT [dbo].[tCustomer_MIG] ON; INSERT [dbo].[tCustomer_MIG]", script);
                 Assert.Empty(DataModelTestFiles.ParseErrors(File.ReadAllText(Path.Combine(folder, "CountryHst.sql")), out fragment));
             }
         }
