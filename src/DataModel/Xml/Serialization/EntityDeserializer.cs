@@ -390,9 +390,12 @@ namespace GalmeZo.DataModel.Xml.Serialization
             {
                 if (!Enum.TryParse(strValue, out T enumValue))
                 {
-                    return null;
+                    if (!bRequired) return null;
                 }
-                value = enumValue;
+                else
+                {
+                    value = enumValue;
+                }
             }
             if (value.HasValue) return value.Value;
             if (!bRequired) return null;
