@@ -114,7 +114,7 @@ namespace GalmeZo.Database.DatabaseDifference
                             // later call finds the same file, the entry is relabelled
                             // DIFFERENCE_DIFFERENCE.
                             if (jsonDatabaseDifferenceParam.OnlyInDatabase)
-                                AddDataOnlyInDatabase(jsonDatabaseDifferenceParam, set, result);
+                                AddDataOnlyInDatabase(jsonDatabaseDifferenceParam, set, result, dependencies);
 
                             if (jsonDatabaseDifferenceParam.Difference)
                                 AddDataDifferences(jsonDatabaseDifferenceParam, set, result, dependencies);
@@ -220,8 +220,9 @@ namespace GalmeZo.Database.DatabaseDifference
         /// <param name="param">Filter parameters to only needed differences.</param>
         /// <param name="set">Data container that will be verified.</param>
         /// <param name="differences">Collection of difference entries that will be modified if difference are found.</param>
+        /// <param name="dependencies">All packages that will be used during difference anlisis.</param>
         private void AddDataOnlyInDatabase(JSONDatabaseDifferenceParam param, Set set,
-            ICollection<JSONDatabaseDifference> differences)
+            ICollection<JSONDatabaseDifference> differences, IList<PackageEntry> dependencies)
         {
             List<Record> orphanRecords = set.Records.Where(r => r.Action == DatabaseAction.Delete).ToList();
 
@@ -262,6 +263,8 @@ namespace GalmeZo.Database.DatabaseDifference
                     }
                     else
                     {
+                        PackageEntry entry = dependencies.FirstOrDefault(p => p.Id.Equals(diff.PackageId, StringComparison.OrdinalIgnoreCase));
+
                         differences.Add(new JSONDatabaseDifference()
                         {
                             Difference = DifferenceConsts.DIFFERENCE_ONLY_IN_DATABASE,
@@ -270,6 +273,7 @@ namespace GalmeZo.Database.DatabaseDifference
                             Type = DifferenceConsts.DIFFERENCE_TYPE_DATA,
                             Group = diff.Group,
                             PackageId = diff.PackageId,
+                            Indiv = entry?.Indiv ?? false,
                             FilesToLoad = diff.FilesToLoad,
                             DataDifferences = param.DataRecordDifferences ? GetDataRecordDifferences(orphanRecords, diff) : new JSONDataRecordDifference[] {}
                         });
