@@ -349,17 +349,14 @@ namespace GalmeZo.Database
 
                 if (!string.IsNullOrWhiteSpace(Command.RestoreSQLScript))
                 {
-                    string strLoadScript = Command.RestoreSQLScript;
-
-                    // RestoreSQLScript is either a file path or inline SQL. When no file exists at
-                    // that path, the value itself is executed.
-                    if (File.Exists(Command.RestoreSQLScript))
-                    {
-                        strLoadScript = File.ReadAllText(Command.RestoreSQLScript);
-                    }
-
+                    // RestoreSQLScript is either a file path or inline SQL. The file may hold a
+                    // JSON list of named scripts or plain SQL. When no file exists at that path,
+                    // the value itself is executed.
                     Output.Print(OutputLevel.Info, Command.Progress[ProgressType.Step], "Executing restore sql script...");
-                    scriptExecutor.ExecuteBatchScript(strLoadScript, true);
+                    foreach (var script in GetRestoreScripts())
+                    {
+                        scriptExecutor.ExecuteBatchScript(script.Item2, true);
+                    }
                 }
 
                 Output.Print(OutputLevel.Info, Command.Progress[ProgressType.Action], "Created empty database '" + DatabaseName + "' successfully.");
