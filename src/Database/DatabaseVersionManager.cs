@@ -198,9 +198,8 @@ namespace GalmeZo.Database
                 throw new ArgumentNullException(nameof(strPackageId));
             }
 
-            // Closes all rows of the package, including ones already closed, by setting DelDat and
-            // UpdDat to now.
-            return $"UPDATE [dbo].[adnVersion] SET [UpdDat] = SYSDATETIME(), [UpdUsr] = SUBSTRING(SUSER_SNAME(), 1, 10), [DelDat] = SYSDATETIME() WHERE [PackageId] = '{EscapeSqlLiteral(strPackageId)}'";
+            // Closes the open row of the package by setting DelDat and UpdDat to now.
+            return $"UPDATE [dbo].[adnVersion] SET [UpdDat] = SYSDATETIME(), [UpdUsr] = SUBSTRING(SUSER_SNAME(), 1, 10), [DelDat] = SYSDATETIME() WHERE [PackageId] = '{EscapeSqlLiteral(strPackageId)}' AND [DelDat] = '99991231'";
         }
 
         public IList<Tuple<string, string>> GetPackageVersions(string strDBSchema = null)
