@@ -140,7 +140,7 @@ namespace GalmeZo.Database.Package {
 
         public override int GetHashCode()
         {
-            return (this.Id + ":" + this.Version).GetHashCode();
+            return StringComparer.OrdinalIgnoreCase.GetHashCode(this.Id + ":" + this.Version);
         }
 
         /// <remarks/>

@@ -266,8 +266,8 @@ namespace GalmeZo.Database.Package
         }
 
         /// <summary>
-        /// Id and version string are compared ignoring case, but the hash code is case-sensitive,
-        /// so entries differing only in case can be Equal yet hash apart in sets.
+        /// Id and version string are compared ignoring case, and the hash code ignores case too,
+        /// so entries differing only in case are Equal and hash alike in sets.
         /// </summary>
         public override bool Equals(object other)
         {
@@ -281,7 +281,7 @@ namespace GalmeZo.Database.Package
 
         public override int GetHashCode()
         {
-            return (Id + ":" + Package.Version).GetHashCode();
+            return StringComparer.OrdinalIgnoreCase.GetHashCode(Id + ":" + Package.Version);
         }
     }
 }
