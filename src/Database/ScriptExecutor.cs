@@ -811,7 +811,7 @@ namespace GalmeZo.Database
 
             // Splits at lines holding only GO, any case, optionally followed by spaces and a
             // comment of word and space characters; empty pieces are dropped and the rest trimmed.
-            return Regex.Split(strScript, @"^\s*GO[ \t]*(--[\w\s]*)?[\r\n]?$", REGEX_OPTIONS)
+            return Regex.Split(strScript, @"^\s*GO[ \t]*(--[\w \t]*)?[\r\n]?$", REGEX_OPTIONS)
                     .Where((s) => !string.IsNullOrWhiteSpace(s))
                     .Select((s) => s.Trim())
                     .ToArray();
