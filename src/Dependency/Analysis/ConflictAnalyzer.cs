@@ -43,6 +43,10 @@ namespace GalmeZo.Dependency.Analysis
                             // The trailing "-d" is stripped from both sides so debug builds
                             // compare like their plain versions.
                             NuGetVersion minimumRequiredVersion = GetVersionWithoutDebugSuffix(packageDependency.VersionRange.MinVersion);
+                            if (minimumRequiredVersion == null)
+                            {
+                                continue;
+                            }
                             NuGetVersion installedVersion = GetVersionWithoutDebugSuffix(packageEntry.Version);
                             // The major version must match exactly. A lower version is still
                             // accepted when its build number equals the minimum's and it carries a
