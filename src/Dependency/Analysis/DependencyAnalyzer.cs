@@ -316,7 +316,7 @@ namespace GalmeZo.Dependency.Analysis
                 }
                 else
                 {
-                    package = SourceRepository.GetPackageById(strPackageId, version).SingleOrDefault();
+                    package = SourceRepository.GetPackageById(strPackageId, version).OrderByDescending(p => p.Version).FirstOrDefault();
                 }
             }
 
@@ -338,9 +338,9 @@ namespace GalmeZo.Dependency.Analysis
                 return null;
             }
 
-            // With a null version this throws a NullReferenceException, because ToString is called
-            // on version. Versions are compared after normalising both sides to PackageVersion.
-            return IndivPackages.FirstOrDefault(p => p.Id.Equals(strPackageId, StringComparison.OrdinalIgnoreCase) && new PackageVersion(p.Version.ToString()) == new PackageVersion(version.ToString()));
+            // With a null version no indiv package matches, so the lookup falls back to the feed.
+            // Versions are compared after normalising both sides to PackageVersion.
+            return IndivPackages.FirstOrDefault(p => version != null && p.Id.Equals(strPackageId, StringComparison.OrdinalIgnoreCase) && new PackageVersion(p.Version.ToString()) == new PackageVersion(version.ToString()));
         }
 
         /// <summary>
