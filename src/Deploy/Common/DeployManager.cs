@@ -137,10 +137,13 @@ namespace GalmeZo.Deploy.Common
                     var installedPackage =
                         this.LocalRepository.GetPackageById(entry.Package.Id).OrderBy(p => p.Version).FirstOrDefault();
                     // A marked entry is only uninstalled when it is recorded locally. A marked
-                    // entry with no installed version falls through to the checks below.
-                    if (installedPackage != null && entry.MarkToUninstall)
+                    // entry with no installed version is skipped.
+                    if (entry.MarkToUninstall)
                     {
-                        operations.Add(new PackageOperation(entry.Package, installedPackage, PackageAction.Uninstall, this.Command, this.LocalFiles));
+                        if (installedPackage != null)
+                        {
+                            operations.Add(new PackageOperation(entry.Package, installedPackage, PackageAction.Uninstall, this.Command, this.LocalFiles));
+                        }
                         return;
                     }
                     // A package that is not available is only reported. No operation is created,
