@@ -388,9 +388,9 @@ namespace GalmeZo.Environment
 
         private void CreateFailedLogFile(JSONServer server, Exception ex)
         {
-            // Servers without a prepared log file are skipped. LogFiles must already be set, which
-            // is only the case once PrepareLogFiles has run.
-            if (!this.LogFiles.ContainsKey(server))
+            // Servers without a prepared log file are skipped, as are all servers when
+            // PrepareLogFiles has not set LogFiles.
+            if (this.LogFiles == null || !this.LogFiles.ContainsKey(server))
             {
                 return;
             }
@@ -531,17 +531,20 @@ namespace GalmeZo.Environment
                 File.WriteAllText(strMetadataFile, JSONSerialiser.GetSerializedJSONObject<JSONNameValue[]>(environment.Metadata, false));
             }
 
-            // Only the master application server is backed up. When no master exists the backup
-            // task gets a null server.
+            // Only the master application server is backed up. When no master exists no web
+            // backup is made.
             JSONServer webServer = environment.Servers.FirstOrDefault(s => s.ServerType == ServerType.Application && s.Master);
 
-            Task createWebBackup = new Task(() =>
+            if (webServer != null)
             {
-                this.BackupServer(environment, webServer, strEnvironmentVersionDirectory);
-                return;
-            });
+                Task createWebBackup = new Task(() =>
+                {
+                    this.BackupServer(environment, webServer, strEnvironmentVersionDirectory);
+                    return;
+                });
 
-            tasks.Add(createWebBackup);
+                tasks.Add(createWebBackup);
+            }
 
             // A database marked KeepDatabase is not part of a version (it has no log file either).
             JSONServer[] dbServers = environment.Servers.Where(s => s.ServerType == ServerType.Database && !s.KeepDatabase).ToArray();
@@ -738,13 +741,13 @@ namespace GalmeZo.Environment
 
             String strLicencePath = Path.Combine(strEnvironmentVersion, "Web", "licence.json");
 
-            // All non-database servers, including the storage server, go through the web restore
+            // All non-database servers except the storage server go through the web restore
             // path ordered by SortNr; the storage server's files are handled separately by
             // RestoreStorage.
             JSONServer[] deploySupportServers =
                 environment
                     .Servers
-                    .Where(s => s.ServerType != ServerType.Database)
+                    .Where(s => s.ServerType != ServerType.Database && s.ServerType != ServerType.Storage)
                     .ToArray();
 
             JSONServer[] dbServer = environment.Servers.Where(s => s.ServerType == ServerType.Database).ToArray();

@@ -224,6 +224,20 @@ namespace GalmeZo.Tests.Environment
             Assert.EndsWith("Operation 'backupstorage' succeeded.", trial.ServerLog("Ablage").TrimEnd());
         }
 
+        [Fact]
+        public void CreateEnvironmentVersion_WithoutMasterWeb_StillBacksUpTheStorage()
+        {
+            using var trial = new EnvironmentTrial();
+            var version = trial.In("versions", "v1");
+            File.WriteAllText(Path.Combine(trial.Storage, "docs", "a.txt"), "a");
+            File.WriteAllText(trial.In("environment.json"), trial.Environment("Create Environment Version").Replace("\"Master\":true", "\"Master\":false"));
+
+            var (exitCode, output) = trial.Run("-cev", trial.In("environment.json"), version, "-w", trial.Controller, "-sd", Path.Combine(version, "Storage"));
+
+            Assert.Equal(0, exitCode);
+            Assert.True(File.Exists(Path.Combine(version, "Storage", "docs", "a.txt")));
+        }
+
         [Theory]
         [InlineData("\"BackupFilePath\":\"bak/AppDb.bak\"", "Operation 'backupdb' failed: SQL error occurred")]
         [InlineData("\"BackupFilePaths\":[\"https://x.blob.core.windows.net/c/AppDb.bak\"]", "-azpwd ***** -log")]
