@@ -292,7 +292,7 @@ namespace GalmeZo.Output.JSON
                 DisplayName = formatType.DisplayName,
                 ShortName = formatType.ShortName,
                 StdFormatType = formatType.StdFormatType.ToString(),
-                StorageType = formatType.StorageType.ToString(),
+                StorageType = formatType.StorageType != null ? formatType.StorageType.ToString() : null,
                 IsStorageTypeReferenceType = formatType.StorageType != null ? !formatType.StorageType.IsValueType : false,
                 BaseFormatType = formatType.BaseFormatType != null ? formatType.BaseFormatType.ToString() : string.Empty,
                 DisplayFormat = formatType.DisplayFormat,
