@@ -104,9 +104,8 @@ namespace GalmeZo.Output.Logging
             {
                 var timeStamp = GetTimeStamp(match.Groups["timestamp"].Value);
                 var loglevel = GetLoglevel(match.Groups["level"].Value);
-                // Groups that did not match give empty strings, so an entry without a progress
-                // marker still gets a Step progress of 0/0.
-                var progress = GetProgress(match.Groups["progresstype"].Value, match.Groups["progresscurrent"].Value, match.Groups["progresstotal"].Value);
+                // An entry without a progress marker gets no progress.
+                var progress = match.Groups["progress"].Success ? GetProgress(match.Groups["progresstype"].Value, match.Groups["progresscurrent"].Value, match.Groups["progresstotal"].Value) : null;
                 var message = match.Groups["message"].Value;
 
                 var entry = new LogEntry()
