@@ -248,7 +248,7 @@ namespace GalmeZo.Repository.Common
 
         private string GetCachePath(string id, NuGetVersion version)
         {
-            if (CachePath != null)
+            if (CachePath != null && version != null)
                 return Path.Combine(CachePath, id + "." + version.ToNormalizedString() + NuGetConstants.PackageExtension);
             return null;
         }
