@@ -343,6 +343,7 @@ namespace GalmeZo.SQLObjects.Database
             strScript.AppendLine("DECLARE @TypeText nvarchar(MAX) = REPLACE(@Type, N'''', N'''''')");
             strScript.AppendLine("DECLARE @SourceDBText nvarchar(MAX) = REPLACE(@SourceDB, N'''', N'''''')");
             strScript.AppendLine("DECLARE @CrtUsrText nvarchar(MAX) = REPLACE(@CrtUsr, N'''', N'''''')");
+            strScript.AppendLine("DECLARE @CrtDatText nvarchar(MAX) = CONVERT(nvarchar(MAX), @CrtDat, 126)");
             // Name, Type and Database form the primary key of the archive table, so this check
             // decides between inserting a new row and updating the existing one.
             strScript.AppendLine("EXEC('IF NOT EXISTS (SELECT 0 FROM ' + @ArchiveDBIdentifier + '.[dbo].[adnSQLObject]");
@@ -358,7 +359,7 @@ namespace GalmeZo.SQLObjects.Database
             // current database, which is the source. Only the archive table uses the quoted
             // three-part name. The stored type comes from sysobjects, and the LEFT JOIN gives a
             // NULL definition for objects that have no module.
-            strScript.AppendLine("SELECT  ''' + @ObjectText + ''', [object].[type],  ''' + @SourceDBText + ''', [module].[definition], ''' + @CrtDat + ''', ''' + @CrtUsrText + ''', NULL, NULL");
+            strScript.AppendLine("SELECT  ''' + @ObjectText + ''', [object].[type],  ''' + @SourceDBText + ''', [module].[definition], ''' + @CrtDatText + ''', ''' + @CrtUsrText + ''', NULL, NULL");
             strScript.AppendLine("FROM [sys].[sysobjects] [object]");
             strScript.AppendLine("LEFT JOIN [sys].[sql_modules] [module] ON [object].[id] = [module].[object_id]");
             strScript.AppendLine("WHERE [object].[id] = OBJECT_ID(''' + @ObjectText + ''')");
@@ -370,7 +371,7 @@ namespace GalmeZo.SQLObjects.Database
             strScript.AppendLine("SET [Definition] = (SELECT [module].[definition] FROM [sys].[sysobjects] [object] LEFT JOIN [sys].[sql_modules] [module] ON [object].[id] = [module].[object_id] WHERE [object].[id] = OBJECT_ID(''' + @ObjectText + ''')),");
             // CrtDat and CrtUsr of an existing row are kept. Only the definition and the update
             // columns change.
-            strScript.AppendLine("[UpdDat] = ''' + @CrtDat + ''', [UpdUsr] = ''' + @CrtUsrText + '''");
+            strScript.AppendLine("[UpdDat] = ''' + @CrtDatText + ''', [UpdUsr] = ''' + @CrtUsrText + '''");
             strScript.AppendLine("WHERE [Name] = ''' + @ObjectText + ''' AND [Type] = ''' + @TypeText + ''' AND [Database] = ''' + @SourceDBText + '''");
             strScript.Append("END')");
 
@@ -511,6 +512,8 @@ namespace GalmeZo.SQLObjects.Database
                 {
                     var strObjectName = xReader.GetString(0);
                     var strType = xReader.GetString(1);
+                    if (xReader.IsDBNull(2))
+                        continue;
                     var strDefinition = xReader.GetString(2);
                     bool bQuotedIdentifiers = xReader.GetInt32(3) > 0;
                     bool bANSINull = xReader.GetInt32(4) > 0;
