@@ -101,9 +101,9 @@ namespace GalmeZo.SQLObjects.Model
 				{
 					var strFullContent = DropDefinition;
 					strFullContent += "\r\n\r\n";
-					// Throws if Definition is null, which the name/type constructor allows for an
+					// Definition may be null, which the name/type constructor allows for an
 					// empty definition.
-					strFullContent += Definition.Trim();
+					strFullContent += Definition?.Trim();
 
 					_strFullDefinition = strFullContent;
 				}
