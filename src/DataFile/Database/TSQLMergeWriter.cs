@@ -557,7 +557,7 @@ namespace GalmeZo.DataFile.Database
 
             BeginNewList();
 
-            // MS-TX-1068: bug fix from PR - Filter using Type match instead of a specific list of uppercase Extension names.
+            // Columns are picked by their type, not by a list of upper-case extension names.
             Column[] columns = table.Columns.Where(col => col.Type != null && !col.IsHidden).ToArray();
             // User UpdUsr column only exists for managed files. All other files shall use Deploy User in the managed files manner.
             // If the UpdUsr exists, it shall not be updated, but monitored if the user is deploy or not

@@ -26,7 +26,7 @@ namespace GalmeZo.DataFile.Model
 		/// <summary>
 		/// An ordinal of int.MaxValue marks a hidden column.
 		/// </summary>
-		private const int HIDDEN_ORDINAL = 2147483647;
+		private const int HIDDEN_ORDINAL = int.MaxValue;
 		private const int INITIAL_CAPACITY = 16;
 
 		private UpdateRule[] _updateRules = new UpdateRule[INITIAL_CAPACITY];
