@@ -30,49 +30,49 @@ namespace GalmeZo.Environment.Common
             {
                 throw new Exception("No servers specified.");
             }
-            List<string> source = environment.Servers.GroupBy((JSONServer s) => s.Name.ToLower()).ToList()
+            List<string> duplicateNames = environment.Servers.GroupBy((JSONServer s) => s.Name.ToLower()).ToList()
                 .Where((IGrouping<string, JSONServer> g) => g.Count() > 1)
                 .Select((IGrouping<string, JSONServer> g) => g.Key)
                 .ToList();
-            if (source.Any())
+            if (duplicateNames.Any())
             {
-                throw new Exception("Duplicate server names specified: " + string.Join(", ", source));
+                throw new Exception("Duplicate server names specified: " + string.Join(", ", duplicateNames));
             }
-            string[] array = environment.Servers.Where((JSONServer s) => s.ServerType == ServerType.Unknown).Select((JSONServer s) => s.Name).ToArray();
-            if (array != null && array.Any())
+            string[] serverNames = environment.Servers.Where((JSONServer s) => s.ServerType == ServerType.Unknown).Select((JSONServer s) => s.Name).ToArray();
+            if (serverNames != null && serverNames.Any())
             {
-                throw new Exception("There exists server with unknown types: " + string.Join(", ", array));
+                throw new Exception("There exists server with unknown types: " + string.Join(", ", serverNames));
             }
             if (environment.Servers.Where((JSONServer s) => s.ServerType == ServerType.Database).ToArray().Length != 0)
             {
-                JSONServer[] array2 = environment.Servers.Where((JSONServer s) => s.Master && JSONServer.GetServerType(s.Type) != ServerType.Database).ToArray();
-                if (array2.Length == 0)
+                JSONServer[] masterServers = environment.Servers.Where((JSONServer s) => s.Master && JSONServer.GetServerType(s.Type) != ServerType.Database).ToArray();
+                if (masterServers.Length == 0)
                 {
                     throw new Exception("No master application server specified.");
                 }
-                if (array2.Length > 1)
+                if (masterServers.Length > 1)
                 {
                     throw new Exception("Several application servers are marked as master server. Only one master application server is allowed.");
                 }
-                if (JSONServer.GetServerType(array2[0].Type) != ServerType.Application)
+                if (JSONServer.GetServerType(masterServers[0].Type) != ServerType.Application)
                 {
-                    throw new Exception("Master server '" + array2[0].Name + "' isn't a application server. Current type: '" + array2[0].Type + "'");
+                    throw new Exception("Master server '" + masterServers[0].Name + "' isn't a application server. Current type: '" + masterServers[0].Type + "'");
                 }
             }
-            array = environment.Servers.Where((JSONServer s) => (s.ServerType == ServerType.Application || s.ServerType == ServerType.PartnerWeb || s.ServerType == ServerType.SharedApplication) && string.IsNullOrWhiteSpace(s.Hostname)).Select((JSONServer s) => s.Name).ToArray();
-            if (array != null && array.Any())
+            serverNames = environment.Servers.Where((JSONServer s) => (s.ServerType == ServerType.Application || s.ServerType == ServerType.PartnerWeb || s.ServerType == ServerType.SharedApplication) && string.IsNullOrWhiteSpace(s.Hostname)).Select((JSONServer s) => s.Name).ToArray();
+            if (serverNames != null && serverNames.Any())
             {
-                throw new Exception("There exists web server without hostname: " + string.Join(", ", array));
+                throw new Exception("There exists web server without hostname: " + string.Join(", ", serverNames));
             }
-            array = environment.Servers.Where((JSONServer s) => (s.ServerType == ServerType.Application || s.ServerType == ServerType.PartnerWeb || s.ServerType == ServerType.SharedApplication) && string.IsNullOrWhiteSpace(s.Path)).Select((JSONServer s) => s.Name).ToArray();
-            if (array != null && array.Any())
+            serverNames = environment.Servers.Where((JSONServer s) => (s.ServerType == ServerType.Application || s.ServerType == ServerType.PartnerWeb || s.ServerType == ServerType.SharedApplication) && string.IsNullOrWhiteSpace(s.Path)).Select((JSONServer s) => s.Name).ToArray();
+            if (serverNames != null && serverNames.Any())
             {
-                throw new Exception("There exists web server without path: " + string.Join(", ", array));
+                throw new Exception("There exists web server without path: " + string.Join(", ", serverNames));
             }
-            array = environment.Servers.Where((JSONServer s) => s.ServerType == ServerType.Database && string.IsNullOrWhiteSpace(s.ConnectionString)).Select((JSONServer s) => s.Name).ToArray();
-            if (array != null && array.Any())
+            serverNames = environment.Servers.Where((JSONServer s) => s.ServerType == ServerType.Database && string.IsNullOrWhiteSpace(s.ConnectionString)).Select((JSONServer s) => s.Name).ToArray();
+            if (serverNames != null && serverNames.Any())
             {
-                throw new Exception("There exists database server without connectionstring: " + string.Join(", ", array));
+                throw new Exception("There exists database server without connectionstring: " + string.Join(", ", serverNames));
             }
         }
 
@@ -85,23 +85,23 @@ namespace GalmeZo.Environment.Common
             JSONEnvironment result = null;
             if (!string.IsNullOrEmpty(strInput))
             {
-                bool flag = File.Exists(strInput);
-                string obj = (flag ? GetEnvironmentJsonContent(strInput) : strInput);
+                bool bIsFile = File.Exists(strInput);
+                string strContent = (bIsFile ? GetEnvironmentJsonContent(strInput) : strInput);
                 try
                 {
-                    result = ParseInput(obj);
+                    result = ParseInput(strContent);
                 }
                 catch (Exception ex)
                 {
-                    throw new Exception("Failed to read " + (flag ? " file" : " content (file doesn't exist)") + ": " + ex.Message, ex);
+                    throw new Exception("Failed to read " + (bIsFile ? " file" : " content (file doesn't exist)") + ": " + ex.Message, ex);
                 }
             }
             else
             {
-                string text = Path.Combine(command.WorkingDirectory, "environment.json");
-                if (File.Exists(text))
+                string strEnvironmentFile = Path.Combine(command.WorkingDirectory, "environment.json");
+                if (File.Exists(strEnvironmentFile))
                 {
-                    result = ParseInput(GetEnvironmentJsonContent(text));
+                    result = ParseInput(GetEnvironmentJsonContent(strEnvironmentFile));
                 }
             }
             if (result == null)
@@ -149,24 +149,24 @@ namespace GalmeZo.Environment.Common
             {
                 throw new ArgumentNullException("server");
             }
-            string text = Path.GetDirectoryName(strControllerLogFile);
-            if (string.IsNullOrWhiteSpace(text))
+            string strDirectory = Path.GetDirectoryName(strControllerLogFile);
+            if (string.IsNullOrWhiteSpace(strDirectory))
             {
-                text = string.Empty;
+                strDirectory = string.Empty;
             }
             string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(strControllerLogFile);
-            string text2 = (string.IsNullOrWhiteSpace(server.Name) ? server.Hostname : server.Name);
+            string strServerName = (string.IsNullOrWhiteSpace(server.Name) ? server.Hostname : server.Name);
             char[] invalidFileNameChars = Path.GetInvalidFileNameChars();
-            foreach (char oldChar in invalidFileNameChars)
+            foreach (char invalidChar in invalidFileNameChars)
             {
-                text2 = text2.Replace(oldChar, '_');
+                strServerName = strServerName.Replace(invalidChar, '_');
             }
             char[] invalidPathChars = Path.GetInvalidPathChars();
-            foreach (char oldChar2 in invalidPathChars)
+            foreach (char invalidChar in invalidPathChars)
             {
-                text2 = text2.Replace(oldChar2, '_');
+                strServerName = strServerName.Replace(invalidChar, '_');
             }
-            return Path.Combine(text ?? string.Empty, fileNameWithoutExtension + "_" + text2 + ".log");
+            return Path.Combine(strDirectory ?? string.Empty, fileNameWithoutExtension + "_" + strServerName + ".log");
         }
 
         public static string GetLatestControllerLogFile(string strLocalPath, string strTaskId)
@@ -196,10 +196,10 @@ namespace GalmeZo.Environment.Common
 
         public static Dictionary<JSONServer, string> PrepareServerLogFiles(Command command, JSONEnvironment environment)
         {
-            Dictionary<JSONServer, string> dictionary = new Dictionary<JSONServer, string>();
+            Dictionary<JSONServer, string> serverLogFiles = new Dictionary<JSONServer, string>();
             if (environment == null)
             {
-                return dictionary;
+                return serverLogFiles;
             }
             EnsureAppDataLogsDirectory(command.WebDirectory);
             string controllerLogFilePath = GetControllerLogFilePath(command, environment.TaskId);
@@ -208,16 +208,16 @@ namespace GalmeZo.Environment.Common
                 if (server.ServerType != ServerType.Database || !server.KeepDatabase)
                 {
                     string serverLogFilePath = GetServerLogFilePath(controllerLogFilePath, server);
-                    dictionary.Add(server, serverLogFilePath);
+                    serverLogFiles.Add(server, serverLogFilePath);
                 }
             }
             JSONServer storageServer = GetStorageServer(command, environment);
             if (storageServer != null)
             {
-                string serverLogFilePath2 = GetServerLogFilePath(controllerLogFilePath, storageServer);
-                dictionary.Add(storageServer, serverLogFilePath2);
+                string storageServerLogFilePath = GetServerLogFilePath(controllerLogFilePath, storageServer);
+                serverLogFiles.Add(storageServer, storageServerLogFilePath);
             }
-            return dictionary;
+            return serverLogFiles;
         }
 
         public static JSONServer GetStorageServer(Command command, JSONEnvironment environment)
@@ -238,11 +238,11 @@ namespace GalmeZo.Environment.Common
             {
                 return null;
             }
-            string text = "Ablage";
-            string strRequestedName = text;
-            for (int num = 1; environment.Servers.Any((JSONServer s) => s.Name.Equals(strRequestedName, StringComparison.OrdinalIgnoreCase)); num++)
+            string strBaseName = "Ablage";
+            string strRequestedName = strBaseName;
+            for (int nSuffix = 1; environment.Servers.Any((JSONServer s) => s.Name.Equals(strRequestedName, StringComparison.OrdinalIgnoreCase)); nSuffix++)
             {
-                strRequestedName = $"{text}_{num}";
+                strRequestedName = $"{strBaseName}_{nSuffix}";
             }
             return new JSONServer
             {
