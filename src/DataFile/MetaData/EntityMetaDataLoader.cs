@@ -61,25 +61,25 @@ namespace GalmeZo.DataFile.MetaData
         /// </summary>
         private static void LoadColumns(Table table, Entity entity)
         {
-            int num = 1;
-            foreach (Field item in entity.Fields.Where((Field f) => f.SQLField != null && f.SQLField.Exists))
+            int nOrdinal = 1;
+            foreach (Field field in entity.Fields.Where((Field f) => f.SQLField != null && f.SQLField.Exists))
             {
-                SQLType sQLType;
+                SQLType sqlType;
                 try
                 {
-                    sQLType = SQLType.Parse(item.SQLField.DataType);
+                    sqlType = SQLType.Parse(field.SQLField.DataType);
                 }
                 catch
                 {
                     // The parse error is replaced, so the message carries the table, field and raw
                     // type text instead of the parser's own exception.
-                    throw new Exception("Field '" + entity.SQLEntity.PhysName + "." + item.PhysName + "' has no valid type. Current type: '" + item.SQLField.DataType + "'.");
+                    throw new Exception("Field '" + entity.SQLEntity.PhysName + "." + field.PhysName + "' has no valid type. Current type: '" + field.SQLField.DataType + "'.");
                 }
-                Column obj = table.EnsureColumn(item.PhysName, sQLType.Identity);
+                Column column = table.EnsureColumn(field.PhysName, sqlType.Identity);
                 // Always -1 here, so no length limit is taken from the model at this point.
                 int maxLength = -1;
-                obj.ApplySchemaData(item.PhysName, num, SQLType.ConvertToType(sQLType.Type), sQLType.Unicode, sQLType.DateTime2, maxLength);
-                num++;
+                column.ApplySchemaData(field.PhysName, nOrdinal, SQLType.ConvertToType(sqlType.Type), sqlType.Unicode, sqlType.DateTime2, maxLength);
+                nOrdinal++;
             }
         }
 
@@ -93,26 +93,26 @@ namespace GalmeZo.DataFile.MetaData
             {
                 if (entity.Fields.Any((Field f) => f.IsPrimaryKey))
                 {
-                    List<Column> list = new List<Column>();
-                    foreach (string item in entity.PhysPKeyColumns)
+                    List<Column> keyColumns = new List<Column>();
+                    foreach (string strColumn in entity.PhysPKeyColumns)
                     {
-                        Column column = table.GetColumn(item);
-                        list.Add(column);
+                        Column column = table.GetColumn(strColumn);
+                        keyColumns.Add(column);
                     }
-                    table.AddUniqueKeyConstraint(entity.SQLEntity.PhysPKeyName, true, list, false);
+                    table.AddUniqueKeyConstraint(entity.SQLEntity.PhysPKeyName, true, keyColumns, false);
                 }
             }
             // Unique indexes are added as non-primary unique keys, and only when their SQL index
             // exists.
-            foreach (Index item2 in entity.Indexes.Where((Index i) => i.IsUniqueConstraint && i.SQLIndex != null && i.SQLIndex.Exists))
+            foreach (Index index in entity.Indexes.Where((Index i) => i.IsUniqueConstraint && i.SQLIndex != null && i.SQLIndex.Exists))
             {
-                List<Column> list2 = new List<Column>();
-                foreach (string physColumn in item2.PhysColumns)
+                List<Column> indexColumns = new List<Column>();
+                foreach (string physColumn in index.PhysColumns)
                 {
-                    Column column2 = table.GetColumn(physColumn);
-                    list2.Add(column2);
+                    Column column = table.GetColumn(physColumn);
+                    indexColumns.Add(column);
                 }
-                table.AddUniqueKeyConstraint(item2.PhysName, false, list2, false);
+                table.AddUniqueKeyConstraint(index.PhysName, false, indexColumns, false);
             }
         }
 
@@ -130,44 +130,44 @@ namespace GalmeZo.DataFile.MetaData
         /// </summary>
         private void LoadForeignKeyConstraints(Table table, Container container)
         {
-            foreach (Relation item in Repository.ResolveByPhysName(table.Name).Relations.Where((Relation r) => r.SQLRelation != null && r.SQLRelation.Exists))
+            foreach (Relation relation in Repository.ResolveByPhysName(table.Name).Relations.Where((Relation r) => r.SQLRelation != null && r.SQLRelation.Exists))
             {
-                Entity entity = Repository.Resolve(item.RefEntity);
-                if (entity != null)
+                Entity refEntity = Repository.Resolve(relation.RefEntity);
+                if (refEntity != null)
                 {
-                    Table table2 = container.FindTable(entity.SQLEntity.PhysName);
-                    if (table2 != null)
+                    Table refTable = container.FindTable(refEntity.SQLEntity.PhysName);
+                    if (refTable != null)
                     {
-                        List<Column> list = new List<Column>();
-                        List<Column> list2 = new List<Column>();
-                        foreach (RelationField field in item.Fields)
+                        List<Column> columns = new List<Column>();
+                        List<Column> refColumns = new List<Column>();
+                        foreach (RelationField field in relation.Fields)
                         {
                             Column column = table.GetColumn(field.Field.PhysName);
-                            list.Add(column);
+                            columns.Add(column);
                             // A referenced field missing from the model drops the whole relation
-                            // by clearing table2, so no partial foreign key is built.
-                            Field field2 = entity.Fields.FirstOrDefault((Field f) => f.Name == field.RefField);
-                            if (field2 == null)
+                            // by clearing refTable, so no partial foreign key is built.
+                            Field refField = refEntity.Fields.FirstOrDefault((Field f) => f.Name == field.RefField);
+                            if (refField == null)
                             {
-                                table2 = null;
+                                refTable = null;
                                 break;
                             }
-                            Column column2 = table2.GetColumn(field2.PhysName);
+                            Column refColumn = refTable.GetColumn(refField.PhysName);
                             // A referenced column absent from the target table also drops the
                             // whole relation, so both lists always match in length.
-                            if (column2 != null)
+                            if (refColumn != null)
                             {
-                                list2.Add(column2);
+                                refColumns.Add(refColumn);
                             }
                             else
                             {
-                                table2 = null;
+                                refTable = null;
                                 break;
                             }
                         }
-                        if (table2 != null && list.Any() && list2.Any())
+                        if (refTable != null && columns.Any() && refColumns.Any())
                         {
-                            table.AddForeignKeyConstraint(item.PhysName, list, table2, list2);
+                            table.AddForeignKeyConstraint(relation.PhysName, columns, refTable, refColumns);
                         }
                     }
                 }
