@@ -115,10 +115,10 @@ namespace GalmeZo.DataFile.Database
             if (_toTempTable)
             {
                 columnIndex = i / 2;
-                bool flag = i % 2 == 1;
+                bool bKeepChangesColumn = i % 2 == 1;
                 column = Columns[columnIndex];
                 record = _records[_currentIndex];
-                if (flag)
+                if (bKeepChangesColumn)
                 {
                     // True only when the record's evaluated rule for this column is KeepChanges.
                     return record.GetEvaluatedUpdateRule(column) == UpdateRule.KeepChanges;
@@ -136,12 +136,12 @@ namespace GalmeZo.DataFile.Database
             {
                 return Columns[i].Name;
             }
-            int num = i / 2;
+            int columnIndex = i / 2;
             if (i % 2 == 0)
             {
-                return Columns[num].Name;
+                return Columns[columnIndex].Name;
             }
-            return Columns[num].Name + "_KeepChanges";
+            return Columns[columnIndex].Name + "_KeepChanges";
         }
 
         public string GetDataTypeName(int i)
@@ -150,8 +150,8 @@ namespace GalmeZo.DataFile.Database
             {
                 return "Boolean";
             }
-            int num = (_toTempTable ? (i / 2) : i);
-            return Columns[num].Type.Name;
+            int columnIndex = (_toTempTable ? (i / 2) : i);
+            return Columns[columnIndex].Type.Name;
         }
 
         public Type GetFieldType(int i)
@@ -160,8 +160,8 @@ namespace GalmeZo.DataFile.Database
             {
                 return typeof(bool);
             }
-            int num = (_toTempTable ? (i / 2) : i);
-            return Columns[num].Type;
+            int columnIndex = (_toTempTable ? (i / 2) : i);
+            return Columns[columnIndex].Type;
         }
 
         public int GetOrdinal(string name)
