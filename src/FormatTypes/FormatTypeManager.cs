@@ -432,20 +432,20 @@ namespace GalmeZo.FormatTypes
 
 			// Nullable defaults are copied only when present, so the type's own values stay null
 			// otherwise.
-			object obj = helper.DefaultValue;
-			if (obj != null)
+			object value = helper.DefaultValue;
+			if (value != null)
 			{
-				type.DefaultValue = obj;
+				type.DefaultValue = value;
 			}
-			obj = helper.MinValueInclusive;
-			if (obj != null)
+			value = helper.MinValueInclusive;
+			if (value != null)
 			{
-				type.MinValueInclusive = obj;
+				type.MinValueInclusive = value;
 			}
-			obj = helper.MaxValueInclusive;
-			if (obj != null)
+			value = helper.MaxValueInclusive;
+			if (value != null)
 			{
-				type.MaxValueInclusive = obj;
+				type.MaxValueInclusive = value;
 			}
 			// Complex only when the storage type derives from ComplexStorageType; the class itself
 			// does not count.

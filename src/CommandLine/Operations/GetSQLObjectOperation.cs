@@ -20,8 +20,8 @@ namespace GalmeZo.CommandLine.Operations
             // the working directory depends on the -cs and -w options in the command.
             Operation = (command, output) =>
             {
-                var sQLObjectManager = new SQLObjectManager(command, output);
-                sQLObjectManager.GetSQLObject(command.Arg1);
+                var sqlObjectManager = new SQLObjectManager(command, output);
+                sqlObjectManager.GetSQLObject(command.Arg1);
             };
 
             ShortCommand = "gso";
