@@ -185,7 +185,6 @@ namespace GalmeZo.DataFile.Database {
 			int nErrors = 0;
 
 			try {
-				var cmd = CreateCommand();
 				var currentDateTime = Command.CurrentCrtUpdDate;
 
 				var firstUpsertIndex = new Dictionary<Model.Table, int>();
@@ -215,7 +214,8 @@ namespace GalmeZo.DataFile.Database {
 				// Emptiness is read once, before any upsert. A table that fills during the upsert
 				// phase is therefore still treated as empty for the delete skip.
 				var emptyTables = GetEmptyTables(schemas);
-				cmd = CreateCommand();
+				// Created after GetEmptyTables, which releases an owned connection.
+				var cmd = CreateCommand();
 				// Build set of keys: "Schema.TableName" for empty tables present in this batch
 				var emptyTableKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 				foreach (var grouping in changesByTable) {
