@@ -807,7 +807,8 @@ namespace GalmeZo.DataFile.Model
             if (!string.IsNullOrEmpty(strDataFile) && File.Exists(strDataFile))
             {
                 ContainerSerializer serializer = new ContainerSerializer();
-                Data data = serializer.Container.LoadDataFromFile(strDataFile);
+                // A file that yields no sets is compared as an empty data file.
+                Data data = serializer.Container.LoadDataFromFile(strDataFile) ?? new Data();
                 // The compared file's data lives in a separate container, which needs its own
                 // metadata before its sets can resolve tables.
                 metaDataLoader.LoadMetaData(serializer.Container); // Load MetaData from the serializer to be able to create Set with existing tables.
@@ -1409,10 +1410,10 @@ namespace GalmeZo.DataFile.Model
                         {
                             // Prüfen, ob die Tabelle virtuelle Spalten enthaellt
                             // In diesem Fall existiert die Tabelle in der Datenbank nicht.
-                            var isVirtualTable = set.Table.Columns.Any(c => c.Type != null);
+                            var isVirtualTable = set.Table.Columns.Any(c => c.Type == null);
 
-                            // Rows are loaded when the table has a primary key or when none of its
-                            // columns has a type.
+                            // Rows are loaded when the table has a primary key or when all of its
+                            // columns have a type from the database.
                             if (set.Table.PrimaryKeyConstraint != null || !isVirtualTable)
                             {
                                 provider.LoadRecords(set, bIgnoreRecordsFromXmlInDB, bKeepUserModifiedRows);
@@ -1602,15 +1603,14 @@ namespace GalmeZo.DataFile.Model
 
                     Change changeToExecuteBefore2 = null;
                     Change changeToExecuteAfter2 = null;
-                    // The current-side lookup runs only when the new-side reference exists but has
-                    // no change; if the new-side lookup succeeds, changeToExecuteAfter2 stays null
-                    // and the current-side ordering below is skipped.
-                    if (referencedRecord3 != null && !changes.TryGetValue(referencedRecord3, out changeToExecuteBefore2))
+                    // The new and the current reference are each looked up for a pending change.
+                    if (referencedRecord3 != null)
                     {
-                        if (referencedRecord4 != null && !changes.TryGetValue(referencedRecord4, out changeToExecuteAfter2))
-                        {
-                            break;
-                        }
+                        changes.TryGetValue(referencedRecord3, out changeToExecuteBefore2);
+                    }
+                    if (referencedRecord4 != null)
+                    {
+                        changes.TryGetValue(referencedRecord4, out changeToExecuteAfter2);
                     }
 
                     // The new referenced row must exist, or carry its new key, before this update

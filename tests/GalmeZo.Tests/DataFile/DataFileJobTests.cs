@@ -124,6 +124,18 @@ namespace GalmeZo.Tests.DataFile
         }
 
         [Fact]
+        public void CompareDataFile_ToFileWithoutSets_CountsEveryRecordAsMissing()
+        {
+            string emptyFile = Path.Combine(_out, "Empty.xml");
+            File.WriteAllText(emptyFile, "<?xml version=\"1.0\" encoding=\"utf-8\"?><Container><Data caption=\"Empty\" /></Container>");
+
+            var (exitCode, output) = ProgramRun.Main("-cdd", DATA_FILE, emptyFile, "-w", WEB);
+
+            Assert.Equal(0, exitCode);
+            Assert.Contains("tCountry\n3 Records missing in the database (Action: Insert)\n0 Records more", output.Replace("\r\n", "\n"));
+        }
+
+        [Fact]
         public void GenerateSqlScript_FollowsForeignKeyToFieldWithOtherSqlName()
         {
             // Country's key field is named Key in the model and Id in SQL; the relation refers to Key.

@@ -146,6 +146,19 @@ namespace GalmeZo.Tests.DataFile
         }
 
         [Fact]
+        public void BuildChanges_UpdateMovingToInsertedParentRunsBeforeOldParentDelete()
+        {
+            var (container, parent, child) = ParentChild(false);
+            Record oldParent = AddRecord(parent, DatabaseAction.Delete, 1);
+            Record newParent = AddRecord(parent, DatabaseAction.Insert, 2);
+            Record update = AddRecord(child, DatabaseAction.Update, 10, 2);
+            update.SetCurrentValue(child.Table.GetColumn("Id"), 10);
+            update.SetCurrentValue(child.Table.GetColumn("ParentId"), 1);
+
+            Assert.Equal(new[] { newParent, update, oldParent }, container.BuildChanges(true).Select(c => c.Record));
+        }
+
+        [Fact]
         public void BuildChanges_InsertWaitsForUpdateThatFreesUniqueValue()
         {
             var container = new Container(false);
