@@ -127,6 +127,7 @@ namespace GalmeZo.DataFile.Database
         {
             // Write retrieval info
             WriteStartOfLine("SELECT ");
+            BeginNewList();
             foreach (var column in mappedColumns)
             {
                 WriteListSeparator(", ");
@@ -311,7 +312,7 @@ namespace GalmeZo.DataFile.Database
             bool hasUpdDat = table.Columns.Any(c => c.Name.Equals("UpdDat", System.StringComparison.OrdinalIgnoreCase));
             bool hasUpdUsr = table.Columns.Any(c => c.Name.Equals("UpdUsr", System.StringComparison.OrdinalIgnoreCase));
             if (hasUpdDat) { setParentPkCols += ", t.[UpdDat] = GETDATE()"; }
-            if (hasUpdUsr) { setParentPkCols += ", t.[UpdUsr] = '" + "EXAMPLE\\scriptuser".Replace("'", "''") + "'"; }
+            if (hasUpdUsr) { setParentPkCols += ", t.[UpdUsr] = '" + CrtUpdUser.Replace("'", "''") + "'"; }
             // Index i pairs the i-th foreign key column (fc{i}) with the referenced column
             // (cp{i}), both joined through fkc{i}.
             string setChildPkCols = string.Join(", ", pkCols.Select((c, i) =>
@@ -319,9 +320,9 @@ namespace GalmeZo.DataFile.Database
             string childWhereParentFk = string.Join(" AND ", pkCols.Select((c, i) =>
                 string.Format("child.'' + QUOTENAME(fc{0}.name) + '' = t.'' + QUOTENAME(cp{1}.name) + ''", i, i)));
             string strChildHasUpdDat = "+ CASE WHEN EXISTS (SELECT 1 FROM sys.columns c WHERE c.object_id = fk.parent_object_id AND c.name = N''UpdDat'') THEN N'', child.[UpdDat] = GETDATE()'' ELSE N'''' END ";
-            string strUpdUsrEsc = "EXAMPLE\\scriptuser".Replace("'", "''");
+            string strUpdUsrEsc = CrtUpdUser.Replace("'", "''''''''");
             // The user literal sits three quoting levels deep, which is why the surrounding quotes
-            // are quadrupled and then sextupled.
+            // are quadrupled and then sextupled, and a quote in the user becomes eight.
             string strChildHasUpdUsr = "+ CASE WHEN EXISTS (SELECT 1 FROM sys.columns c WHERE c.object_id = fk.parent_object_id AND c.name = N''UpdUsr'') THEN N'', child.[UpdUsr] = ''''" + strUpdUsrEsc + "'''''' ELSE N'''' END ";
             string strColJoins = string.Join(" ", pkCols.Select((c, i) =>
                 string.Format("JOIN sys.columns fc{0} ON fkc{1}.parent_object_id = fc{2}.object_id AND fkc{3}.parent_column_id = fc{4}.column_id ", i, i, i, i, i) +

@@ -224,6 +224,21 @@ namespace GalmeZo.Tests.DataFile
         }
 
         [Fact]
+        public void DeduplicateTempTable_StampsAdoptedRowsWithTheConfiguredUser()
+        {
+            var container = new Container(false);
+            Set s = AddSet(container, container.CreateEmptyData(), "tCountry", ("Id", typeof(int)), ("Code", typeof(string)), ("UpdUsr", typeof(string)));
+            s.Table.AddUniqueKeyConstraint("UX_Code", false, new[] { s.Table.GetColumn("Code") });
+
+            var writer = new TSQLMergeWriter(DateTime.Now, "DOM\\o'brien");
+            writer.WriteDeduplicateTempTableForUniqueIndexes(s.Table, "#tmp");
+
+            string sql = writer.ToString();
+            Assert.Contains("t.[UpdUsr] = ''DOM\\o''''brien''", sql);
+            Assert.Contains("child.[UpdUsr] = ''''DOM\\o''''''''brien''''''", sql);
+        }
+
+        [Fact]
         public void WriteRecord_HistoryRowsHandleColumnsWithoutValue()
         {
             var container = new Container(false);
