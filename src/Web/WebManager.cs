@@ -167,13 +167,13 @@ namespace GalmeZo.Web
             {
                 try
                 {
-                    // An exception from the precompiler is only printed. Whether the method throws
-                    // depends on the errors the callback collected.
+                    // An exception from the precompiler is printed and fails the precompilation.
                     clientBuildManager.PrecompileApplication(callback);
                 }
                 catch (Exception exception)
                 {
                     Output.Print(OutputLevel.Error, "Precompilation error: " + exception.Message);
+                    throw;
                 }
             }
             // Only errors fail the precompilation; warnings, including errors downgraded by
@@ -369,7 +369,10 @@ namespace GalmeZo.Web
             }
             else
             {
-                TryAction(() => File.Delete(MaintenanceFilePath), "Deleting file '" + MaintenanceFilePath + "' failed.");
+                if (!Command.WhatIf)
+                {
+                    TryAction(() => File.Delete(MaintenanceFilePath), "Deleting file '" + MaintenanceFilePath + "' failed.");
+                }
 
                 BuildWebConfigInternal();
 
@@ -390,18 +393,21 @@ namespace GalmeZo.Web
                 return;
             }
 
-            string customMaintenancePage = GetMaintanencePageSource();
-            if (customMaintenancePage != null)
+            if (!Command.WhatIf)
             {
-                TryAction(() => File.Copy(customMaintenancePage, MaintenanceFilePath, true), "Creating maintanence page '" + MaintenanceFilePath + "' failed.");
+                string customMaintenancePage = GetMaintanencePageSource();
+                if (customMaintenancePage != null)
+                {
+                    TryAction(() => File.Copy(customMaintenancePage, MaintenanceFilePath, true), "Creating maintanence page '" + MaintenanceFilePath + "' failed.");
+                }
+                else
+                {
+                    CreateDefaultMaintenancePage();
+                }
+                // Fills in the "{Message}" placeholder in the copied or embedded page. The file is
+                // read back from disk, so the page must already exist.
+                ReplaceMaintenanceText();
             }
-            else
-            {
-                CreateDefaultMaintenancePage();
-            }
-            // Fills in the "{Message}" placeholder in the copied or embedded page. The file is
-            // read back from disk, so the page must already exist.
-            ReplaceMaintenanceText();
 
             // This overwrites the merged web.config. TakeWebOnline restores it by merging the
             // fragments again, so settings not present in any fragment are lost.

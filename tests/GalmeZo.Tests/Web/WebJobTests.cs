@@ -65,6 +65,20 @@ namespace GalmeZo.Tests.Web
         }
 
         [Fact]
+        public void TakeWebOfflineAndOnline_WhatIf_LeaveThePageAsItIs()
+        {
+            using var run = new WebJobRunner();
+            Directory.CreateDirectory(run.In("web"));
+
+            Assert.Equal(0, run.Run("-twoff", "-w", run.In("web"), "-wf").ExitCode);
+            Assert.False(File.Exists(run.In("web", "app_offline.htm")));
+
+            run.Write("web/app_offline.htm", "offline");
+            Assert.Equal(0, run.Run("-twon", "-w", run.In("web"), "-wf").ExitCode);
+            Assert.True(File.Exists(run.In("web", "app_offline.htm")));
+        }
+
+        [Fact]
         public void TakeWebOffline_WritesOperationAndTaskIdWithXmlCharactersAsTheirHeaders()
         {
             using var run = new WebJobRunner();
@@ -197,6 +211,19 @@ namespace GalmeZo.Tests.Web
 
             Assert.Equal(exitCode, result.ExitCode);
             Assert.Equal(exitCode != 0, result.Output.Contains("Parse error for '" + virtualDirectory + "/Bad/Broken.aspx' (Line 2): Server block is not well formed."));
+        }
+
+        [Fact]
+        public void PrecompileWeb_FailsWhenThePrecompilerFails()
+        {
+            using var run = new WebJobRunner();
+            run.Write("Shop/Default.aspx", "<p></p>");
+
+            // Without an IIS configuration the root application cannot be found.
+            var result = run.Run("-pw", run.In("Shop"), "/", "true");
+
+            Assert.NotEqual(0, result.ExitCode);
+            Assert.DoesNotContain("finished with", result.Output);
         }
 
         [Fact]
