@@ -47,7 +47,7 @@ namespace GalmeZo.DataFile.Model
 		/// <summary>
 		/// The regex used to analyse a multiple parameter.
 		/// </summary>
-		private readonly Regex MULTIPLE_REGEX = new Regex(@"'(?:''|[^'])*'|\w*",
+		private readonly Regex MULTIPLE_REGEX = new Regex(@"'(?:''|[^'])*'|[^,'\s]*",
 			RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Compiled | RegexOptions.IgnorePatternWhitespace | RegexOptions.CultureInvariant);
 
 		/// <summary>
@@ -92,10 +92,10 @@ namespace GalmeZo.DataFile.Model
 				string values = String.Empty;
 
 				// Each match is either a quoted token, whose doubled quotes stay as they are, or a
-				// run of word characters; commas and spaces match as empty strings and are dropped
-				// below. For example, abc, 'x''y' becomes 'abc','x''y'. Characters that are
-				// neither word characters nor inside quotes are not copied, and when every match
-				// is empty the result is an empty string, not EMPTY.
+				// run of characters other than commas, quotes and spaces; commas and spaces match
+				// as empty strings and are dropped below. For example, abc, 1.5, 'x''y' becomes
+				// 'abc','1.5','x''y'. When every match is empty the result is an empty string, not
+				// EMPTY.
 				foreach (Match match in MULTIPLE_REGEX.Matches(Value))
 				{
 					// See if we have a value.

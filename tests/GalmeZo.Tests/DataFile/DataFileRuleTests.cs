@@ -95,6 +95,14 @@ namespace GalmeZo.Tests.DataFile
             Assert.Null(set.Find(Key.Create("DE"), set.Table.PrimaryKeyConstraint, RecordVersion.Container));
         }
 
+        [Fact]
+        public void MultipleParameter_QuotesEachCommaSeparatedValueWhole()
+        {
+            var parameter = new Parameter("@Since") { AllowMultiple = true, Value = "1.5, 2024-01-31,'O''Neil'" };
+
+            Assert.Equal("'1.5','2024-01-31','O''Neil'", parameter.GetEvaluatedValue());
+        }
+
         [Theory]
         [InlineData(UpdateRule.KeepChanges, UpdateRule.Overwrite, UpdateRule.Overwrite, UpdateRule.Overwrite, UpdateRule.KeepChanges)]
         [InlineData(UpdateRule.Unspecified, UpdateRule.KeepChanges, UpdateRule.Overwrite, UpdateRule.Overwrite, UpdateRule.KeepChanges)]
