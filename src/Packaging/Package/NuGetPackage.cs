@@ -58,7 +58,7 @@ namespace GalmeZo.Packaging.Package
             // Dependencies are pinned to their minimum version (legacy resolution); a dependency
             // without any version is kept as it is.
             DependencyGroups = (metadata.DependencySets ?? Enumerable.Empty<PackageDependencyGroup>())
-                .Select(g => g.Packages.All(p => p.VersionRange?.MinVersion != null) ? LegacyNugetHelper.CreateLegacyDependencyGroup(g) : g)
+                .Select(LegacyNugetHelper.CreateLegacyDependencyGroup)
                 .ToList();
         }
 
