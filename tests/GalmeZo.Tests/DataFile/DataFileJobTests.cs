@@ -22,6 +22,9 @@ namespace GalmeZo.Tests.DataFile
         private static readonly string INSTALLED = Path.Combine(DATA, "Installed.xml");
         private static readonly string TEMPLATE = Path.Combine(WEB, "Database", "Demo.Core", "Data", "Templates", "CustomerTemplate.xml");
 
+        // The writer closes an empty Data element as <Data />.
+        private const string EMPTY_DATA = "<?xml version=\"1.0\" encoding=\"utf-8\"?><Container><Data caption=\"Empty\" /></Container>";
+
         private readonly string _out = Path.Combine(Path.GetTempPath(), "GalmeZo.Tests.DataFile." + Guid.NewGuid().ToString("N"));
 
         public DataFileJobTests()
@@ -70,9 +73,8 @@ namespace GalmeZo.Tests.DataFile
         [Fact]
         public void GenerateSqlScript_ReadsDataElementWithoutParametersOrSets()
         {
-            // The writer closes an empty Data element as <Data />.
             string dataFile = Path.Combine(_out, "Empty.xml");
-            File.WriteAllText(dataFile, "<?xml version=\"1.0\" encoding=\"utf-8\"?><Container><Data caption=\"Empty\" /></Container>");
+            File.WriteAllText(dataFile, EMPTY_DATA);
 
             Assert.Equal(0, ProgramRun.Main("-gss", dataFile, Path.Combine(_out, "empty.sql"), "-w", WEB).ExitCode);
         }
@@ -127,7 +129,7 @@ namespace GalmeZo.Tests.DataFile
         public void CompareDataFile_ToFileWithoutSets_CountsEveryRecordAsMissing()
         {
             string emptyFile = Path.Combine(_out, "Empty.xml");
-            File.WriteAllText(emptyFile, "<?xml version=\"1.0\" encoding=\"utf-8\"?><Container><Data caption=\"Empty\" /></Container>");
+            File.WriteAllText(emptyFile, EMPTY_DATA);
 
             var (exitCode, output) = ProgramRun.Main("-cdd", DATA_FILE, emptyFile, "-w", WEB);
 
